@@ -1,0 +1,396 @@
+using System;
+using System.Windows;
+using System.ComponentModel;
+using System.Linq;
+using AldeVio.ViewModel;
+
+
+
+namespace AldeVio.View
+{
+    /// <summary>
+    /// Interaction logic for WindowCreateDiagram.xaml
+    /// </summary>
+    public partial class WindowCreateDiagram : Window
+    {
+        /// <summary>
+        /// Created anew in each StartProcess call and null until the window has rendered.
+        /// ButtonCancel_Click checks for that null.
+        /// </summary>
+        BackgroundWorker _worker;
+
+        private ProjectVm _project;
+        private PageVm _page;
+        private TimeTableVm _timeTable;
+
+        public WindowCreateDiagram()
+        {
+            InitializeComponent();
+
+        }
+
+        /// <summary>
+        /// If the page has no timetable, or the timetable has no project, the error is reported and
+        /// the remaining fields stay null.
+        /// </summary>
+        public WindowCreateDiagram(PageVm pagVm)
+        {
+            InitializeComponent();
+
+            try
+            {
+                _page = pagVm;
+                _timeTable = _page.TimeTableVm;
+                _project = _timeTable.Project;
+            }
+            catch (Exception ex)
+            {
+                new AldeVio.Util.ExceptionHandler().HandleException(ex, "WindowCreateDiagram", true);
+            }
+        }
+
+        
+
+        public void CreateDiagram(PageVm pagVm)
+        {
+
+        }
+
+        /// <summary>
+        /// ProgressChanged and RunWorkerCompleted run on the UI thread that called RunWorkerAsync,
+        /// so they may touch the controls.
+        /// </summary>
+        private void StartProcess(object sender, EventArgs e)
+        {
+            _worker = new BackgroundWorker { WorkerSupportsCancellation = true, WorkerReportsProgress = true };
+
+            #region Event Handlers
+
+            _worker.ProgressChanged += (o, ea) =>
+            {
+                TextBoxMessage.Text = ea.UserState.ToString();
+                ProgressBarMain.Value = ea.ProgressPercentage;
+            };
+
+            _worker.DoWork += CreateDiagramWork;
+
+            _worker.RunWorkerCompleted += (o, ea) =>
+            {
+                try
+                {
+                    // This also runs after a cancel, an early return or a caught failure, so the
+                    // IsBusy flag set to 1 during the work is cleared here.
+                    AldeVio.Util.VisiHelperFunctions.AddUserCell(_page.Page.PageSheet, "IsBusy", "IsBusy", @"""Added by code""", "0");
+
+                    
+                        ButtonOK.IsEnabled = true;
+                        ButtonCancel.IsEnabled = false;
+                    
+                    _page.Page.Application.ShowChanges = true;
+                    _page.Page.Application.ScreenUpdating = 1;
+                       _page.Page.Application.DeferRecalc = 0;
+                    _page.DocumentVm.AppVm.AddPageToQueue(_page);
+                }
+                catch (Exception ex)
+                {
+                    new AldeVio.Util.ExceptionHandler().HandleException(ex, "WindowCreateDiagram.StartProcess._worker.RunWorkerCompleted ", false);
+                }
+            };
+            #endregion Event Handlers
+
+            // CreateDiagramWork reads these by index, so the order project, timetable, page must
+            // stay in step with it.
+            _worker.RunWorkerAsync(new object[] { _project, _timeTable, _page });
+        }
+
+        private void ButtonOK_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        /// <summary>
+        /// This only requests cancellation. The work stops at its next CancellationPending check,
+        /// and the window stays open until OK is clicked.
+        /// </summary>
+        private void ButtonCancel_Click(object sender, RoutedEventArgs e)
+        {
+            if (_worker != null)
+            {
+                if (_worker.IsBusy == true)
+                {
+                    if (_worker.CancellationPending == false)
+                    {
+                        _worker.CancelAsync();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// ContentRendered fires after the first render, so the dialog is already visible when
+        /// progress starts.
+        /// </summary>
+        private void Window_ContentRendered(object sender, EventArgs e)
+        {
+            StartProcess(sender, EventArgs.Empty);
+        }
+
+        private void CreateDiagramWork(object o, DoWorkEventArgs ea)
+        {
+            try
+            {
+                object[] args = (object[])ea.Argument;
+
+                ProjectVm _project = (ProjectVm)args[0];
+                TimeTableVm _timeTable = (TimeTableVm)args[1];
+                PageVm _page = (PageVm)args[2];
+
+                // Progress budget: 5 after the timetable shape, 5 after project-level tasks, up to
+                // 70 across summary tasks, then fixed at 90 and 100.
+                int _progressPercent = 0;
+
+                _worker.ReportProgress(_progressPercent, string.Format("{0} - Getting TimeTable data", _project.Name));
+
+                Microsoft.Office.Interop.Visio.Shape shpTimeTable;
+                Microsoft.Office.Interop.Visio.Master childMaster, parentMaster;
+
+                _page.StartDiagram(out shpTimeTable, out childMaster, out parentMaster);
+
+                _progressPercent += 5;
+
+                _worker.ReportProgress(_progressPercent, string.Format("{0} - Updated TimeTable shape", _project.Name));
+
+                AldeVio.Util.VisiHelperFunctions.AddUserCell(_page.Page.PageSheet, "IsBusy", "IsBusy", @"""Added by code""", "1");
+
+                
+
+                // The loop stops after the summary task that leaves the page with more than this
+                // many shapes. Links are still connected afterwards.
+                int maxShapes = 10000;
+ 
+                
+                double childHeight = childMaster.Shapes.get_ItemU(1).get_CellsU("Height").ResultIU;
+                double parentHeight = parentMaster.Shapes.get_ItemU(1).get_CellsU("Height").ResultIU;
+                double _headerHeight = childMaster.Shapes.get_ItemU(1).get_CellsU("User.HeaderHeight").ResultIU;
+
+                double timeTablePinX = shpTimeTable.get_CellsU("PinX").ResultIU;
+                double timeTablePinY = shpTimeTable.get_CellsU("PinY").ResultIU;
+
+                double xGridSpacing = shpTimeTable.ContainingPage.PageSheet.get_CellsU("XGridSpacing").ResultIU;
+                double yGridSpacing = shpTimeTable.ContainingPage.PageSheet.get_CellsU("YGridSpacing").ResultIU;
+
+                // Each row is two grid spacings high whatever the master's height, e.g.
+                // YGridSpacing 0.25 gives 0.5.
+                parentHeight = 2 * yGridSpacing;
+
+                double currShapePinY;
+
+                
+
+                currShapePinY = timeTablePinY;
+
+                if ((_timeTable.IncludeTasks) && _project.NoTasks)
+                {
+                    currShapePinY = _page.DropTasks(shpTimeTable, timeTablePinX, _project.MilestonesAvailable, maxShapes, 2, xGridSpacing, parentHeight, currShapePinY);
+
+                    double startChildPinY = currShapePinY;
+
+                    if (_project.MilestonesAvailable.Count > 0)
+                    {
+                        int maxMilestoneRow = _project.MilestonesAvailable.Max(m => m.Row);
+                        // Activities start past the milestone rows: rows 0 to max need max + 1 row
+                        // heights, e.g. max row 2 at 0.5 gives 1.5.
+                        startChildPinY = currShapePinY + (parentHeight * (maxMilestoneRow + 1));
+                    }
+
+                    currShapePinY = _page.DropTasks(shpTimeTable, timeTablePinX, _project.ActivitiesAvailable, maxShapes, 2, xGridSpacing, parentHeight, startChildPinY);
+                    _progressPercent += 5;
+                    _worker.ReportProgress(_progressPercent, string.Format("{0} - Added Project tasks", _project.Title));
+                }
+
+                shpTimeTable.Document.PurgeUndo();
+
+                if (_worker.CancellationPending == true)
+                {
+                    return;
+                }
+
+                // These describe the current band of summary tasks: its tallest height and its
+                // latest end date.
+                int prevRow = 0;
+                DateTime prevEndDate = DateTime.MinValue;
+                double prevheight = 0;
+
+                int countSummaryTasks = _project.SummaryTasksAvailable.Count();
+                int counter = 0;
+
+                foreach (SummaryTaskVm summaryTask in _project.SummaryTasksAvailable.OrderBy(st => st.Row))
+                {
+                    #region Loop summary tasks or WBS
+
+                    try
+                    {
+                        counter++;
+
+                        int undoScope = Globals.ThisAddIn.Application.BeginUndoScope(string.Format("DropChildren {0}", summaryTask.Name));
+
+                        // Summary tasks with no tasks and no child summary tasks get no shape and
+                        // leave the band unchanged, though they still count for progress.
+                        if ( (summaryTask.TasksAvailable.Count() > 0) || (summaryTask.SummaryTasksAvailable.Count > 0) )
+                        {
+                            _worker.ReportProgress(_progressPercent, string.Format("Getting SummaryTask data for {0} : {1}", summaryTask.WBS, summaryTask.Name));
+
+                            // One grid spacing per whole day after the earliest included date,
+                            // e.g. 10 days at 0.25 puts the pin 2.5 right of the timetable pin.
+                            double shapePinX = timeTablePinX + (((summaryTask.StartDate - _project.LowestIncludedDate).Days) * xGridSpacing);
+
+                            // A higher row, or a start before the band's latest end date, opens a
+                            // new band offset by the previous band's tallest height.
+                            if ((summaryTask.Row > prevRow) || (prevEndDate > summaryTask.StartDate))
+                            {
+                                currShapePinY += prevheight;
+                                prevheight = 0;
+                                prevEndDate = DateTime.MinValue;
+                            }
+
+                            Microsoft.Office.Interop.Visio.Shape parentShape = null;
+
+                            // An existing shape is reused as it is. Only a newly dropped shape
+                            // gets its PinY and WBS data set.
+                            if (summaryTask.ShapeExists)
+                            {
+                                parentShape = _page.Page.Shapes[summaryTask.ShapeName];
+                            }
+                            else
+                            {
+                                parentShape = _page.Page.Drop(parentMaster, shapePinX, currShapePinY);
+                                summaryTask.PinY = currShapePinY;
+                                _page.UpdateWBS(parentShape, (SummaryTaskVm)summaryTask, shpTimeTable, summaryTask.GetTotalHeight(parentHeight, _headerHeight), xGridSpacing);
+                            }
+
+                            double parentShapeHeight = parentShape.get_CellsU("PinY").ResultIU;
+                            // The cast truncates the ratio, so with 4 summary tasks, counters 1 to
+                            // 3 add 0 and counter 4 adds 70.
+                            _progressPercent += (70 * ((int)((double)counter / (double)countSummaryTasks)));
+
+                            _page.Page.Application.ActiveWindow.Zoom = -1;
+
+                            _worker.ReportProgress(_progressPercent, string.Format("Added SummaryTask shape {0} : {1}", summaryTask.WBS, summaryTask.Name));
+
+
+                            if (_worker.CancellationPending == true)
+                            {
+                                return;
+                            }
+
+
+                            double _currShapePinY = currShapePinY;
+
+
+                            if (_timeTable.IncludeTasks && _project.NoTasks )
+                            {
+                                _currShapePinY = _page.DropTasks(parentShape, timeTablePinX, summaryTask.MilestonesAvailable.OrderBy(t => t.Row).ToList(), maxShapes, 2, xGridSpacing, parentHeight, _currShapePinY);
+                            }
+
+                            if (summaryTask.MilestonesAvailable.Count > 0)
+                            {
+                                int maxMilestoneRow = summaryTask.MilestonesAvailable.Max(m => m.Row);
+                                // Activities start max milestone row + 1 rows from the summary
+                                // task's own position, not from where DropTasks stopped.
+                                _currShapePinY = currShapePinY + (parentHeight * (maxMilestoneRow + 1));
+                            }
+
+                                if (_timeTable.IncludeTasks && _project.NoTasks)
+                                {
+                                    _currShapePinY = _page.DropTasks(parentShape, timeTablePinX, summaryTask.ActivitiesAvailable.OrderBy(t => t.Row).ToList(), maxShapes, 2, xGridSpacing, parentHeight, _currShapePinY);
+                                }
+
+                                if (summaryTask.ActivitiesAvailable.Count > 0)
+                                {
+                                    int maxActivityRow = summaryTask.ActivitiesAvailable.Max(m => m.Row);
+                                    _currShapePinY = _currShapePinY + (parentHeight * (maxActivityRow + 1));
+                                }
+
+                                _worker.ReportProgress(_progressPercent, string.Format("Checking for SummaryTasks of {0} : {1}", summaryTask.WBS, summaryTask.Name));
+
+
+                            if (_worker.CancellationPending == true)
+                            {
+                                return;
+                            }
+
+                            _currShapePinY = _page.DropChildren(parentShape, timeTablePinX, summaryTask.SummaryTasksAvailable.OrderBy(st => st.Row).ToList(), _timeTable.IncludeTasks, maxShapes, 2, _currShapePinY, xGridSpacing, childHeight, _headerHeight, parentHeight);
+
+                            // The band keeps its tallest summary task and latest end date for the
+                            // overlap test on the next one.
+                            if (summaryTask.TotalHeight > prevheight)
+                            {
+                                prevheight = summaryTask.TotalHeight;
+                            }
+
+                            if (summaryTask.EndDate > prevEndDate)
+                            {
+                                prevEndDate = summaryTask.EndDate;
+                            }
+
+                            // The next band is offset from this task's PinY by prevheight.
+                            currShapePinY = summaryTask.PinY;
+
+                            prevRow = summaryTask.Row;
+                        }
+                        Globals.ThisAddIn.Application.EndUndoScope(undoScope, true);
+
+
+
+                        if (_worker.CancellationPending == true)
+                        {
+                            return;
+                        }
+
+
+                        if (maxShapes > 0)
+                            {
+                            if (shpTimeTable.ContainingPage.Shapes.Count > maxShapes)
+                            {
+                                break;
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        new AldeVio.Util.ExceptionHandler().HandleException(ex, "WindowCreateDiagram.StartProcess.", true);
+                    }
+                    #endregion
+                }
+
+                _worker.ReportProgress(90, string.Format("Connecting {0} links to tasks", _project.Tasks.Where(t => t.ShapeExists && (t.PredecessorLinks.Count > 0)).Sum(t => t.PredecessorLinks.Count())));
+
+                if (_worker.CancellationPending == true)
+                {
+                    return;
+                }
+
+                
+                if (_timeTable.IncludeLinks)
+                {
+                    System.Console.WriteLine(string.Format("Started ConnectShapes : {0}", DateTime.Now.ToLongTimeString()));
+                    _page.ConnectShapes(0);
+                    System.Console.WriteLine(string.Format("Finished ConnectShapes : {0}", DateTime.Now.ToLongTimeString()));
+                }
+
+                _worker.ReportProgress(100, string.Format("Finished creating diagram for {0}", _project.Title));
+
+                if (_worker.CancellationPending == true)
+                {
+                    return;
+                }
+
+            }
+            catch (Exception ex)
+            {
+                new AldeVio.Util.ExceptionHandler().HandleException(ex, "WindowCreateDiagram.StartProcess._worker.DoWork", false);
+            }
+        }
+
+    }
+}
