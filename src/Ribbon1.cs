@@ -77,7 +77,7 @@ namespace AldeVio
                             {
                                 // The cell value is truncated to an int for display, so a stored
                                 // 2.7 shows as "2".
-                                return Convert.ToInt32(shape.CellsU["Prop.SlackThreshold"].ResultIU).ToString();
+                                return ((int)shape.CellsU["Prop.SlackThreshold"].ResultIU).ToString();
                             }
                         }
                         break;

@@ -29,7 +29,7 @@ namespace AldeVio.Util
 
         public virtual void HandleException(Exception exception,
                                             string declaringTypeName,
-                                            bool displayError)
+                                            bool displayError = false)
         {
             // Write full log of the exception to the log file
             HandleException(exception, declaringTypeName, displayError, null, null);

@@ -263,7 +263,7 @@ namespace AldeVio.View
                             }
                             else
                             {
-                                parentShape = _page.Page.Drop(parentMaster, shapePinX, currShapePinY);
+                                parentShape = _page.Page.Drop(childMaster, shapePinX, currShapePinY);
                                 summaryTask.PinY = currShapePinY;
                                 _page.UpdateWBS(parentShape, (SummaryTaskVm)summaryTask, shpTimeTable, summaryTask.GetTotalHeight(parentHeight, _headerHeight), xGridSpacing);
                             }

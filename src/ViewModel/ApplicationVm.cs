@@ -14,7 +14,6 @@ using System.Windows.Shapes;
 using System.Xml.Linq;
 
 using Microsoft.Win32;
-using Microsoft.Office.Tools.Common;
 using Microsoft.Office.Interop.Visio;
 using Microsoft.Office.Tools.Ribbon;
 using System.Diagnostics;
@@ -148,7 +147,7 @@ namespace AldeVio.ViewModel
                 try
                 {
                     // Add project data of the XML document root
-                    if(Project == null) StageDetailsEnabled = Project.AddProjectFromMSXml(XDoc.Root);
+                    if(Project != null) StageDetailsEnabled = Project.AddProjectFromMSXml(XDoc.Root);
                     // Add the tasks
                     if (Project != null && XDoc != null)
                     {
@@ -402,9 +401,8 @@ namespace AldeVio.ViewModel
                         0, VisioApplication.ActiveDocument.Masters["TimeTable"]);
                     if (sel.Count == 0) return;
                 }
-                // A TimeTableVm that already exists is reused. Only the first call builds one from
-                // the current Project.
-                if (TimeTableVm == null) TimeTableVm = new TimeTableVm(Project);
+                // Each import gets its own TimeTableVm, built from the current Project.
+                TimeTableVm = new TimeTableVm(Project);
                 ActiveDocumentVm.Project = Project;
                 ActiveDocumentVm.SetProjectData();
                 ActiveDocumentVm.ActivePageVm.TimeTableVm = TimeTableVm;
@@ -500,8 +498,6 @@ namespace AldeVio.ViewModel
         {
             try
             {
-                this.DocumentVms = new ObservableCollection<DocumentVm>();
-
                 CommandSelectFile = new RelayCommand(
                     ExecuteCommandSelectFile, () => _canExecuteCommandSelectFile, false);
                 CommandImportXml = new RelayCommand(
@@ -536,6 +532,7 @@ namespace AldeVio.ViewModel
                     }
                     WindowSplash win = new WindowSplash(this);
                     win.ShowDialog();
+                    HasFirstRun = true;
                 }
             }
             catch (Exception e)
@@ -1352,7 +1349,7 @@ namespace AldeVio.ViewModel
                             var id = (short)Convert.ToInt32(ids.GetValue(j-1));
                             PredecessorLink lnk = new PredecessorLink
                             {
-                                Type = PredecessorLink.Part.RIGHT_TO_LEFT,
+                                Type = (int)PredecessorLink.Part.RIGHT_TO_LEFT,
                                 LinkLag = 0,
                                 Predecessor = new TaskVm
                                 {
@@ -1424,7 +1421,7 @@ namespace AldeVio.ViewModel
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
                     rowLinkProp,
                     dictLinkPropNames.First(pn=>pn.Key.Equals("PredecessorUID")).Value,
-                    secSecondComponent, formulas, $"GUARD(\"{predessorLink.PredecessorUID}\")");
+                    secSecondComponent, formulas, $"GUARD(\"{predessorLink.Predecessor.UID}\")");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++, 
                     rowLinkProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("LinkType")).Value,
@@ -1455,7 +1452,7 @@ namespace AldeVio.ViewModel
                 string toPoint = "";
                 // The link type picks which connection points on each task shape the line ends
                 // attach to. An unlisted type leaves both point names empty.
-                switch (predessorLink.Type)
+                switch ((PredecessorLink.Part)predessorLink.Type)
                 {
                     case PredecessorLink.Part.RIGHT_TO_RIGHT:
                         fromPoint = "Connections.RT";
@@ -1874,7 +1871,7 @@ namespace AldeVio.ViewModel
         {
             if (window == null) return;
             // Only drawing windows refresh the ribbon tab on page turns.
-            if (window.Type != (short)Microsoft.Office.Interop.Visio.VisWindowTypes.visDrawing) return;
+            if (window.Type != (short)Microsoft.Office.Interop.Visio.VisWinTypes.visDrawing) return;
             try
             {
                 ThisAddIn.e_ribbon.InvalidateControl("TabAldeVio");
@@ -1955,7 +1952,7 @@ namespace AldeVio.ViewModel
         private void Application_SelectionChanged(Microsoft.Office.Interop.Visio.Window visioWindow)
         {
             if (visioWindow == null) return;
-            if (visioWindow.Type != (short)Microsoft.Office.Interop.Visio.VisWindowTypes.visDrawing) return;
+            if (visioWindow.Type != (short)Microsoft.Office.Interop.Visio.VisWinTypes.visDrawing) return;
             // Don't run the shape selection event until the page is done
             // e.g. Shape selection code is running too often
             // the page needs some time after load to get the TimeTable master shape in place
@@ -2016,8 +2013,8 @@ namespace AldeVio.ViewModel
         {
             try
             {
-                // Commands, the document list and the first-run window are built once, on the
-                // first idle event and not in the constructor.
+                // Commands and the first-run window are built once, on the first idle event and
+                // not in the constructor.
                 if(NeedsToCompleteInitialize)
                 {
                     CompleteInitialize();
@@ -2066,7 +2063,7 @@ namespace AldeVio.ViewModel
         {
             if (application == null) return;
             if (application.ActiveWindow == null) return;
-            if (application.ActiveWindow.Type != (short)Microsoft.Office.Interop.Visio.VisWindowTypes.visDrawing) return;
+            if (application.ActiveWindow.Type != (short)Microsoft.Office.Interop.Visio.VisWinTypes.visDrawing) return;
             if (application.ActiveWindow.Page == null) return;
             try
             {

@@ -1279,7 +1279,7 @@ namespace AldeVio.ViewModel
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 5), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("WBS")).Value, cellNum, formulas, "GUARD(\"" + task.WBS + "\")");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 6), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Milestone")).Value, cellNum, formulas, String.Format("GUARD({0})", task.Milestone));
                     // PercentComplete is stored as a fraction, e.g. 75 becomes 0.75.
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 7), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("PercentComplete")).Value, cellNum, formulas, String.Format("GUARD({0})", task.PercentComplete / 100));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 7), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("PercentComplete")).Value, cellNum, formulas, String.Format(System.Globalization.CultureInfo.InvariantCulture, "GUARD({0})", task.PercentComplete / 100.0));
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 8), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("OutlineLevel")).Value, cellNum, formulas, String.Format("GUARD({0})", task.OutlineLevel));
                     // A null outline number is written as an empty guarded string, so the slot is
                     // still filled and the stream has no gap.

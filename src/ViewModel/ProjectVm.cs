@@ -1457,9 +1457,7 @@ namespace AldeVio.ViewModel
                             {
                                 // Only loose top-level activities that overlap the selected window
                                 // count here. The overlap test is strict (< and >), so a task
-                                // finishing exactly on LowestSelectedDate is left out. The
-                                // existence test excludes summary rows but the Min query below
-                                // does not, so the two filters differ.
+                                // finishing exactly on LowestSelectedDate is left out.
                                 if (Tasks.Where(t => t.Parent == null &&
                                     t.Summary == false &&
                                     t.Start < HighestSelectedDate &&
@@ -1467,6 +1465,7 @@ namespace AldeVio.ViewModel
                                 {
                                     result = (from t in Tasks
                                               where t.Parent == null &&
+                                              t.Summary == false &&
                                               t.Start < HighestSelectedDate &&
                                               t.Finish > LowestSelectedDate
                                               select t.Start).Min();
@@ -3278,13 +3277,13 @@ namespace AldeVio.ViewModel
                                 }
                                 else if (st.StartDate > min)
                                 {
-                                    if (!StartDate.Equals(start) && !min.Equals(DateTime.MinValue))
+                                    if (!st.StartDate.Equals(start) && !min.Equals(DateTime.MinValue))
                                         st.StartDate = min;
                                 }
                                 DateTime max = st.SummaryTasks.Max(s => s.EndDate);
                                 if (st.EndDate < max)
                                 {
-                                    if (!FinishDate.Equals(end))
+                                    if (!st.EndDate.Equals(end))
                                         st.EndDate = max;
                                 }
                             }

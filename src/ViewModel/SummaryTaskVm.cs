@@ -638,9 +638,7 @@ namespace AldeVio.ViewModel
                     if(green + Level * 10 > 255)
                         green = 255;
                     else green = (byte)(green + Level * 10);
-                    // This check reads _Level while the assignment below uses Level. The two
-                    // differ for a summary that has a parent.
-                    if(blue + _Level * 20 > 255)
+                    if(blue + Level * 20 > 255)
                         blue = 255;
                     else blue = (byte)(blue + Level * 20);
 
@@ -648,7 +646,7 @@ namespace AldeVio.ViewModel
                     {
                         if(red + Level * 21 > 255)
                             red = 255;
-                        else red = (byte)(2 + Level * 21);
+                        else red = (byte)(red + Level * 21);
                     }
                     return new SolidColorBrush(System.Windows.Media.Color.FromRgb(red, green, blue));
                 }
@@ -981,7 +979,7 @@ namespace AldeVio.ViewModel
             {
                 // Starts from EndDate, not from a low value. Tasks overlapping the range
                 // (strictly, ends excluded) set the minimum, and a child's value only replaces it
-                // when that value is later.
+                // when that value is earlier.
                 DateTime lowestDate = EndDate;
                 try
                 {
@@ -1005,7 +1003,7 @@ namespace AldeVio.ViewModel
                                             }
                                             return false;
                                         }).Min(s => s.LowestSelectedDate);
-                                        if(sumStartDate > lowestDate)
+                                        if(sumStartDate < lowestDate)
                                             lowestDate = sumStartDate;
                                     }
                                     catch(Exception ex)
@@ -1413,7 +1411,7 @@ namespace AldeVio.ViewModel
         /// the last visible child passes the refresh up to its parent, so each level is
         /// recalculated once. Last() throws if the parent has no visible children.
         /// </summary>
-        public void RefreshHeight(bool updateStack)
+        public void RefreshHeight(bool updateStack = false)
         {
             RaisePropertyChanged(nameof(MilestoneRows));
             RaisePropertyChanged(nameof(ActivityRows));
@@ -1545,9 +1543,9 @@ namespace AldeVio.ViewModel
         /// </summary>
         public void CalculateRowCols()
         {
-            // Runs only once per summary. The parent sets IsProcessed on each child after placing
-            // it, so a child that has already been placed skips its own layout.
+            // Runs only once per summary, whoever placed it.
             if(IsProcessed) return;
+            IsProcessed = true;
             try
             {
                 int row = 1;
@@ -1643,8 +1641,7 @@ namespace AldeVio.ViewModel
                     task.Column = col;
                 }
 
-                // Child summaries are placed after all tasks, using the same cursor. Each one is
-                // marked as processed so its own CalculateRowCols returns at once.
+                // Child summaries are placed after all tasks, using the same cursor.
                 foreach(var child in SummaryTasks.OrderBy(c => c.OutlineNumber).OrderBy(c => c.StartDate.Date))
                 {
                     if(col == 0)
@@ -1660,7 +1657,6 @@ namespace AldeVio.ViewModel
                     lastFinishInCol = child.EndDate;
                     child.Row = row;
                     child.Column = col;
-                    child.IsProcessed = true;
                 }
             }
             catch(Exception ex)
@@ -1684,9 +1680,9 @@ namespace AldeVio.ViewModel
                 // earlier in this loop drops out of later checks because its Row is no longer 0.
                 var unprocessed = TasksSelected.Where(t => t.Row == 0 && t.Column == 0).OrderBy(t => t.OutlineNumber).OrderBy(t => t.Start.Date);
                 var allSorted = TasksSelected.Where(t => t.Row > lastMilestoneRow).OrderBy(t => t.Start.Date).OrderBy(t => t.Row);
+                TaskVm prevTask = null;
                 foreach(var curTask in allSorted)
                 {
-                    TaskVm prevTask = null;
                     if(curTask.Start.Date <= allSorted.Where(t => t.Row == curTask.Row).Min(t => t.Start.Date))
                     {
                         if(unprocessed.Any(r => r.Finish.Date < curTask.Start.Date))

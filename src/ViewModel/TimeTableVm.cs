@@ -1156,27 +1156,27 @@ namespace AldeVio.ViewModel
                 // Each cell is written only when its current value differs, which avoids needless
                 // formula changes and recalculation. Dates are written as whole OLE Automation day
                 // numbers, so a time of day is dropped. For example 45000.75 is written as
-                // DATETIME(45001), because Convert.ToInt32 rounds to the nearest whole number.
+                // DATETIME(45000).
                 if (_Shape.CellsU["Prop.TimePeriodStart"].ResultIU != Start.ToOADate())
-                    _Shape.CellsU["Prop.TimePeriodStart"].FormulaU = "=DATETIME(" + Convert.ToInt32(Start.ToOADate()) + ")";
+                    _Shape.CellsU["Prop.TimePeriodStart"].FormulaU = "=DATETIME(" + (int)Start.ToOADate() + ")";
 
                 if (_Shape.CellsU["Prop.TimePeriodFinish"].ResultIU != Finish.ToOADate())
-                    _Shape.CellsU["Prop.TimePeriodFinish"].FormulaU = "=DATETIME(" + Convert.ToInt32(Finish.ToOADate()) + ")";
+                    _Shape.CellsU["Prop.TimePeriodFinish"].FormulaU = "=DATETIME(" + (int)Finish.ToOADate() + ")";
 
                 if (_Shape.CellsU["Prop.SelectedPeriodStart"].ResultIU != SelectedStart.ToOADate())
-                    _Shape.CellsU["Prop.SelectedPeriodStart"].FormulaU = "=DATETIME(" + Convert.ToInt32(SelectedStart.ToOADate()) + ")";
+                    _Shape.CellsU["Prop.SelectedPeriodStart"].FormulaU = "=DATETIME(" + (int)SelectedStart.ToOADate() + ")";
 
                 if (_Shape.CellsU["Prop.SelectedPeriodFinish"].ResultIU != SelectedFinish.ToOADate())
-                    _Shape.CellsU["Prop.SelectedPeriodFinish"].FormulaU = "=DATETIME(" + Convert.ToInt32(SelectedFinish.ToOADate()) + ")";
+                    _Shape.CellsU["Prop.SelectedPeriodFinish"].FormulaU = "=DATETIME(" + (int)SelectedFinish.ToOADate() + ")";
 
                 if (_Shape.CellsU["Prop.ImportDate"].ResultIU != ImportedOn.ToOADate())
-                    _Shape.CellsU["Prop.ImportDate"].FormulaU = "=DATETIME(" + Convert.ToInt32(ImportedOn.ToOADate()) + ")";
+                    _Shape.CellsU["Prop.ImportDate"].FormulaU = "=DATETIME(" + (int)ImportedOn.ToOADate() + ")";
 
                 if (_Shape.CellsU["Prop.DataDate"].ResultIU != DataDate.ToOADate())
-                    _Shape.CellsU["Prop.DataDate"].FormulaU = "=DATETIME(" + Convert.ToInt32(DataDate.ToOADate()) + ")";
+                    _Shape.CellsU["Prop.DataDate"].FormulaU = "=DATETIME(" + (int)DataDate.ToOADate() + ")";
 
                 if (_Shape.CellsU["Prop.WeekNumbersStartsOn"].ResultIU != WeekNumbersStart.ToOADate())
-                    _Shape.CellsU["Prop.WeekNumbersStartsOn"].FormulaU = "=DATETIME(" + Convert.ToInt32(WeekNumbersStart.ToOADate()) + ")";
+                    _Shape.CellsU["Prop.WeekNumbersStartsOn"].FormulaU = "=DATETIME(" + (int)WeekNumbersStart.ToOADate() + ")";
 
                 // A bool is concatenated as "True" or "False", which the ShapeSheet accepts as a
                 // formula. The current value is compared against 1.0 or 0.0.
