@@ -1,0 +1,35 @@
+using System;
+using AldeVio.ViewModel;
+using Microsoft.Office.Interop.Visio;
+using Xunit;
+
+namespace AldeVio.Tests
+{
+    public class TimeTableTests
+    {
+        [Fact]
+        public void SettingsWriteDatesWithoutTheTimeOfDay()
+        {
+            Document doc = new Application().Documents.Add("");
+            Master master = doc.Masters.Add();
+            master.Name = "TimeTable";
+            Shape shape = master.DrawRectangle(0, 0, 10, 2);
+            shape.AddSection((short)VisSectionIndices.visSectionProp);
+            shape.AddSection((short)VisSectionIndices.visSectionUser);
+            foreach (string prop in new[] { "TimePeriodStart", "TimePeriodFinish", "SelectedPeriodStart", "SelectedPeriodFinish", "ImportDate",
+                                            "DataDate", "WeekNumbersStartsOn", "AutoTimePeriod", "ShowWeekNumbers", "ShowDataDate", "ShowProgress",
+                                            "ShowCritical", "WeeKNumbersResetAnnually", "TimescaleLocation", "TimePeriodScale", "SlackThreshold",
+                                            "HeaderUnits", "IsMetric" })
+                shape.AddNamedRow((short)VisSectionIndices.visSectionProp, prop, 0);
+            foreach (string user in new[] { "TimescaleLocationIdx", "TimePeriodScaleIdx", "IncludedSummaryTasks" })
+                shape.AddNamedRow((short)VisSectionIndices.visSectionUser, user, 0);
+
+            var timeTable = new TimeTableVm();
+            timeTable.Finish = new DateTime(2023, 3, 15, 17, 0, 0);
+            timeTable.Shape = doc.Application.ActivePage.Drop(master, 5, 5);
+            timeTable.SetShapeSettings();
+
+            Assert.Equal(new DateTime(2023, 3, 15).ToOADate(), timeTable.Shape.CellsU["Prop.TimePeriodFinish"].ResultIU);
+        }
+    }
+}
