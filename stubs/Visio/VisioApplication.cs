@@ -165,32 +165,13 @@ namespace Microsoft.Office.Interop.Visio
             }
         }
 
-        // Host side: a file name ending in a stencil extension gives a new stencil, docked in the active
-        // drawing window. Anything else gives a new drawing, shown in a new drawing window that becomes the
-        // active one: a copy of the document saved under that name (a template: its document sheet, solution
-        // XML, masters and pages), or else one empty page. Raises DocumentCreated (and WindowActivated).
+        // Host side: a new drawing with one empty page, shown in a new drawing window that becomes the active
+        // one. Raises DocumentCreated and WindowActivated.
         public Document Add(string FileName)
         {
-            string lower = (FileName ?? "").ToLower();
-            if (lower.EndsWith(".vss") || lower.EndsWith(".vsx") || lower.EndsWith(".vssx") || lower.EndsWith(".vssm"))
-            {
-                var stencil = new Document(_application, FileName, VisDocumentTypes.visTypeStencil);
-                _documents.Add(stencil);
-                _application.ActiveWindow?.DockedStencilNames.Add(stencil.Name);
-                _application.OnDocumentCreated(stencil);
-                return stencil;
-            }
             _drawingCount++;
             var document = new Document(_application, "Drawing" + _drawingCount, VisDocumentTypes.visTypeDrawing);
-            Document template;
-            if (_application.SavedDocuments.TryGetValue(FileName ?? "", out template))
-            {
-                template.CopyTo(document);
-            }
-            else
-            {
-                document.Pages.Add();
-            }
+            document.Pages.Add();
             _documents.Add(document);
             Window window = OpenWindow(document);
             _application.OnDocumentCreated(document);
@@ -294,8 +275,7 @@ namespace Microsoft.Office.Interop.Visio
             get { return _solutionXml.ContainsKey(solutionXmlName); }
         }
 
-        // Host side: raises DocumentSaved; the document can then be opened again, or used as a template,
-        // by its FullName.
+        // Host side: raises DocumentSaved; the document can then be opened again by its FullName.
         public void Save()
         {
             Application.SavedDocuments[FullName] = this;
@@ -310,25 +290,6 @@ namespace Microsoft.Office.Interop.Visio
             return 0;
         }
 
-        internal void CopyTo(Document target)
-        {
-            DocumentSheet.CopyCellsTo(target.DocumentSheet);
-            foreach (KeyValuePair<string, string> element in _solutionXml)
-            {
-                target._solutionXml[element.Key] = element.Value;
-            }
-            foreach (Master master in Masters)
-            {
-                Master copy = target.Masters.Add();
-                copy.Name = master.Name;
-                master.CopyTo(copy);
-            }
-            foreach (Page page in Pages)
-            {
-                page.CopyTo(target.Pages.Add());
-            }
-        }
-
         // Host side: raises BeforeDocumentClose, then closes the document's windows.
         public void Close()
         {
@@ -337,10 +298,6 @@ namespace Microsoft.Office.Interop.Visio
             foreach (Window window in Application.Windows.Items.Where(w => w.Document == this).ToList())
             {
                 Application.Windows.Items.Remove(window);
-            }
-            foreach (Window window in Application.Windows.Items)
-            {
-                window.DockedStencilNames.Remove(Name);
             }
             Application.Documents.Remove(this);
             if (active != null && active.Document == this)
@@ -390,7 +347,6 @@ namespace Microsoft.Office.Interop.Visio
         private Page _page;
         private int _left, _top, _width, _height;
         private double _viewLeft, _viewTop, _viewWidth, _viewHeight;
-        internal readonly List<string> DockedStencilNames = new List<string>();
 
         internal Window(Application application, Document document, short type, string caption)
         {
@@ -477,9 +433,10 @@ namespace Microsoft.Office.Interop.Visio
             pdHeight = _viewHeight;
         }
 
+        // No stencils are docked in memory.
         public void DockedStencils(out Array NameArray)
         {
-            NameArray = DockedStencilNames.ToArray();
+            NameArray = new string[0];
         }
 
         public void GetWindowRect(out int pnLeft, out int pnTop, out int pnWidth, out int pnHeight)

@@ -68,24 +68,6 @@ namespace Microsoft.Office.Interop.Visio
             return ++_lastShapeId;
         }
 
-        // The shapes keep their IDs and are tied to the target document's masters of the same name.
-        internal void CopyTo(Page target)
-        {
-            target.Name = Name;
-            PageSheet.CopyCellsTo(target.PageSheet);
-            foreach (Layer layer in Layers)
-            {
-                target.Layers.Add(layer.Name);
-            }
-            foreach (Shape shape in Shapes.Items)
-            {
-                Shape copy = shape.CopyTo(target, null, null, true);
-                copy.Master = shape.Master == null ? null : target.Document.Masters[shape.Master.Name];
-                target.Shapes.Items.Add(copy);
-            }
-            target._lastShapeId = _lastShapeId;
-        }
-
         // By master (Data is the Master the shapes were dropped from), by layer (Data is a Layer of this
         // page), all shapes or none. Only the shapes at the top of the page are taken.
         public Selection CreateSelection(VisSelectionTypes SelType, VisSelectMode IterationMode = VisSelectMode.visSelModeSkipSuper, object Data = null)

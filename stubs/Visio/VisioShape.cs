@@ -667,7 +667,6 @@ namespace Microsoft.Office.Interop.Visio
 
     public class Characters
     {
-        private string _text = "";
         private string _fieldFormula;
 
         internal Characters()
@@ -682,7 +681,6 @@ namespace Microsoft.Office.Interop.Visio
 
         public void Delete()
         {
-            _text = "";
             _fieldFormula = null;
         }
 
@@ -693,7 +691,7 @@ namespace Microsoft.Office.Interop.Visio
 
         internal Characters Copy()
         {
-            return new Characters { _text = _text, _fieldFormula = _fieldFormula };
+            return new Characters { _fieldFormula = _fieldFormula };
         }
     }
 
