@@ -1200,11 +1200,12 @@ namespace AldeVio
             Uri uri = new Uri("/AldeVio;component/Images/" + image, UriKind.Relative);
             try
             {
-                // Because the stream is disposed as soon as the bitmap has been created from it,
-                // the returned bitmap outlives the stream it came from.
+                // A bitmap made from a stream needs that stream for its whole life, so a copy is
+                // made while the stream is open and returned; it outlives the stream.
                 using (Stream s = System.Windows.Application.GetResourceStream(uri).Stream)
+                using (System.Drawing.Bitmap streamed = new System.Drawing.Bitmap(s))
                 {
-                    return new System.Drawing.Bitmap(s);
+                    return new System.Drawing.Bitmap(streamed);
                 }
             }
             catch (Exception err)

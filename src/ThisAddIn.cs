@@ -119,30 +119,30 @@ namespace AldeVio
             AppVm.ApplyLegend(legendItem);
         }
 
-        // These act on the active document.
+        // These act on the view model of the active document, looked up first.
         public void OnActionWBSBand()
         {
-            AppVm.ActiveDocumentVm?.WBSBand();
+            AppVm.LookUpActiveDocumentVm()?.WBSBand();
         }
 
         public void OnActionWBSDisband()
         {
-            AppVm.ActiveDocumentVm?.WBSDisband();
+            AppVm.LookUpActiveDocumentVm()?.WBSDisband();
         }
 
         public void OnActionToggleExplorerWindow()
         {
-            AppVm.ActiveDocumentVm?.ToggleExplorerWindow();
+            AppVm.LookUpActiveDocumentVm()?.ToggleExplorerWindow();
         }
 
         public void OnActionSelectLegend()
         {
-            AppVm.ActiveDocumentVm?.SelectLegend();
+            AppVm.LookUpActiveDocumentVm()?.SelectLegend();
         }
 
         public void OnActionResetText()
         {
-            AppVm.ActiveDocumentVm?.ResetText();
+            AppVm.LookUpActiveDocumentVm()?.ResetText();
         }
 
         #region VSTO generated code

@@ -63,6 +63,13 @@ namespace HostExample
                 Console.WriteLine("The control has no onAction.");
                 return 2;
             }
+            // Office never clicks a control whose getEnabled answers false.
+            string getEnabled = (string) element.Attribute("getEnabled");
+            if (getEnabled != null && !(bool) Call(ribbon, getEnabled, control))
+            {
+                Console.WriteLine("The control is disabled; it is not clicked.");
+                return 2;
+            }
             if (element.Name.LocalName == "checkBox")
             {
                 bool pressed = (bool) Call(ribbon, (string) element.Attribute("getPressed"), control);
@@ -95,10 +102,15 @@ namespace HostExample
             sheet.CellsU["User.RMMaxLevel"].FormulaU = "1";
 
             Shape timeTable = NewMaster(document, "TimeTable", 10, 4);
-            foreach (string prop in new[] { "ShowDataDate", "ShowProgress", "ShowCritical", "SlackThreshold", "HeaderUnits", "TimescaleLocation" })
+            // Every Prop and User cell that the add-in reads from the TimeTable shape.
+            foreach (string cell in new[] { "Prop.ShowDataDate", "Prop.ShowProgress", "Prop.ShowCritical", "Prop.SlackThreshold", "Prop.HeaderUnits", "Prop.TimescaleLocation",
+                                            "Prop.IsMetric", "Prop.TimePeriodStart", "Prop.TimePeriodFinish", "Prop.SelectedPeriodStart", "Prop.SelectedPeriodFinish",
+                                            "Prop.ImportDate", "Prop.DataDate", "Prop.WeekNumbersStartsOn", "Prop.AutoTimePeriod", "Prop.ShowWeekNumbers",
+                                            "Prop.WeeKNumbersResetAnnually", "Prop.TimePeriodScale", "User.TimescaleLocationIdx", "User.TimePeriodScaleIdx", "User.IncludedSummaryTasks" })
             {
-                timeTable.AddNamedRow((short) VisSectionIndices.visSectionProp, prop, 0);
-                timeTable.CellsU["Prop." + prop].FormulaU = "0";
+                string[] parts = cell.Split('.');
+                timeTable.AddNamedRow((short) (parts[0] == "Prop" ? VisSectionIndices.visSectionProp : VisSectionIndices.visSectionUser), parts[1], 0);
+                timeTable.CellsU[cell].FormulaU = cell == "User.IncludedSummaryTasks" ? "\"\"" : "0";
             }
             timeTable.DrawRectangle(2, 0, 2, 4).Name = "SelectedStartDate";
             timeTable.DrawRectangle(8, 0, 8, 4).Name = "SelectedFinishDate";

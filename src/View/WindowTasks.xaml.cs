@@ -77,9 +77,9 @@ namespace AldeVio.View
                 Button zItem = (Button)sender;
                 object taskId = zItem.DataContext;
 
-                // Shape names are Task_ followed by the button's DataContext as text, so its
-                // string form must match the shape name suffix.
-                VisiHelperFunctions.ZoomToShapeByName(string.Format("Task_{0}", taskId));
+                // Task shapes are named TASK_ followed by the task's UID (TaskVm.ShapeName), so the
+                // button's DataContext as text must be that UID.
+                VisiHelperFunctions.ZoomToShapeByName(string.Format("TASK_{0}", taskId));
             }
             catch (Exception ex)
             {
@@ -94,7 +94,7 @@ namespace AldeVio.View
                 Button zItem = (Button)sender;
                 object taskId = zItem.DataContext;
 
-                VisiHelperFunctions.SelectShapeByName(string.Format("Task_{0}", taskId) );
+                VisiHelperFunctions.SelectShapeByName(string.Format("TASK_{0}", taskId) );
             }
             catch (Exception ex)
             {

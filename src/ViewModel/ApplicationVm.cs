@@ -385,6 +385,8 @@ namespace AldeVio.ViewModel
         {
             try
             {
+                // The imported project goes to the active document's view model.
+                if (LookUpActiveDocumentVm() == null) return;
                 // Only documents carrying the add-in cell are checked for a TimeTable shape. On a
                 // document like that with no TimeTable shape on the active page, the method
                 // returns before any configuration is done.
@@ -580,6 +582,22 @@ namespace AldeVio.ViewModel
         }
         public const string ActiveDocumentVmPropertyName = nameof(ApplicationVm.ActiveDocumentVm);
 
+        // Points ActiveDocumentVm at the DocumentVm of Visio's active document, as each action
+        // does first, and returns it; null when no document is active.
+        public DocumentVm LookUpActiveDocumentVm()
+        {
+            if (VisioApplication.ActiveDocument == null) return null;
+            foreach (DocumentVm docVm in DocumentVms)
+            {
+                if (docVm != null && docVm.Document.ID == VisioApplication.ActiveDocument.ID)
+                {
+                    ActiveDocumentVm = docVm;
+                    break;
+                }
+            }
+            return ActiveDocumentVm;
+        }
+
         // DocumentVms property
         private ObservableCollection<DocumentVm> _DocumentVms = new ObservableCollection<DocumentVm>();
         public ObservableCollection<DocumentVm> DocumentVms
@@ -740,9 +758,9 @@ namespace AldeVio.ViewModel
                 if (_StageSelectSelected == value) return;
                 _StageSelectSelected = value;
                 RaisePropertyChanged(StageSelectSelectedPropertyName);
-                // Every change of the selection stage disables the details stage, whether the
-                // stage was selected or deselected.
-                StageDetailsEnabled = false;
+                // Selecting the selection stage (Back, a new import) disables the details stage;
+                // leaving it for the details stage keeps that stage enabled.
+                if (value) StageDetailsEnabled = false;
             }
         }
         public const string StageSelectSelectedPropertyName = nameof(ApplicationVm.StageSelectSelected);

@@ -244,7 +244,7 @@ namespace AldeVio.ViewModel
                     // Values are wrapped in quotes because Visio cell formulas need string
                     // literals.
                     VisiHelperFunctions.AddUserCell(Document.DocumentSheet, "AldeVio", "AldeVio", string.Format("\"{0}\"", DateTime.Now), "\"" + AppVm.XmlFilePath + "\"");
-                    VisiHelperFunctions.AddUserCell(Document.DocumentSheet, "RMMaxLevel", "RMMaxLevel", "", Project.MaxLevel.ToString());
+                    VisiHelperFunctions.AddUserCell(Document.DocumentSheet, "RMMaxLevel", "RMMaxLevel", "", "=" + Project.MaxLevel);
                 }
             }
             catch (Exception ex)

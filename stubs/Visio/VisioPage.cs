@@ -23,6 +23,12 @@ namespace Microsoft.Office.Interop.Visio
         {
             var page = new Page(_document, ++_lastId, "Page-" + (_pages.Count + 1));
             _pages.Add(page);
+            // As in Visio, the active window turns to the added page of its document.
+            Window window = _document.Application.ActiveWindow;
+            if (window != null && window.Document == _document)
+            {
+                window.Page = page;
+            }
             return page;
         }
 

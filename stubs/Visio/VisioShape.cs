@@ -209,7 +209,7 @@ namespace Microsoft.Office.Interop.Visio
                 {
                     return null;
                 }
-                return _containerProperties ?? (_containerProperties = new ContainerProperties());
+                return _containerProperties ?? (_containerProperties = new ContainerProperties(this));
             }
         }
 
@@ -698,9 +698,11 @@ namespace Microsoft.Office.Interop.Visio
     public class ContainerProperties
     {
         internal readonly List<Shape> Members = new List<Shape>();
+        private readonly Shape _container;
 
-        internal ContainerProperties()
+        internal ContainerProperties(Shape container)
         {
+            _container = container;
         }
 
         // A shape, or the shapes of a selection.
@@ -716,9 +718,11 @@ namespace Microsoft.Office.Interop.Visio
             }
         }
 
+        // Removes the container shape; its members stay where they are.
         public void Disband()
         {
             Members.Clear();
+            (_container.Parent != null ? _container.Parent.Shapes : _container.ContainingPage.Shapes).Items.Remove(_container);
         }
     }
 

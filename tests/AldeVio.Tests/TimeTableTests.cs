@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using AldeVio.ViewModel;
 using Microsoft.Office.Interop.Visio;
 using Xunit;
@@ -30,6 +31,30 @@ namespace AldeVio.Tests
             timeTable.SetShapeSettings();
 
             Assert.Equal(new DateTime(2023, 3, 15).ToOADate(), timeTable.Shape.CellsU["Prop.TimePeriodFinish"].ResultIU);
+        }
+
+        [Fact]
+        public void WbsDisbandRemovesTheBoxAndKeepsItsTasks()
+        {
+            Document doc = new Application().Documents.Add("");
+            Master master = doc.Masters.Add();
+            master.Name = "WBS";
+            Shape box = master.DrawRectangle(0, 0, 6, 2);
+            foreach (string user in new[] { "msvStructureType", "msvSDContainerNoRibbon" })
+                box.AddNamedRow((short)VisSectionIndices.visSectionUser, user, 0);
+            box.CellsU["User.msvStructureType"].FormulaU = "\"Container\"";
+            Page page = doc.Application.ActivePage;
+            Shape wbs = page.Drop(master, 3, 3);
+            Master activity = doc.Masters.Add();
+            activity.DrawRectangle(0, 0, 1, 0.25);
+            Shape task = page.Drop(activity, 2, 3);
+            task.AddToContainers();
+            doc.Application.ActiveWindow.Select(wbs, (short)VisSelectArgs.visSelect);
+
+            new PageVm { Page = page }.WBSDisband();
+
+            Assert.DoesNotContain(wbs, page.Shapes.Cast<Shape>());
+            Assert.Contains(task, page.Shapes.Cast<Shape>());
         }
     }
 }
