@@ -53,6 +53,10 @@ namespace AldeVio.View
 
                     _worker.DoWork += (o, ea) =>
                     {
+                        // The scan reports to and checks its own worker, since a later load
+                        // replaces _worker.
+                        BackgroundWorker worker = (BackgroundWorker)o;
+
                         // These slots must stay in the same order as the array passed to
                         // RunWorkerAsync: project, time table, page, selection.
                         object[] genericlist = (object[])ea.Argument;
@@ -71,7 +75,7 @@ namespace AldeVio.View
                             // shapes the third one reports 100 * 3 / 4 = 75.
                             progress = 100 * i / wbsList.Count;
 
-                            _worker.ReportProgress(progress, (shape.Name ?? ""));
+                            worker.ReportProgress(progress, (shape.Name ?? ""));
 
                             // Drops the "WBS_" prefix, so a shape named "WBS_1.2" matches the
                             // summary task whose WBS is "1.2". Only the first matching task is
@@ -81,31 +85,32 @@ namespace AldeVio.View
 
                             // Cancellation is checked after each shape, so the shape in progress
                             // is always finished first.
-                            if (_worker.CancellationPending)
+                            if (worker.CancellationPending)
                                 break;
                         }
 
                         // A cancelled run skips the final summary report. RunWorkerCompleted still
                         // fires and clears the busy indicator.
-                        if (_worker.CancellationPending)
+                        if (worker.CancellationPending)
                             return;
 
-                        _worker.ReportProgress(100, string.Format("Checked {0} WBS shapes", wbsList.Count));
+                        worker.ReportProgress(100, string.Format("Checked {0} WBS shapes", wbsList.Count));
                     };
 
                     _worker.RunWorkerCompleted += (o, ea) =>
                     {
                         // Runs after the work finishes, is cancelled or throws, so the indicator
-                        // never stays on.
-                        BusyIndicator.IsBusy = false;
+                        // never stays on; it stays only while a scan started by a later load runs.
+                        BusyIndicator.IsBusy = _worker.IsBusy;
                     };
-
-                    BusyIndicator.IsBusy = true;
 
                     // The selection is built on the UI thread before the worker starts. It holds
                     // only instances of the "WBS" master on the active page. If that master is
-                    // missing, the lookup throws and the catch below handles it.
+                    // missing, the lookup throws and the catch below handles it, before the busy
+                    // indicator is set.
                     Selection WBSs = _page.Page.CreateSelection(VisSelectionTypes.visSelTypeByMaster, default(VisSelectMode), _page.Page.Document.Masters["WBS"]);
+
+                    BusyIndicator.IsBusy = true;
 
                     // Now start the background process
                     _worker.RunWorkerAsync(new object[] { _project, _timeTable, _page, WBSs });
