@@ -149,10 +149,10 @@ namespace AldeVio.View
                     // while DoWork itself does not.
                     RefreshInBackground(summaryTask);
 
-                    // IsBusy was set on the worker thread in DoWork and is cleared only here,
-                    // after the refresh, so selection changes made during the refresh do not
-                    // trigger their own layout pass.
-                    summaryTask.IsBusy = false;
+                    // IsBusy was set on the worker thread in DoWork, and on each parent by
+                    // RefreshInBackground, and is cleared only here, after the refresh, so selection
+                    // changes made during the refresh do not trigger their own layout pass.
+                    for (var st = summaryTask; st != null; st = st.Parent) st.IsBusy = false;
 
                 }
                 if (userState.GetValue(0) is ProjectVm)
@@ -236,7 +236,7 @@ namespace AldeVio.View
                     // e.Result is read only in this branch. When the worker was cancelled or
                     // failed, reading Result throws instead of returning a value.
                     var userState = (object[])e.Result;
-                    if (userState.GetValue(0) is SummaryTaskVm)
+                    if (userState?.GetValue(0) is SummaryTaskVm)
                     {
                         var summaryTask = (SummaryTaskVm)userState.GetValue(0);
 
@@ -246,7 +246,7 @@ namespace AldeVio.View
                         project.SelectedObject = project;
                         project.IsBusy = false;
                     }
-                    if (userState.GetValue(0) is ProjectVm)
+                    if (userState?.GetValue(0) is ProjectVm)
                     {
                         var project = (ProjectVm)userState.GetValue(0);
 
