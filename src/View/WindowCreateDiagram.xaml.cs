@@ -228,11 +228,11 @@ namespace AldeVio.View
                 {
                     #region Loop summary tasks or WBS
 
+                    int undoScope = Globals.ThisAddIn.Application.BeginUndoScope(string.Format("DropChildren {0}", summaryTask.Name));
+
                     try
                     {
                         counter++;
-
-                        int undoScope = Globals.ThisAddIn.Application.BeginUndoScope(string.Format("DropChildren {0}", summaryTask.Name));
 
                         // Summary tasks with no tasks and no child summary tasks get no shape and
                         // leave the band unchanged, though they still count for progress.
@@ -338,7 +338,6 @@ namespace AldeVio.View
 
                             prevRow = summaryTask.Row;
                         }
-                        Globals.ThisAddIn.Application.EndUndoScope(undoScope, true);
 
 
 
@@ -359,6 +358,11 @@ namespace AldeVio.View
                     catch (Exception ex)
                     {
                         new AldeVio.Util.ExceptionHandler().HandleException(ex, "WindowCreateDiagram.StartProcess.", true);
+                    }
+                    finally
+                    {
+                        // Closed also after a cancel's return or a caught failure.
+                        Globals.ThisAddIn.Application.EndUndoScope(undoScope, true);
                     }
                     #endregion
                 }
