@@ -391,10 +391,10 @@ namespace AldeVio.View
                         }
                     }
                 }
-                else
+                else if (o != null)
                 {
-                    // Any data context that is not a ProjectVm is taken to be a SummaryTaskVm;
-                    // another type throws and is handled below.
+                    // Any other data context that is set is taken to be a SummaryTaskVm; another
+                    // type throws and is handled below. A cleared one selects no tab.
                     var stvm = (SummaryTaskVm)o;
 
                     if (stvm.SummaryTasksIncluded.Count > 0)
@@ -446,8 +446,12 @@ namespace AldeVio.View
 
         private void ItemsControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // Throws when no TimelinePanel has been generated yet under the sender.
-            var timelinePanel = ((FrameworkElement)sender).FindVisualChildren<TimelinePanel>().First();
+            // Until the items panel has been generated there is no TimelinePanel to position.
+            var timelinePanel = ((FrameworkElement)sender).FindVisualChildren<TimelinePanel>().FirstOrDefault();
+            if (timelinePanel == null)
+            {
+                return;
+            }
 
             if (timelinePanel.Name.Equals("SummaryTasksTemplateTimeline"))
             {
