@@ -32,8 +32,9 @@ namespace AldeVio.View
                 ViewModel.ApplicationVm applicationVm = (ViewModel.ApplicationVm)button.DataContext;
                 applicationVm.RunCommandImportXml();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                new AldeVio.Util.ExceptionHandler().HandleException(ex, "WindowImport.ButtonImport_Click", true);
             }
         }
     }

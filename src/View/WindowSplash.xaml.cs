@@ -66,10 +66,8 @@ namespace AldeVio.View
 
         private void ButtonClose_OnClick(object sender, RoutedEventArgs e)
         {
-            // Assumes this window sits in a Grid whose parent is a Window; any other parent fails
-            // the casts.
-            if (this.Parent == null) return;
-            ((Window)((Grid)this.Parent).Parent).Close();
+            // A Window is the root of its tree and has no parent, so it closes itself.
+            this.Close();
         }
 
 
