@@ -35,6 +35,7 @@ namespace AldeVio.View
             catch (Exception ex)
             {
                 new AldeVio.Util.ExceptionHandler().HandleException(ex, "WindowImport.ButtonImport_Click", true);
+                MessageBox.Show("Unable to import the file", "Import Error");
             }
         }
     }
