@@ -63,13 +63,13 @@ namespace AldeVio.Util
                 //  Wanneer het item nog niet aanwezig was dan wordt de waarde(rownum) nu uitgelezen en als itemnummer opgeslagen
                 cell = addedToShape.CellsSRC[(int) VisSectionIndices.visSectionUser, rowNum, (int) VisCellIndices.visUserPrompt];
                 // Text starting with "=" is written as a raw formula with FormulaForceU, which
-                // also overwrites guarded cells. Other text of two or more characters is stored as
-                // a quoted string. Empty or one-character text leaves the cell unchanged.
+                // also overwrites guarded cells. Other non-empty text is stored as a quoted
+                // string. Empty text leaves the cell unchanged.
                 if (prompt.StartsWith("="))
                 {
                     cell.FormulaForceU = prompt;
                 }
-                else if (prompt.Length > 1)
+                else if (prompt.Length > 0)
                 {
                     SetCellValueToString(cell, prompt);
                 }
@@ -79,7 +79,7 @@ namespace AldeVio.Util
                 {
                     cell.FormulaForceU = value;
                 }
-                else if (value.Length > 1)
+                else if (value.Length > 0)
                 {
                     SetCellValueToString(cell, value);
                 }
@@ -187,7 +187,7 @@ namespace AldeVio.Util
                     (int) VisCellIndices.visCustPropsAsk];
                 SetCellValueToString(cell, askOnDrop.ToString(CultureInfo.InvariantCulture));
 
-                cell = addedToDocument.DocumentSheet.CellsU["Prop." + rowNameU];
+                cell = addedToDocument.DocumentSheet.CellsU["Prop." + (string.IsNullOrEmpty(rowNameU) ? localRowName : rowNameU)];
 
                 returnValue = true;
             }
@@ -542,9 +542,9 @@ namespace AldeVio.Util
             try
             {
                 //Search the page for a shape that matches shapeName.
-                if (Globals.ThisAddIn.Application.ActivePage.Shapes.Cast<Shape>().Any(s => s.Name.Equals(shapeName)))
+                if (page.Shapes.Cast<Shape>().Any(s => s.Name.Equals(shapeName)))
                 {
-                    Shape shape = Globals.ThisAddIn.Application.ActivePage.Shapes.ItemU[shapeName];
+                    Shape shape = page.Shapes.ItemU[shapeName];
                     return shape;
                 }
             }

@@ -59,7 +59,7 @@ namespace AldeVio.Tests
             Assert.Equal(1, sheet.get_RowCount((short)VisSectionIndices.visSectionUser));
             Cell value = sheet.CellsU["User.AldeVio"];
             Cell prompt = sheet.CellsSRC[(short)VisSectionIndices.visSectionUser, value.Row, (short)VisCellIndices.visUserPrompt];
-            Assert.Equal("\"C:\\a.xml\"", value.ResultStr[""]);
+            Assert.Equal("1", value.ResultStr[""]);
             Assert.Equal("Tuesday", prompt.ResultStr[""]);
         }
 
@@ -77,6 +77,7 @@ namespace AldeVio.Tests
             Assert.Equal("Source", cell(VisCellIndices.visCustPropsLabel));
             Assert.Equal("Where", cell(VisCellIndices.visCustPropsPrompt));
             Assert.Equal("False", cell(VisCellIndices.visCustPropsInvis));
+            Assert.True(VisiHelperFunctions.AddCustomProperty(doc, "Author", null, "Author", default(VisCellVals), "", "Who", false, false, "2"));
         }
 
         [Fact]
