@@ -1,5 +1,6 @@
 using System.IO;
 using AldeVio.Util;
+using Microsoft.Win32;
 using Xunit;
 
 namespace AldeVio.Tests
@@ -33,6 +34,15 @@ namespace AldeVio.Tests
         public void IsURIAcceptsOnlyAbsoluteUris(string text, bool expected)
         {
             Assert.Equal(expected, Common.IsURI(text));
+        }
+
+        [Fact]
+        public void BrowserEmulationValueIsAddedEvenWithoutItsKey()
+        {
+            Common.EnsureBrowserEmulationEnabled("AldeVio.Tests.exe");
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION"))
+                Assert.Equal(11001, key?.GetValue("AldeVio.Tests.exe"));
+            Common.EnsureBrowserEmulationEnabled("AldeVio.Tests.exe", true);
         }
     }
 }
