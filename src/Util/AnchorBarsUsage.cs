@@ -46,6 +46,9 @@ namespace AldeVio.Util
                                                           "TimeTable",
                                                           VisWindowStates.visWSVisible | VisWindowStates.visWSAnchorMerged | VisWindowStates.visWSDockedRight,
                                                           VisWinTypes.visAnchorBarAddon);
+                // AddAnchorWindow has reported its failure; no form is made without a window to hold it.
+                if (anchorWindowFormExp == null)
+                    return null;
 
                 // The form keeps a reference to the host application.
                 var displayFormExp = new FormExplorer
