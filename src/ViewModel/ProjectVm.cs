@@ -2065,7 +2065,7 @@ namespace AldeVio.ViewModel
                 }
                 else
                 {
-                    if (AppVm.XDoc == null || AppVm.XDoc.Root == null || AppVm.XTasks == null)
+                    if (AppVm.XDoc == null || AppVm.XDoc.Root == null)
                         return false;
                     if (AddProjectFromMSXml(AppVm.XDoc.Root))
                     {
@@ -3125,10 +3125,10 @@ namespace AldeVio.ViewModel
             DateTime lastEnd = rcd.LastEnd;
             try
             {
-                // Only items whose WBS equals the given code are placed. The callers pass "", so
-                // only items with an empty WBS code are laid out here.
+                // Only items whose WBS equals the given code are placed; an empty code, as the
+                // callers pass, places every item of the list.
                 foreach (TaskVm t in from t in tasks
-                                     where t.WBS.Equals(WBSName) && t.Column == 0 && t.Row == 0
+                                     where (WBSName.Length == 0 || t.WBS.Equals(WBSName)) && t.Column == 0 && t.Row == 0
                                      orderby t.Start.Date
                                      select t)
                 {
@@ -3170,7 +3170,7 @@ namespace AldeVio.ViewModel
             try
             {
                 foreach (SummaryTaskVm t in from t in tasks
-                                            where t.WBS.Equals(WBSName) && t.Column == 0 && t.Row == 0
+                                            where (WBSName.Length == 0 || t.WBS.Equals(WBSName)) && t.Column == 0 && t.Row == 0
                                             orderby t.StartDate.Date
                                             select t)
                 {
