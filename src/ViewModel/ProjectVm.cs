@@ -2105,6 +2105,8 @@ namespace AldeVio.ViewModel
             {
                 if (xProject != null)
                 {
+                    OutlineCodes.Clear();
+                    ExtendedAttributes.Clear();
                     foreach (XElement xTasksElem in xProject.Elements())
                     {
                         try
@@ -2124,7 +2126,7 @@ namespace AldeVio.ViewModel
                                 case "Title":
                                     Title = xTasksElem.Value;
                                     break;
-                                case "CrticalSlackLimit":
+                                case "CriticalSlackLimit":
                                     CrticalSlackLimit = Convert.ToInt32(xTasksElem.Value);
                                     break;
                                 case "StartDate":
@@ -2217,9 +2219,7 @@ namespace AldeVio.ViewModel
                                         }
                                     }
                                     break;
-                                // This only matches an element literally named "xExtAttribs".
-                                // Other names fall through the switch without a default.
-                                case "xExtAttribs":
+                                case "ExtendedAttributes":
                                     foreach (XElement xExtAttribHolderElem in xTasksElem.Elements())
                                     {
                                         try
@@ -2297,11 +2297,11 @@ namespace AldeVio.ViewModel
         {
             try
             {
-                // Both collections are cleared before each parse, so re-importing replaces the
-                // tasks rather than appending to them. PredecessorLinks is not cleared and keeps
-                // growing.
+                // The collections are cleared before each parse, so re-importing replaces the
+                // tasks and links rather than appending to them.
                 SummaryTasks.Clear();
                 Tasks.Clear();
+                PredecessorLinks.Clear();
                 if (xProjectElem != null)
                 {
                     foreach (XElement xParent in xProjectElem.Elements())
@@ -3238,10 +3238,7 @@ namespace AldeVio.ViewModel
                     {
                         if (r.Parent != null)
                         {
-                            // The parent's whole child-summary list is cleared, not just this
-                            // entry. Siblings at the same level are removed by this same loop
-                            // anyway.
-                            r.Parent.SummaryTasks.Clear();
+                            r.Parent.SummaryTasks.Remove(r);
                         }
                         SummaryTasks.Remove(r);
                     }
@@ -3260,7 +3257,7 @@ namespace AldeVio.ViewModel
                             if (st.Tasks.Count > 0)
                             {
                                 DateTime min = st.Tasks.Min(t => t.Start);
-                                if (st.StartDate < min && !min.Equals(DateTime.MinValue))
+                                if (st.StartDate > min && !min.Equals(DateTime.MinValue))
                                     st.StartDate = min;
                                 DateTime max = st.Tasks.Max(t => t.Finish);
                                 if (st.EndDate < max)
@@ -3300,7 +3297,7 @@ namespace AldeVio.ViewModel
                         {
                             StartDate = main;
                         }
-                        else if (StartDate < main && !main.Equals(DateTime.MinValue))
+                        else if (StartDate > main && !main.Equals(DateTime.MinValue))
                         {
                             StartDate = main;
                         }
