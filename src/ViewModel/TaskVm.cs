@@ -786,8 +786,11 @@ namespace AldeVio.ViewModel
             {
                 using (XmlReader r = reader.ReadSubtree())
                 {
-                    while (r.Read())
+                    bool more = r.Read();
+                    while (more)
                     {
+                        // The node this pass starts on, to tell below whether a check moved the reader.
+                        string node = r.NodeType + r.Name + r.Depth;
                         // The inner catch handles a failure in one element and lets the loop go on
                         // to the next node. The outer catch covers failures in ReadSubtree or Read
                         // itself.
@@ -828,6 +831,10 @@ namespace AldeVio.ViewModel
                         {
                             new ExceptionHandler().HandleException(e, "Task.AddTaskFromReader", true);
                         }
+                        // A read leaves the reader on the node after its element, which may be the
+                        // next element when no whitespace comes between, so it reads on only if
+                        // nothing has moved it.
+                        more = node != r.NodeType + r.Name + r.Depth || r.Read();
                     }
                 }
             }

@@ -128,5 +128,17 @@ namespace AldeVio.Tests
             Assert.Equal(4800L, link.LinkLag);
             Assert.Equal(7, link.LagFormat);
         }
+
+        [Fact]
+        public void TaskElementsWithoutWhitespaceBetweenAreAllRead()
+        {
+            var task = new AldeVio.ViewModel.TaskVm();
+            using (XmlReader reader = XmlReader.Create(new StringReader("<Task><UID>3</UID><OutlineNumber>1.2</OutlineNumber><OutlineLevel>2</OutlineLevel></Task>")))
+            {
+                reader.MoveToContent();
+                task.AddTaskFromReader(reader);
+            }
+            Assert.Equal(2, task.OutlineLevel);
+        }
     }
 }
