@@ -736,10 +736,11 @@ namespace AldeVio.ViewModel
                 RaisePropertyChanged("IsMetric");
                 // TimeScale is saved and set again after the period list is swapped, so the
                 // selected index holds through the change of list. The setter returns early when
-                // the value is equal, so this does not recompute the width by itself.
+                // the value is equal, so the width is recomputed here in the new units.
                 int ts = _TimeScale;
                 RaisePropertyChanged("TimescalePeriods");
                 TimeScale = ts;
+                UpdatePageWidth();
             }
         }
 
@@ -764,9 +765,9 @@ namespace AldeVio.ViewModel
                 else
                 {
                     // Splits the width into feet and inches, rounding the inches up. For example
-                    // 17.5 gives 1' 6". A remainder just above 11 rounds up to 12".
-                    double numFeet = Math.Floor(_PageWidth / 12);
-                    double numInches = Math.Ceiling(_PageWidth - numFeet * 12);
+                    // 17.5 gives 1' 6", and 23.5 gives 2' 0".
+                    double numFeet = Math.Floor(Math.Ceiling(_PageWidth) / 12);
+                    double numInches = Math.Ceiling(_PageWidth) - numFeet * 12;
 
                     return string.Format("{0}' {1}\"", numFeet, numInches);
                 }
@@ -892,13 +893,13 @@ namespace AldeVio.ViewModel
         }
 
         /// <summary>
-        /// The finalizer clears Project and Shape through their setters, which raise
-        /// PropertyChanged on the finalizer thread.
+        /// The finalizer clears Project and Shape through their fields, so that no PropertyChanged
+        /// is raised on the finalizer thread.
         /// </summary>
         ~TimeTableVm()
         {
-            Project = null;
-            Shape = null;
+            _Project = null;
+            _Shape = null;
         }
 
         /// <summary>
@@ -955,7 +956,7 @@ namespace AldeVio.ViewModel
 
         /// <summary>
         /// Recomputes the printed page width from the date range and the timescale index. It is
-        /// called from the Start, Finish and TimeScale setters.
+        /// called from the Start, Finish, TimeScale and IsMetric setters.
         /// </summary>
         private void UpdatePageWidth()
         { 

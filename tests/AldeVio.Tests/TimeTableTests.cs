@@ -34,6 +34,14 @@ namespace AldeVio.Tests
         }
 
         [Fact]
+        public void PageWidthIsRecomputedWhenTheUnitsChange()
+        {
+            var timeTable = new TimeTableVm { Start = new DateTime(2023, 1, 2), Finish = new DateTime(2023, 3, 13) };
+            timeTable.IsMetric = true;
+            Assert.Equal(4.2, timeTable.PageWidth, 6);
+        }
+
+        [Fact]
         public void WbsDisbandRemovesTheBoxAndKeepsItsTasks()
         {
             Document doc = new Application().Documents.Add("");
