@@ -153,9 +153,11 @@ namespace AldeVio.ViewModel
                             // splits into "10","20","30"; any other prefix or fewer than three
                             // parts throws and is routed to the handler.
                             string[] colorValues = _RGB.Replace("RGB(", "").Replace(")", "").Split(',');
-                            this.Red = Convert.ToByte(colorValues.GetValue(0).ToString());
-                            this.Green = Convert.ToByte(colorValues.GetValue(1).ToString());
+                            byte red = Convert.ToByte(colorValues.GetValue(0).ToString());
+                            byte green = Convert.ToByte(colorValues.GetValue(1).ToString());
                             this.Blue = Convert.ToByte(colorValues.GetValue(2).ToString());
+                            this.Red = red;
+                            this.Green = green;
                             // Parsed text always yields alpha 130, so a colour set from text is
                             // semi-transparent even if the current colour was opaque.
                             this.Color = Color.FromArgb(130, this.Red, this.Green, this.Blue);
@@ -227,6 +229,9 @@ namespace AldeVio.ViewModel
                         {
                             this.RGB = string.Format("RGB({0},{1},{2})", this.Red, this.Green, this.Blue);
                         }
+                        // Equal parts do not reach the RGB setter, so a colour that differs only in
+                        // alpha gets its Brush here.
+                        this.Brush = new SolidColorBrush(_Color);
                     }
                     catch (Exception ex)
                     {
