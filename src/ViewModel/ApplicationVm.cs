@@ -1371,12 +1371,12 @@ namespace AldeVio.ViewModel
                                 LinkLag = 0,
                                 Predecessor = new TaskVm
                                 {
-                                    OutlineNumber = previousShp.get_CellsSRC(secProp, dictShapePropNames["OutlineNumber"], colCount)[""],
+                                    OutlineNumber = previousShp.get_CellsSRC(secProp, dictShapePropNames["OutlineNumber"], colCount).ResultStr[""],
                                     UID = Convert.ToInt32(previousShp.get_CellsSRC(secProp, dictShapePropNames["UID"], colCount).ResultIU)
                                 },
                                 Sucessor = new TaskVm
                                 {
-                                    OutlineNumber = shp.get_CellsSRC(secProp, dictShapePropNames["OutlineNumber"], colCount)[""],
+                                    OutlineNumber = shp.get_CellsSRC(secProp, dictShapePropNames["OutlineNumber"], colCount).ResultStr[""],
                                     UID = Convert.ToInt32(shp.get_CellsSRC(secProp, dictShapePropNames["UID"], colCount).ResultIU)
                                 }
                             };

@@ -389,16 +389,18 @@ namespace AldeVio.ViewModel
                 // The dropped TimeTable master is sized to the printable page height: page height
                 // minus top and bottom margins, e.g. 11 - 0.5 - 0.5 gives a formula of "=10".
                 pg.Drop(Document.Masters["TimeTable"], 0, 0).get_CellsU("Height").FormulaForceU="=" + (pg.PageSheet.get_CellsU("PageHeight").ResultIU -
-                    pg.PageSheet.get_CellsU("PageTopMargin").ResultIU - pg.PageSheet.get_CellsU("PageBottomMargin").ResultIU).ToString();
+                    pg.PageSheet.get_CellsU("PageTopMargin").ResultIU - pg.PageSheet.get_CellsU("PageBottomMargin").ResultIU).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 if (!PageVms.Any(p => p.Page.ID == pg.ID))
                 {
                     PageVms.Add(new PageVm(this, pg));
                 }
                 ActivePageVm = PageVms.First(p => p.Page.ID == pg.ID);
-                // Project is dereferenced without a null check; with no project loaded this throws
-                // and the new page stays in the document.
-                Project.LowestSelectedDate = Project.LowestIncludedDate;
-                Project.HighestSelectedDate = Project.HighestIncludedDate;
+                // With no project loaded the time table keeps its defaults.
+                if (Project != null)
+                {
+                    Project.LowestSelectedDate = Project.LowestIncludedDate;
+                    Project.HighestSelectedDate = Project.HighestIncludedDate;
+                }
                 if (ActivePageVm.TimeTableVm == null)
                 {
                     // A freshly added page has no time table view model yet, so one is created
