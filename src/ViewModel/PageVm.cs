@@ -211,7 +211,10 @@ namespace AldeVio.ViewModel
                         FillLegend();
                     }
                 }
-                SetLegendSettings();
+                // Only a filled legend is written, so an empty one does not erase the page's
+                // stored legend.
+                if (LegendVm != null && LegendVm.Items.Count > 0)
+                    SetLegendSettings();
             }
             catch (Exception exception)
             {
@@ -230,8 +233,10 @@ namespace AldeVio.ViewModel
                 if (legend == "Contact")
                 {
                     LegendVm.Items.Clear();
-                    LegendVm.Names.Add("Contact");
-                    LegendVm.Properties.Add("Responsible");
+                    if (!LegendVm.Names.Contains("Contact"))
+                        LegendVm.Names.Add("Contact");
+                    if (!LegendVm.Properties.Contains("Responsible"))
+                        LegendVm.Properties.Add("Responsible");
                     // Each contact is listed once, in sorted order, so the same contact gets the
                     // same slot each time the legend is filled.
                     var distinctItems = this.TimeTableVm.Project.Tasks.Where(s => s.Contact != null).Select(t => t.Contact).Distinct().OrderBy(t => t);
@@ -361,7 +366,7 @@ namespace AldeVio.ViewModel
                     offsetTop += selectionBottom + (4 + headerUnits) * gridY - bottom;
                 // The new height is written only if it stays positive.
                 if (pageSheet.CellsU["PageHeight"].ResultIU + offsetTop > 0)
-                    pageSheet.CellsU["PageHeight"].FormulaForceU = "=" + (pageSheet.CellsU["PageHeight"].ResultIU + offsetTop);
+                    pageSheet.CellsU["PageHeight"].FormulaForceU = "=" + (pageSheet.CellsU["PageHeight"].ResultIU + offsetTop).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 double offsetRight = ((2 * gridX0) + (2 * gridX) + (right - left));
             }
             catch (Exception exception)
@@ -981,6 +986,8 @@ namespace AldeVio.ViewModel
 
         public double DropTasks(Shape parentShape, double ttPinX, List<TaskVm> tasks, int maxShapes, int rowSpacing, double gridX, double taskMasterHeight, double parentPinY)
         {
+            // Tasks whose shape is already on this page are not dropped again.
+            tasks = tasks.Where(t => !(t.ShapeExists && Page.Shapes.Cast<Shape>().Any(s => s.Name == t.ShapeName))).ToList();
             if (tasks.Count == 0)
             {
                 return parentPinY;
@@ -1198,11 +1205,11 @@ namespace AldeVio.ViewModel
                 {
                     // Values are wrapped in GUARD so the master's own formulas cannot overwrite
                     // them.
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)i, propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Start")).Value, i1, SID_SRCStream, "GUARD(" + wbs.LowestIncludedOADate + ")");
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 1), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Finish")).Value, i1, SID_SRCStream, "GUARD(" + wbs.HighestIncludedOADate + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)i, propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Start")).Value, i1, SID_SRCStream, "GUARD(" + wbs.LowestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 1), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Finish")).Value, i1, SID_SRCStream, "GUARD(" + wbs.HighestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
                     DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 2), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("ID")).Value, i1, SID_SRCStream, String.Format("GUARD({0})", wbs.ID));
                     DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 3), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("UID")).Value, i1, SID_SRCStream, String.Format("GUARD(\"{0}\")", wbs.UID));
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 4), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Name")).Value, i1, SID_SRCStream, "GUARD(\"" + wbs.Name + "\")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 4), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Name")).Value, i1, SID_SRCStream, "GUARD(\"" + (wbs.Name ?? "").Replace("\"", "\"\"") + "\")");
                     DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 5), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("WBS")).Value, i1, SID_SRCStream, "GUARD(\"" + wbs.WBS + "\")");
                     DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 6), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Summary")).Value, i1, SID_SRCStream, String.Format("GUARD({0})", wbs.IsSummary));
                     DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 7), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("OutlineLevel")).Value, i1, SID_SRCStream, String.Format("GUARD({0})", wbs.OutlineLevel));
@@ -1210,8 +1217,8 @@ namespace AldeVio.ViewModel
                     // Section 1, row 1 is the shape transform row; cell 2 is Width and cell 3 is
                     // Height. The width covers Duration + 1 days, e.g. 4 days at gridX 0.25 gives
                     // 1.25.
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 9), 1, 1, 2, SID_SRCStream, String.Format("{0}", (wbs.Duration + 1) * gridX));
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 10), 1, 1, 3, SID_SRCStream, String.Format("{0}", totalHeight));
+                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 9), 1, 1, 2, SID_SRCStream, String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", (wbs.Duration + 1) * gridX));
+                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 10), 1, 1, 3, SID_SRCStream, String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", totalHeight));
                 }
                 wbsShape.ContainingPage.SetFormulas(ref formulas, ref SID_SRCStream, 10);
                 wbsShape.Name = (wbs.ShapeName ?? "");
@@ -1271,11 +1278,11 @@ namespace AldeVio.ViewModel
                 short startIndex = (short)(shapeIndex * rowCount);
                 try
                 {
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Start")).Value, cellNum, formulas, "GUARD(" + task.Start.ToOADate() + ")");
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 1), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Finish")).Value, cellNum, formulas, "GUARD(" + task.Finish.ToOADate() + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Start")).Value, cellNum, formulas, "GUARD(" + task.Start.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 1), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Finish")).Value, cellNum, formulas, "GUARD(" + task.Finish.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 2), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("ID")).Value, cellNum, formulas, String.Format("GUARD({0})", task.ID));
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 3), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("UID")).Value, cellNum, formulas, String.Format("GUARD(\"{0}\")", task.UID));
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 4), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Name")).Value, cellNum, formulas, "GUARD(\"" + task.Name + "\")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 4), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Name")).Value, cellNum, formulas, "GUARD(\"" + (task.Name ?? "").Replace("\"", "\"\"") + "\")");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 5), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("WBS")).Value, cellNum, formulas, "GUARD(\"" + task.WBS + "\")");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 6), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Milestone")).Value, cellNum, formulas, String.Format("GUARD({0})", task.Milestone));
                     // PercentComplete is stored as a fraction, e.g. 75 becomes 0.75.
@@ -1293,9 +1300,9 @@ namespace AldeVio.ViewModel
                     }
                     // Width spans Duration + 1 grid days, e.g. a 0-day milestone still gets one
                     // grid cell.
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 10), 1, 1, 2, formulas, String.Format("{0}", (task.Duration + 1) * gridX));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 10), 1, 1, 2, formulas, String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", (task.Duration + 1) * gridX));
                     // PinX is written with an inch unit, so leftOffset has to be in inches.
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 11), 1, 1, 0, formulas, String.Format("{0} in", pinX));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 11), 1, 1, 0, formulas, String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} in", pinX));
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 12), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Contact")).Value, cellNum, formulas, "\"" + task.Contact + "\"");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 13), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("FreeSlack")).Value, cellNum, formulas, String.Format("GUARD({0})", task.FreeSlack));
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 14), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("TotalSlack")).Value, cellNum, formulas, String.Format("GUARD({0})", task.TotalSlack));
@@ -1597,6 +1604,7 @@ namespace AldeVio.ViewModel
             catch (Exception exception)
             {
                 new ExceptionHandler().HandleException(exception, "PageVm.worker_DoWork", false);
+                e.Result = false;
             }
         }
 
@@ -1696,7 +1704,7 @@ namespace AldeVio.ViewModel
         {
             try
             {
-                _worker.RunWorkerAsync();
+                _worker.RunWorkerAsync(new object[] { TimeTableVm?.Project, Page });
             }
             catch (Exception exception)
             {
