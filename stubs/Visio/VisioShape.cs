@@ -618,12 +618,6 @@ namespace Microsoft.Office.Interop.Visio
             return result as string ?? "";
         }
 
-        // The result as text.
-        public string this[string units]
-        {
-            get { return get_ResultStrU(units); }
-        }
-
         private static object Evaluate(string formula)
         {
             string f = formula.Trim();
