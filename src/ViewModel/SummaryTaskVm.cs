@@ -1441,9 +1441,10 @@ namespace AldeVio.ViewModel
             if(!IsBusy)
             {
                 // If any child has a null Include and this summary has no own tasks, it is marked
-                // as mixed without counting.
+                // as mixed without counting. The mixed state goes to the field, as the setter would
+                // turn null into a whole-branch value and push it to the children.
                 if(SummaryTasks.Count != SummaryTasks.Where(s => s.Include.HasValue).Count() && Tasks.Count==0)
-                    Include = null;
+                    _Include = null;
                 else
                 {
                     var count = SummaryTasks.Where(s => s.Include.HasValue && s.Include.Value).Count();
@@ -1452,8 +1453,9 @@ namespace AldeVio.ViewModel
                     else if(count == SummaryTasks.Count())
                         Include = true;
                     else
-                        Include = null;
+                        _Include = null;
                 }
+                RaisePropertyChanged(nameof(Include));
 
             }
 
