@@ -1729,7 +1729,7 @@ namespace AldeVio.ViewModel
         /// <summary>
         /// Follows the successors of a task whose start is after the task's finish. Each successor
         /// is put on the same row in the next column, and the chain continues from it. Returns the
-        /// first successor placed, or null when none was found.
+        /// last successor placed, or null when none was found.
         /// </summary>
         public TaskVm TraceFSLinks(List<TaskVm> tasks, TaskVm task)
         {
@@ -1741,14 +1741,13 @@ namespace AldeVio.ViewModel
 
                 if(tasks.Any(t => t.Column == 0 && t.PredecessorLinks.Any(pl => pl.Predecessor == task) && t.Start.Date > date))
                 {
-                    var prevTask = tasks.First(ih => ih.PredecessorLinks.Any(pl => pl.Predecessor == task) && ih.Start.Date > date);
+                    var prevTask = tasks.First(ih => ih.Column == 0 && ih.PredecessorLinks.Any(pl => pl.Predecessor == task) && ih.Start.Date > date);
                     col++;
                     prevTask.Row = task.Row;
                     // Giving the successor a non-zero Column takes it out of the Column == 0
                     // check, so later calls do not place it again.
                     prevTask.Column = col;
-                    ret = prevTask;
-                    TraceFSLinks(tasks, prevTask);
+                    ret = TraceFSLinks(tasks, prevTask) ?? prevTask;
                 }
             }
             catch(Exception ex)
