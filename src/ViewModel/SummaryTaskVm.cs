@@ -2125,8 +2125,7 @@ namespace AldeVio.ViewModel
 
         /// <summary>
         /// Shows the preview window once for each non-empty group (summaries, activities,
-        /// milestones) and sets TimelineIndex before each hide. timelineIndex is declared inside
-        /// the loop, so TimelineIndex is set to 0 each time.
+        /// milestones) and sets TimelineIndex before each hide, counting the groups shown from 0.
         /// </summary>
         private void ExecuteCommandPreviewTimeline()
         {
@@ -2137,9 +2136,9 @@ namespace AldeVio.ViewModel
                     var wndViewTimeline = new WindowViewTimeLine(this);
                     wndViewTimeline.Hide();
                     wndViewTimeline.WindowState = WindowState.Minimized;
+                    var timelineIndex = 0;
                     for(int i = 0; i < 3; i++)
                     {
-                        var timelineIndex = 0;
                         switch(i)
                         {
                             case 0:
