@@ -1700,7 +1700,7 @@ namespace AldeVio.ViewModel
                         if(unprocessed.Any(r => r.Start.Date > curTask.Finish.Date))
                         {
                             var toProcess = unprocessed.OrderBy(r => r.Start).First(r => r.Start.Date > curTask.Finish.Date);
-                            toProcess.Column = curTask.Column;
+                            toProcess.Column = curTask.Column + 1;
                             toProcess.Row = curTask.Row;
                             found = true;
                         }
@@ -1876,10 +1876,10 @@ namespace AldeVio.ViewModel
                     Project.IsExpanded = true;
                 if (s.Parent != null)
                 {
-                    if (!Parent.IsExpanded)
+                    if (!s.Parent.IsExpanded)
                     {
-                        Parent.IsExpanded = true;
-                        ExpandParents(Parent);
+                        s.Parent.IsExpanded = true;
+                        ExpandParents(s.Parent);
                     }
                 }
             }
