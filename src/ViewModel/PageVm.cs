@@ -987,7 +987,7 @@ namespace AldeVio.ViewModel
         public double DropTasks(Shape parentShape, double ttPinX, List<TaskVm> tasks, int maxShapes, int rowSpacing, double gridX, double taskMasterHeight, double parentPinY)
         {
             // Tasks whose shape is already on this page are not dropped again.
-            tasks = tasks.Where(t => !(t.ShapeExists && Page.Shapes.Cast<Shape>().Any(s => s.Name == t.ShapeName))).ToList();
+            tasks = tasks.Where(t => !(t.ShapeExists && VisiHelperFunctions.GetShapeByName(Page, t.ShapeName) != null)).ToList();
             if (tasks.Count == 0)
             {
                 return parentPinY;
@@ -1209,7 +1209,7 @@ namespace AldeVio.ViewModel
                     DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 1), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Finish")).Value, i1, SID_SRCStream, "GUARD(" + wbs.HighestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
                     DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 2), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("ID")).Value, i1, SID_SRCStream, String.Format("GUARD({0})", wbs.ID));
                     DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 3), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("UID")).Value, i1, SID_SRCStream, String.Format("GUARD(\"{0}\")", wbs.UID));
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 4), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Name")).Value, i1, SID_SRCStream, "GUARD(\"" + (wbs.Name ?? "").Replace("\"", "\"\"") + "\")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 4), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Name")).Value, i1, SID_SRCStream, "GUARD(" + new StringToFormulaString().StringToFormulaForString(wbs.Name) + ")");
                     DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 5), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("WBS")).Value, i1, SID_SRCStream, "GUARD(\"" + wbs.WBS + "\")");
                     DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 6), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Summary")).Value, i1, SID_SRCStream, String.Format("GUARD({0})", wbs.IsSummary));
                     DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 7), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("OutlineLevel")).Value, i1, SID_SRCStream, String.Format("GUARD({0})", wbs.OutlineLevel));
@@ -1282,7 +1282,7 @@ namespace AldeVio.ViewModel
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 1), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Finish")).Value, cellNum, formulas, "GUARD(" + task.Finish.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 2), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("ID")).Value, cellNum, formulas, String.Format("GUARD({0})", task.ID));
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 3), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("UID")).Value, cellNum, formulas, String.Format("GUARD(\"{0}\")", task.UID));
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 4), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Name")).Value, cellNum, formulas, "GUARD(\"" + (task.Name ?? "").Replace("\"", "\"\"") + "\")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 4), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Name")).Value, cellNum, formulas, "GUARD(" + new StringToFormulaString().StringToFormulaForString(task.Name) + ")");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 5), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("WBS")).Value, cellNum, formulas, "GUARD(\"" + task.WBS + "\")");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 6), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Milestone")).Value, cellNum, formulas, String.Format("GUARD({0})", task.Milestone));
                     // PercentComplete is stored as a fraction, e.g. 75 becomes 0.75.
