@@ -775,7 +775,7 @@ namespace AldeVio
                         Globals.ThisAddIn.OnActionReshapeText();
                         break;
                     case "buttonTTRotateText":
-                        Globals.ThisAddIn.OnActionRotateTexte();
+                        Globals.ThisAddIn.OnActionRotateText();
                         break;
                     case "buttonTTChangeCase":
                         Globals.ThisAddIn.OnActionChangeCase();

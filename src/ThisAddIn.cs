@@ -99,7 +99,7 @@ namespace AldeVio
             AppVm.ReshapeText();
         }
 
-        public void OnActionRotateTexte()
+        public void OnActionRotateText()
         {
             AppVm.RotateText();
         }

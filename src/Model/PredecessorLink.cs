@@ -24,7 +24,7 @@ namespace AldeVio.Model
         }
 
         public TaskVm Predecessor { get; set; }
-        public TaskVm Sucessor { get; set; }
+        public TaskVm Successor { get; set; }
         public int PredecessorUID { get; set; }
         public int Type { get; set; }
         public int CrossProject { get; set; }

@@ -307,7 +307,7 @@ namespace AldeVio.View
 
             // The new data context is used because this handler runs before the change is visible
             // elsewhere.
-            this.RefrestTabs(e.NewValue);
+            this.RefreshTabs(e.NewValue);
 
         }
 
@@ -343,13 +343,13 @@ namespace AldeVio.View
 
         private void UserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            this.RefrestTabs(e.NewValue);
+            this.RefreshTabs(e.NewValue);
         }
 
         /// <summary>
         /// Determine which tabs to select.
         /// </summary>
-        private void RefrestTabs(object o)
+        private void RefreshTabs(object o)
         {
             try
             {
@@ -439,7 +439,7 @@ namespace AldeVio.View
             catch (System.Exception ex)
             {
                 var eh = new ExceptionHandler();
-                eh.HandleException(ex, "UserControlControlTimelineChart.RefreshTabs", true);
+                eh.HandleException(ex, "UserControlTimelineChart.RefreshTabs", true);
             }
 
         }

@@ -568,7 +568,7 @@ namespace AldeVio.View
             }
         }
 
-        private void RefrefreshForeground()
+        private void RefreshForeground()
         {
             try
             {
@@ -591,7 +591,7 @@ namespace AldeVio.View
             }
             catch (Exception ex)
             {
-                new ExceptionHandler().HandleException(ex, "WindowConfigureTimeTable.RefrefreshForeground", false);
+                new ExceptionHandler().HandleException(ex, "WindowConfigureTimeTable.RefreshForeground", false);
             }
         }
 

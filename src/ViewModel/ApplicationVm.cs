@@ -1374,7 +1374,7 @@ namespace AldeVio.ViewModel
                                     OutlineNumber = previousShp.get_CellsSRC(secProp, dictShapePropNames["OutlineNumber"], colCount).ResultStr[""],
                                     UID = Convert.ToInt32(previousShp.get_CellsSRC(secProp, dictShapePropNames["UID"], colCount).ResultIU)
                                 },
-                                Sucessor = new TaskVm
+                                Successor = new TaskVm
                                 {
                                     OutlineNumber = shp.get_CellsSRC(secProp, dictShapePropNames["OutlineNumber"], colCount).ResultStr[""],
                                     UID = Convert.ToInt32(shp.get_CellsSRC(secProp, dictShapePropNames["UID"], colCount).ResultIU)
@@ -1414,7 +1414,7 @@ namespace AldeVio.ViewModel
         public void UpdateLink(
             Microsoft.Office.Interop.Visio.Page page,
             short linkShapeId,
-            PredecessorLink predessorLink,
+            PredecessorLink predecessorLink,
             int shapeIndex,
             int rowCount,
             Array SID_SRCStream,
@@ -1422,11 +1422,11 @@ namespace AldeVio.ViewModel
             Array formulas)
         {
             // Update the Link Name
-            page.Shapes.get_ItemFromID(linkShapeId).Name = $"LINK_{predessorLink.Predecessor.UID}->{predessorLink.Sucessor.UID}";
+            page.Shapes.get_ItemFromID(linkShapeId).Name = $"LINK_{predecessorLink.Predecessor.UID}->{predecessorLink.Successor.UID}";
             // A null shape name becomes an empty string so that the PAR/PNT formulas below are
             // still built.
-            string fromShapeName = predessorLink.Predecessor.ShapeName ?? "";
-            string toShapeName = predessorLink.Sucessor.ShapeName ?? "";
+            string fromShapeName = predecessorLink.Predecessor.ShapeName ?? "";
+            string toShapeName = predecessorLink.Successor.ShapeName ?? "";
             
             short rowLinkProp = (short)Microsoft.Office.Interop.Visio.VisSectionIndices.visSectionProp;
             short secSecondComponent = (short)Microsoft.Office.Interop.Visio.VisCellIndices.visCustPropsValue;
@@ -1439,38 +1439,38 @@ namespace AldeVio.ViewModel
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
                     rowLinkProp,
                     dictLinkPropNames.First(pn=>pn.Key.Equals("PredecessorUID")).Value,
-                    secSecondComponent, formulas, $"GUARD(\"{predessorLink.Predecessor.UID}\")");
+                    secSecondComponent, formulas, $"GUARD(\"{predecessorLink.Predecessor.UID}\")");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++, 
                     rowLinkProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("LinkType")).Value,
-                    secSecondComponent, formulas, $"GUARD(INDEX({((int)predessorLink.Type)},Prop.LinkType.Format))");
+                    secSecondComponent, formulas, $"GUARD(INDEX({((int)predecessorLink.Type)},Prop.LinkType.Format))");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++, 
                     rowLinkProp, 
                     dictLinkPropNames.First(pn => pn.Key.Equals("LinkLag")).Value,
-                    secSecondComponent, formulas, $"GUARD({predessorLink.LinkLag.ToString()})");
+                    secSecondComponent, formulas, $"GUARD({predecessorLink.LinkLag.ToString()})");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
                     rowLinkProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("SucessorUID")).Value,
-                    secSecondComponent, formulas, $"GUARD(\"{predessorLink.Sucessor.UID}\")");
+                    secSecondComponent, formulas, $"GUARD(\"{predecessorLink.Successor.UID}\")");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
                     rowLinkProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("Predecessor")).Value,
-                    secSecondComponent, formulas, $"GUARD(\"{predessorLink.Predecessor.ShapeName}\")");
+                    secSecondComponent, formulas, $"GUARD(\"{predecessorLink.Predecessor.ShapeName}\")");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
                     rowLinkProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("Sucessor")).Value,
-                    secSecondComponent, formulas, $"GUARD(\"{predessorLink.Sucessor.ShapeName}\")");
+                    secSecondComponent, formulas, $"GUARD(\"{predecessorLink.Successor.ShapeName}\")");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
                     rowLinkProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("Link")).Value,
-                    secSecondComponent, formulas, $"GUARD(\"{predessorLink.Predecessor.UID}->{predessorLink.Sucessor.UID}\")");
+                    secSecondComponent, formulas, $"GUARD(\"{predecessorLink.Predecessor.UID}->{predecessorLink.Successor.UID}\")");
 
                 // Link to shapes
                 string fromPoint = "";
                 string toPoint = "";
                 // The link type picks which connection points on each task shape the line ends
                 // attach to. An unlisted type leaves both point names empty.
-                switch ((PredecessorLink.Part)predessorLink.Type)
+                switch ((PredecessorLink.Part)predecessorLink.Type)
                 {
                     case PredecessorLink.Part.RIGHT_TO_RIGHT:
                         fromPoint = "Connections.RT";

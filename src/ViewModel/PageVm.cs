@@ -1099,11 +1099,11 @@ namespace AldeVio.ViewModel
                 Dictionary<string, short> dictLinkPropNames = DocumentVm.AppVm.GetMasterPropDictionary(linkMaster);
                 // Only links with a drawn shape at both ends are kept, since the end formulas
                 // refer to those shapes by name.
-                List<TaskVm> tasksToLink = project.Tasks.Where(t => t.ShapeExists && t.PredecessorLinks.Where(p => p.Predecessor.ShapeExists && p.Sucessor.ShapeExists).Count() > 0).ToList();
+                List<TaskVm> tasksToLink = project.Tasks.Where(t => t.ShapeExists && t.PredecessorLinks.Where(p => p.Predecessor.ShapeExists && p.Successor.ShapeExists).Count() > 0).ToList();
                 List<PredecessorLink> predecessors = new List<PredecessorLink>();
                 foreach (TaskVm task in tasksToLink)
                 {
-                    foreach (PredecessorLink predecessor in task.PredecessorLinks.Where(p => p.Predecessor.ShapeExists && p.Sucessor.ShapeExists))
+                    foreach (PredecessorLink predecessor in task.PredecessorLinks.Where(p => p.Predecessor.ShapeExists && p.Successor.ShapeExists))
                     {
                         predecessors.Add(predecessor);
                     }
@@ -1321,61 +1321,61 @@ namespace AldeVio.ViewModel
             }
         }
 
-        public void UpdateLink(short linkShapeId, PredecessorLink predessorLink, int shapeIndex, int rowCount, Array SID_SRCStream, Dictionary<string, short> dictLinkPropNames, Array formulas)
+        public void UpdateLink(short linkShapeId, PredecessorLink predecessorLink, int shapeIndex, int rowCount, Array SID_SRCStream, Dictionary<string, short> dictLinkPropNames, Array formulas)
         {
             try
             {
                 // Link names are built from both UIDs, so each predecessor pair gives a distinct
                 // name.
-                Page.Shapes.get_ItemFromID(linkShapeId).Name = string.Format("LINK_{0}->{1}", predessorLink.Predecessor.UID, predessorLink.Sucessor.UID);
-                string predecessorShapeName = (predessorLink.Predecessor.ShapeName ?? "");
-                string sucessorShapeName = (predessorLink.Sucessor.ShapeName ?? "");
+                Page.Shapes.get_ItemFromID(linkShapeId).Name = string.Format("LINK_{0}->{1}", predecessorLink.Predecessor.UID, predecessorLink.Successor.UID);
+                string predecessorShapeName = (predecessorLink.Predecessor.ShapeName ?? "");
+                string successorShapeName = (predecessorLink.Successor.ShapeName ?? "");
                 short propsSection = (short)VisSectionIndices.visSectionProp;
                 short cellNum = 0;
                 short startIndex = (short)(shapeIndex * rowCount);
-                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("PredecessorUID")).Value, cellNum, formulas, string.Format("GUARD(\"{0}\")", predessorLink.PredecessorUID));
+                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("PredecessorUID")).Value, cellNum, formulas, string.Format("GUARD(\"{0}\")", predecessorLink.PredecessorUID));
                 // Type is used as a zero-based index into the LinkType list, so it must line up
                 // with the master's format list.
-                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 1, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("LinkType")).Value, cellNum, formulas, string.Format("GUARD(INDEX({0},Prop.LinkType.Format))", predessorLink.Type));
-                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 2, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("LinkLag")).Value, cellNum, formulas, "GUARD(" + predessorLink.LinkLag + ")");
-                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 3, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("SucessorUID")).Value, cellNum, formulas, string.Format("GUARD(\"{0}\")", predessorLink.Sucessor.UID));
-                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 4, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("Predecessor")).Value, cellNum, formulas, "GUARD(\"" + predessorLink.Predecessor.ShapeName + "\")");
-                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 5, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("Sucessor")).Value, cellNum, formulas, "GUARD(\"" + predessorLink.Sucessor.ShapeName + "\")");
-                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 6, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("Link")).Value, cellNum, formulas, String.Format("GUARD(\"{0}->{1}\")", predessorLink.Predecessor.UID, predessorLink.Sucessor.UID));
+                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 1, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("LinkType")).Value, cellNum, formulas, string.Format("GUARD(INDEX({0},Prop.LinkType.Format))", predecessorLink.Type));
+                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 2, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("LinkLag")).Value, cellNum, formulas, "GUARD(" + predecessorLink.LinkLag + ")");
+                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 3, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("SucessorUID")).Value, cellNum, formulas, string.Format("GUARD(\"{0}\")", predecessorLink.Successor.UID));
+                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 4, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("Predecessor")).Value, cellNum, formulas, "GUARD(\"" + predecessorLink.Predecessor.ShapeName + "\")");
+                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 5, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("Sucessor")).Value, cellNum, formulas, "GUARD(\"" + predecessorLink.Successor.ShapeName + "\")");
+                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 6, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("Link")).Value, cellNum, formulas, String.Format("GUARD(\"{0}->{1}\")", predecessorLink.Predecessor.UID, predecessorLink.Successor.UID));
                 //---set the link ends----
                 string predecessorConnectPoint = "";
-                string sucessorConnectPoint = "";
+                string successorConnectPoint = "";
                 // The link type picks which corners to join. Values outside 0 to 3 leave both
                 // connection names empty.
-                switch (predessorLink.Type)
+                switch (predecessorLink.Type)
                 {
                     case 0:
                         predecessorConnectPoint = "Connections.RT";
-                        sucessorConnectPoint = "Connections.RB";
+                        successorConnectPoint = "Connections.RB";
                         break;
                     case 1:
                         predecessorConnectPoint = "Connections.RT";
-                        sucessorConnectPoint = "Connections.LT";
+                        successorConnectPoint = "Connections.LT";
                         break;
                     case 2:
                         predecessorConnectPoint = "Connections.LB";
-                        sucessorConnectPoint = "Connections.RB";
+                        successorConnectPoint = "Connections.RB";
                         break;
                     case 3:
                         predecessorConnectPoint = "Connections.LB";
-                        sucessorConnectPoint = "Connections.LT";
+                        successorConnectPoint = "Connections.LT";
                         break;
                 }
                 // Both ends of the 1-D line are bound to connection points on the two task shapes
                 // by name, so the line follows them when they move.
                 DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 7, 1, 4, 0, formulas, "PAR(PNT(" + predecessorShapeName + "!" + predecessorConnectPoint + ".X," + predecessorShapeName + "!" + predecessorConnectPoint + ".Y))");
                 DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 8, 1, 4, 1, formulas, "PAR(PNT(" + predecessorShapeName + "!" + predecessorConnectPoint + ".X," + predecessorShapeName + "!" + predecessorConnectPoint + ".Y))");
-                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 9, 1, 4, 2, formulas, "PAR(PNT(" + sucessorShapeName + "!" + sucessorConnectPoint + ".X," + sucessorShapeName + "!" + sucessorConnectPoint + ".Y))");
-                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 10, 1, 4, 3, formulas, "PAR(PNT(" + sucessorShapeName + "!" + sucessorConnectPoint + ".X," + sucessorShapeName + "!" + sucessorConnectPoint + ".Y))");
+                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 9, 1, 4, 2, formulas, "PAR(PNT(" + successorShapeName + "!" + successorConnectPoint + ".X," + successorShapeName + "!" + successorConnectPoint + ".Y))");
+                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 10, 1, 4, 3, formulas, "PAR(PNT(" + successorShapeName + "!" + successorConnectPoint + ".X," + successorShapeName + "!" + successorConnectPoint + ".Y))");
                 // The _XFTRIGGER cells make the line recalculate when either end shape is moved or
                 // resized.
                 DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 11, 1, 17, 11, formulas, "_XFTRIGGER(" + predecessorShapeName + "!EventXFMod)");
-                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 12, 1, 17, 12, formulas, "_XFTRIGGER(" + sucessorShapeName + "!EventXFMod)");
+                DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex + 12, 1, 17, 12, formulas, "_XFTRIGGER(" + successorShapeName + "!EventXFMod)");
             }
             catch (Exception exception)
             {

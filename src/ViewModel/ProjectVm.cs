@@ -26,7 +26,7 @@ namespace AldeVio.ViewModel
         private DateTime _StartDate;
         private DateTime _FinishDate;
         private int _DurationFormat;
-        private int _CrticalSlackLimit;
+        private int _CriticalSlackLimit;
         private int _ScheduleFromStart;
         private DateTime _StatusDate;
         private DateTime _CurrentDate;
@@ -286,27 +286,27 @@ namespace AldeVio.ViewModel
         }
 
         #endregion
-        #region CrticalSlackLimit
+        #region CriticalSlackLimit
 
         [DisplayName("Crtical Slack Limit")]
         [Category("Properties")]
         [Browsable(true)]
-        public int CrticalSlackLimit
+        public int CriticalSlackLimit
         {
             get
             {
-                return _CrticalSlackLimit;
+                return _CriticalSlackLimit;
             }
 
             set
             {
-                if (_CrticalSlackLimit == value)
+                if (_CriticalSlackLimit == value)
                 {
                     return;
                 }
 
-                _CrticalSlackLimit = value;
-                RaisePropertyChanged("CrticalSlackLimit");
+                _CriticalSlackLimit = value;
+                RaisePropertyChanged("CriticalSlackLimit");
             }
         }
 
@@ -1927,13 +1927,13 @@ namespace AldeVio.ViewModel
 
 		public ProjectVm()
 		{
-            Intitialize();
+            Initialize();
 		}
 
         public ProjectVm(ApplicationVm appVm)
         {
             AppVm = appVm;
-            Intitialize();
+            Initialize();
         }
 
         ~ProjectVm()
@@ -1945,7 +1945,7 @@ namespace AldeVio.ViewModel
 		#endregion
 		#region Private Methods
 
-        private void Intitialize()
+        private void Initialize()
         {
             try
             {
@@ -2127,7 +2127,7 @@ namespace AldeVio.ViewModel
                                     Title = xTasksElem.Value;
                                     break;
                                 case "CriticalSlackLimit":
-                                    CrticalSlackLimit = Convert.ToInt32(xTasksElem.Value);
+                                    CriticalSlackLimit = Convert.ToInt32(xTasksElem.Value);
                                     break;
                                 case "StartDate":
                                     StartDate = Convert.ToDateTime(xTasksElem.Value);
@@ -2426,7 +2426,7 @@ namespace AldeVio.ViewModel
                                                 // is only a UID until AssignPredecessors resolves it
                                                 // after all tasks are loaded.
                                                 PredecessorLink pl = new PredecessorLink();
-                                                pl.Sucessor = t;
+                                                pl.Successor = t;
                                                 foreach (XElement xChildPre in xChild.Elements())
                                                 {
                                                     try

@@ -2096,7 +2096,7 @@ namespace AldeVio.ViewModel
             }
             catch (Exception ex)
             {
-                new ExceptionHandler().HandleException(ex, "SummaryTasknVm.ExecuteCommanZoomShape", true);
+                new ExceptionHandler().HandleException(ex, "SummaryTaskVm.ExecuteCommandZoomShape", true);
             }
         }
         #endregion

@@ -742,7 +742,7 @@ namespace AldeVio.ViewModel
                                 {
                                     // The link keeps a back reference to this task before its
                                     // fields are read.
-                                    PredecessorLink pl = new PredecessorLink { Sucessor = this };
+                                    PredecessorLink pl = new PredecessorLink { Successor = this };
                                     // ReadSubtree limits the inner loop to this link element.
                                     // Disposing the subtree reader leaves the outer reader on the
                                     // link's end tag, so the task's loop carries on from there.
@@ -962,7 +962,7 @@ namespace AldeVio.ViewModel
             }
             catch (Exception e)
             {
-                new ExceptionHandler().HandleException(e, "TasknVm.ExecuteCommanZoomShape", true);
+                new ExceptionHandler().HandleException(e, "TaskVm.ExecuteCommandZoomShape", true);
             }
         }
         #endregion Command zoom to shape
