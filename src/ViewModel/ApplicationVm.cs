@@ -1270,7 +1270,7 @@ namespace AldeVio.ViewModel
             // name, for example dictShapePropNames["UID"].
             Dictionary<string, short> dictPropNames = new Dictionary<string, short>();
             // Rows are counted and read in section secProp of the master's first shape.
-            short secProp = 243;
+            short secProp = (short)Microsoft.Office.Interop.Visio.VisSectionIndices.visSectionProp;
             try
             {
                 // Row names are added in index order. Two rows with the same name make Add throw,
@@ -1303,20 +1303,20 @@ namespace AldeVio.ViewModel
                 Microsoft.Office.Interop.Visio.Master shapesMaster = page.Document.Masters["Activity"];
                 Dictionary<string, short> dictShapePropNames = GetMasterPropDictionary(shapesMaster);
 
-                short secProp = 243;
+                short secProp = (short)Microsoft.Office.Interop.Visio.VisSectionIndices.visSectionProp;
 
 
-                // A chain of n shapes needs n-1 links. For 4 selected activities, shpCount is 3,
-                // so there are 3 masters in points and 6 doubles in coords.
-                int shpCount = sel.Count - 1;
-                var points = Array.CreateInstance(typeof(object), shpCount);
-                var coords = Array.CreateInstance(typeof(double), 2 * shpCount);
+                // A chain of n shapes needs n-1 links. For 4 selected activities, linkCount is 3,
+                // so there are 3 masters in linkMasters and 6 doubles in coords.
+                int linkCount = sel.Count - 1;
+                var linkMasters = Array.CreateInstance(typeof(object), linkCount);
+                var coords = Array.CreateInstance(typeof(double), 2 * linkCount);
                 int j = 0;
                 foreach (Microsoft.Office.Interop.Visio.Shape shp in sel)
                 {
                     try
                     {
-                        points.SetValue(linkMaster, j);
+                        linkMasters.SetValue(linkMaster, j);
                         // The drop position for each link is read from this cell pair on the
                         // source shape. UpdateLink later re-anchors the link ends with formulas.
                         Double x = shp.get_CellsSRC(1, 1, 0).ResultIU;
@@ -1325,8 +1325,8 @@ namespace AldeVio.ViewModel
                         coords.SetValue(y, 2 * j + 1);
                         j++;
                         // The last shape in the selection gets no link of its own, so only the
-                        // first shpCount shapes supply drop positions.
-                        if (j == shpCount) break;
+                        // first linkCount shapes supply drop positions.
+                        if (j == linkCount) break;
                     }
                     catch (Exception e)
                     {
@@ -1339,17 +1339,17 @@ namespace AldeVio.ViewModel
                 // DropManyU drops one link master at each coordinate pair in a single call and
                 // returns the new shape IDs in drop order. That order lets the second loop pair
                 // link j-1 with the shapes at positions j-1 and j.
-                page.DropManyU(ref points, ref coords, out ids);
+                page.DropManyU(ref linkMasters, ref coords, out ids);
                 // This must equal the number of FillSetFormulaArrays calls in UpdateLink: 7
                 // property rows plus 6 geometry and trigger cells. If it is too small, one link's
                 // slots overwrite the next link's. If it is too large, some slots are left unset.
                 short rowCount = 13;
-                var colCount = (short)Microsoft.Office.Interop.Visio.VisCellIndices.visCustPropsValue;
+                var valueColumn = (short)Microsoft.Office.Interop.Visio.VisCellIndices.visCustPropsValue;
                 // Each link reserves rowCount formula slots, and every slot needs four shorts
                 // (shape ID, section, row, column). For 3 links with 13 slots each, that is 4*3*13
                 // = 156 shorts and 39 formulas.
-                var SID_SRCStream = Array.CreateInstance(typeof(short), 4 * shpCount * rowCount);
-                var formulas = Array.CreateInstance(typeof(object), shpCount * rowCount);
+                var SID_SRCStream = Array.CreateInstance(typeof(short), 4 * linkCount * rowCount);
+                var formulas = Array.CreateInstance(typeof(object), linkCount * rowCount);
                 j = 0;
 
                 // Prime the loop
@@ -1371,13 +1371,13 @@ namespace AldeVio.ViewModel
                                 LinkLag = 0,
                                 Predecessor = new TaskVm
                                 {
-                                    OutlineNumber = previousShp.get_CellsSRC(secProp, dictShapePropNames["OutlineNumber"], colCount).ResultStr[""],
-                                    UID = Convert.ToInt32(previousShp.get_CellsSRC(secProp, dictShapePropNames["UID"], colCount).ResultIU)
+                                    OutlineNumber = previousShp.get_CellsSRC(secProp, dictShapePropNames["OutlineNumber"], valueColumn).ResultStr[""],
+                                    UID = Convert.ToInt32(previousShp.get_CellsSRC(secProp, dictShapePropNames["UID"], valueColumn).ResultIU)
                                 },
                                 Successor = new TaskVm
                                 {
-                                    OutlineNumber = shp.get_CellsSRC(secProp, dictShapePropNames["OutlineNumber"], colCount).ResultStr[""],
-                                    UID = Convert.ToInt32(shp.get_CellsSRC(secProp, dictShapePropNames["UID"], colCount).ResultIU)
+                                    OutlineNumber = shp.get_CellsSRC(secProp, dictShapePropNames["OutlineNumber"], valueColumn).ResultStr[""],
+                                    UID = Convert.ToInt32(shp.get_CellsSRC(secProp, dictShapePropNames["UID"], valueColumn).ResultIU)
                                 }
                             };
                             // Slot indexes are counted per link (j-1), not per shape, so link k
@@ -1391,9 +1391,9 @@ namespace AldeVio.ViewModel
                         }
                     }
                     previousShp = shp;
-                    // This stops after the shape at index shpCount, which is the last one that can
+                    // This stops after the shape at index linkCount, which is the last one that can
                     // be a successor.
-                    if (j == shpCount) break;
+                    if (j == linkCount) break;
                     j++;
                 }
                 // All queued formulas are written in one SetFormulas call. visSetBlastGuards lets
@@ -1428,8 +1428,8 @@ namespace AldeVio.ViewModel
             string fromShapeName = predecessorLink.Predecessor.ShapeName ?? "";
             string toShapeName = predecessorLink.Successor.ShapeName ?? "";
             
-            short rowLinkProp = (short)Microsoft.Office.Interop.Visio.VisSectionIndices.visSectionProp;
-            short secSecondComponent = (short)Microsoft.Office.Interop.Visio.VisCellIndices.visCustPropsValue;
+            short secProp = (short)Microsoft.Office.Interop.Visio.VisSectionIndices.visSectionProp;
+            short valueColumn = (short)Microsoft.Office.Interop.Visio.VisCellIndices.visCustPropsValue;
             try
             {
                 // Link tasks to shape
@@ -1437,33 +1437,33 @@ namespace AldeVio.ViewModel
                 // The values are wrapped in GUARD so that Visio's own recalculation does not
                 // overwrite the imported link data.
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
-                    rowLinkProp,
+                    secProp,
                     dictLinkPropNames.First(pn=>pn.Key.Equals("PredecessorUID")).Value,
-                    secSecondComponent, formulas, $"GUARD(\"{predecessorLink.Predecessor.UID}\")");
+                    valueColumn, formulas, $"GUARD(\"{predecessorLink.Predecessor.UID}\")");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++, 
-                    rowLinkProp,
+                    secProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("LinkType")).Value,
-                    secSecondComponent, formulas, $"GUARD(INDEX({((int)predecessorLink.Type)},Prop.LinkType.Format))");
+                    valueColumn, formulas, $"GUARD(INDEX({((int)predecessorLink.Type)},Prop.LinkType.Format))");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++, 
-                    rowLinkProp, 
+                    secProp, 
                     dictLinkPropNames.First(pn => pn.Key.Equals("LinkLag")).Value,
-                    secSecondComponent, formulas, $"GUARD({predecessorLink.LinkLag.ToString()})");
+                    valueColumn, formulas, $"GUARD({predecessorLink.LinkLag.ToString()})");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
-                    rowLinkProp,
+                    secProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("SucessorUID")).Value,
-                    secSecondComponent, formulas, $"GUARD(\"{predecessorLink.Successor.UID}\")");
+                    valueColumn, formulas, $"GUARD(\"{predecessorLink.Successor.UID}\")");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
-                    rowLinkProp,
+                    secProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("Predecessor")).Value,
-                    secSecondComponent, formulas, $"GUARD(\"{predecessorLink.Predecessor.ShapeName}\")");
+                    valueColumn, formulas, $"GUARD(\"{predecessorLink.Predecessor.ShapeName}\")");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
-                    rowLinkProp,
+                    secProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("Sucessor")).Value,
-                    secSecondComponent, formulas, $"GUARD(\"{predecessorLink.Successor.ShapeName}\")");
+                    valueColumn, formulas, $"GUARD(\"{predecessorLink.Successor.ShapeName}\")");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
-                    rowLinkProp,
+                    secProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("Link")).Value,
-                    secSecondComponent, formulas, $"GUARD(\"{predecessorLink.Predecessor.UID}->{predecessorLink.Successor.UID}\")");
+                    valueColumn, formulas, $"GUARD(\"{predecessorLink.Predecessor.UID}->{predecessorLink.Successor.UID}\")");
 
                 // Link to shapes
                 string fromPoint = "";

@@ -1045,8 +1045,8 @@ namespace AldeVio.ViewModel
                 // the object array one formula per cell, so each task owns rowCount consecutive
                 // slots; 5 tasks use 360 shorts and 90 formulas. The short array goes first in
                 // SetFormulas, which is the order that call takes.
-                Array formulas = Array.CreateInstance(typeof(short), 4 * shapeCount * rowCount);
-                Array SID_SRCStream = Array.CreateInstance(typeof(object), shapeCount * rowCount);
+                Array SID_SRCStream = Array.CreateInstance(typeof(short), 4 * shapeCount * rowCount);
+                Array formulas = Array.CreateInstance(typeof(object), shapeCount * rowCount);
                 ii = 0;
                 foreach (TaskVm task in tasks)
                 {
@@ -1054,10 +1054,10 @@ namespace AldeVio.ViewModel
                     // drop position.
                     double leftOffset = (int)(task.Start - project.LowestIncludedDate).TotalDays * gridX + ttPinX;
                     short shapeId = (short)Convert.ToInt32(newShapeIDs.GetValue(ii));
-                    UpdateTask(shapeId, task, parentShape, leftOffset, ii, rowCount, formulas, dictTaskPropNames, SID_SRCStream, gridX);
+                    UpdateTask(shapeId, task, parentShape, leftOffset, ii, rowCount, SID_SRCStream, dictTaskPropNames, formulas, gridX);
                     ii = ii + 1;
                 }
-                Page.SetFormulas(ref formulas, ref SID_SRCStream, 10);
+                Page.SetFormulas(ref SID_SRCStream, ref formulas, (short)(VisGetSetArgs.visSetBlastGuards | VisGetSetArgs.visSetUniversalSyntax));
                 //---now seelct new shapes and then add them to the containers
                 Selection selection = Page.CreateSelection(VisSelectionTypes.visSelTypeEmpty, VisSelectMode.visSelModeSkipSuper);
                 // The milestone flag is taken from the first task only, so the list must hold
@@ -1146,8 +1146,8 @@ namespace AldeVio.ViewModel
                 //drop all the shapes in one command - for speed
                 Page.DropManyU(ref array, ref posts, out Array newShapeIDs);
                 //---now fill the shape data----
-                Array formulas = Array.CreateInstance(typeof(short), 4 * shapeCount * rowCount);
-                Array SID_SRCStream = Array.CreateInstance(typeof(object), shapeCount * rowCount);
+                Array SID_SRCStream = Array.CreateInstance(typeof(short), 4 * shapeCount * rowCount);
+                Array formulas = Array.CreateInstance(typeof(object), shapeCount * rowCount);
                 ii = 0;
                 foreach (PredecessorLink predecessor in predecessors)
                 {
@@ -1156,7 +1156,7 @@ namespace AldeVio.ViewModel
                         short shapeId = (short)Convert.ToInt32(newShapeIDs.GetValue(ii));
                         // Uses the same ii as the drop loop, so each link lines up with the ID
                         // returned at that index.
-                        UpdateLink(shapeId, predecessor, ii, rowCount, formulas, dictLinkPropNames, SID_SRCStream);
+                        UpdateLink(shapeId, predecessor, ii, rowCount, SID_SRCStream, dictLinkPropNames, formulas);
                         ii = ii + 1;
                         if (ii == shapeCount)
                         {
@@ -1168,7 +1168,7 @@ namespace AldeVio.ViewModel
                         new ExceptionHandler().HandleException(exception, "PageVm.ConnectShapes", true);
                     }
                 }
-                Page.SetFormulas(ref formulas, ref SID_SRCStream, 10);
+                Page.SetFormulas(ref SID_SRCStream, ref formulas, (short)(VisGetSetArgs.visSetBlastGuards | VisGetSetArgs.visSetUniversalSyntax));
             }
             catch (Exception exception)
             {
@@ -1196,31 +1196,31 @@ namespace AldeVio.ViewModel
                 Array array = wbsShape.MemberOfContainers;
                 short rowCount = 1;
                 short cellNum = 11;
-                Array formulas = Array.CreateInstance(typeof(short), 4 * rowCount * cellNum);
-                Array SID_SRCStream = Array.CreateInstance(typeof(object), rowCount * cellNum);
-                short i1 = 0;
+                Array SID_SRCStream = Array.CreateInstance(typeof(short), 4 * rowCount * cellNum);
+                Array formulas = Array.CreateInstance(typeof(object), rowCount * cellNum);
+                short valueColumn = (short)VisCellIndices.visCustPropsValue;
                 // The step is cellNum + 1 = 12 and the bound is 11, so the body runs once, with i
                 // = 0.
                 for (short i = 0; i < rowCount * cellNum; i = (short)(i + 1 + cellNum))
                 {
                     // Values are wrapped in GUARD so the master's own formulas cannot overwrite
                     // them.
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)i, propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Start")).Value, i1, SID_SRCStream, "GUARD(" + wbs.LowestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 1), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Finish")).Value, i1, SID_SRCStream, "GUARD(" + wbs.HighestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 2), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("ID")).Value, i1, SID_SRCStream, String.Format("GUARD({0})", wbs.ID));
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 3), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("UID")).Value, i1, SID_SRCStream, String.Format("GUARD(\"{0}\")", wbs.UID));
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 4), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Name")).Value, i1, SID_SRCStream, "GUARD(" + new StringToFormulaString().StringToFormulaForString(wbs.Name) + ")");
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 5), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("WBS")).Value, i1, SID_SRCStream, "GUARD(\"" + wbs.WBS + "\")");
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 6), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Summary")).Value, i1, SID_SRCStream, String.Format("GUARD({0})", wbs.IsSummary));
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 7), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("OutlineLevel")).Value, i1, SID_SRCStream, String.Format("GUARD({0})", wbs.OutlineLevel));
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 8), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("OutlineNumber")).Value, i1, SID_SRCStream, "GUARD(\"" + wbs.OutlineNumber + "\")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)i, propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Start")).Value, valueColumn, formulas, "GUARD(" + wbs.LowestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 1), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Finish")).Value, valueColumn, formulas, "GUARD(" + wbs.HighestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 2), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("ID")).Value, valueColumn, formulas, String.Format("GUARD({0})", wbs.ID));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 3), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("UID")).Value, valueColumn, formulas, String.Format("GUARD(\"{0}\")", wbs.UID));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 4), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Name")).Value, valueColumn, formulas, "GUARD(" + new StringToFormulaString().StringToFormulaForString(wbs.Name) + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 5), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("WBS")).Value, valueColumn, formulas, "GUARD(\"" + wbs.WBS + "\")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 6), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Summary")).Value, valueColumn, formulas, String.Format("GUARD({0})", wbs.IsSummary));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 7), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("OutlineLevel")).Value, valueColumn, formulas, String.Format("GUARD({0})", wbs.OutlineLevel));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 8), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("OutlineNumber")).Value, valueColumn, formulas, "GUARD(\"" + wbs.OutlineNumber + "\")");
                     // Section 1, row 1 is the shape transform row; cell 2 is Width and cell 3 is
                     // Height. The width covers Duration + 1 days, e.g. 4 days at gridX 0.25 gives
                     // 1.25.
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 9), 1, 1, 2, SID_SRCStream, String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", (wbs.Duration + 1) * gridX));
-                    DocumentVm.AppVm.FillSetFormulaArrays(formulas, (short)wbsShape.ID, (short)(i + 10), 1, 1, 3, SID_SRCStream, String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", totalHeight));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 9), 1, 1, 2, formulas, String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", (wbs.Duration + 1) * gridX));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 10), 1, 1, 3, formulas, String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", totalHeight));
                 }
-                wbsShape.ContainingPage.SetFormulas(ref formulas, ref SID_SRCStream, 10);
+                wbsShape.ContainingPage.SetFormulas(ref SID_SRCStream, ref formulas, (short)(VisGetSetArgs.visSetBlastGuards | VisGetSetArgs.visSetUniversalSyntax));
                 wbsShape.Name = (wbs.ShapeName ?? "");
                 wbs.ShapeExists = true;
                 bool added = false;
@@ -1272,7 +1272,7 @@ namespace AldeVio.ViewModel
                 Array array = taskShape.MemberOfContainers;
                 short propsSection = (short)VisSectionIndices.visSectionProp;
                 //---use the SID_SRC Array method for speed
-                short cellNum = 0;
+                short cellNum = (short)VisCellIndices.visCustPropsValue;
                 // Each shape writes into its own block of the shared arrays, e.g. the third shape
                 // (index 2) with 18 rows uses slots 36 to 53.
                 short startIndex = (short)(shapeIndex * rowCount);
@@ -1331,7 +1331,7 @@ namespace AldeVio.ViewModel
                 string predecessorShapeName = (predecessorLink.Predecessor.ShapeName ?? "");
                 string successorShapeName = (predecessorLink.Successor.ShapeName ?? "");
                 short propsSection = (short)VisSectionIndices.visSectionProp;
-                short cellNum = 0;
+                short cellNum = (short)VisCellIndices.visCustPropsValue;
                 short startIndex = (short)(shapeIndex * rowCount);
                 DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, linkShapeId, startIndex, propsSection, dictLinkPropNames.First(pn => pn.Key.Equals("PredecessorUID")).Value, cellNum, formulas, string.Format("GUARD(\"{0}\")", predecessorLink.PredecessorUID));
                 // Type is used as a zero-based index into the LinkType list, so it must line up
@@ -1347,21 +1347,21 @@ namespace AldeVio.ViewModel
                 string successorConnectPoint = "";
                 // The link type picks which corners to join. Values outside 0 to 3 leave both
                 // connection names empty.
-                switch (predecessorLink.Type)
+                switch ((PredecessorLink.Part)predecessorLink.Type)
                 {
-                    case 0:
+                    case PredecessorLink.Part.RIGHT_TO_RIGHT:
                         predecessorConnectPoint = "Connections.RT";
                         successorConnectPoint = "Connections.RB";
                         break;
-                    case 1:
+                    case PredecessorLink.Part.RIGHT_TO_LEFT:
                         predecessorConnectPoint = "Connections.RT";
                         successorConnectPoint = "Connections.LT";
                         break;
-                    case 2:
+                    case PredecessorLink.Part.LEFT_TO_RIGHT:
                         predecessorConnectPoint = "Connections.LB";
                         successorConnectPoint = "Connections.RB";
                         break;
-                    case 3:
+                    case PredecessorLink.Part.LEFT_TO_LEFT:
                         predecessorConnectPoint = "Connections.LB";
                         successorConnectPoint = "Connections.LT";
                         break;
