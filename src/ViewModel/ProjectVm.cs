@@ -2107,48 +2107,47 @@ namespace AldeVio.ViewModel
                 {
                     OutlineCodes.Clear();
                     ExtendedAttributes.Clear();
-                    foreach (XElement xTasksElem in xProject.Elements())
+                    foreach (XElement xProjectChild in xProject.Elements())
                     {
                         try
                         {
-                            String tasksElemName = xTasksElem.Name.LocalName;
-                            switch (tasksElemName)
+                            switch (xProjectChild.Name.LocalName)
                             {
                                 // Unknown header elements are ignored. A value that fails to
                                 // convert aborts the whole header read with false, after any
                                 // earlier fields have already been assigned.
                                 case "SaveVersion":
-                                    SaveVersion = xTasksElem.Value;
+                                    SaveVersion = xProjectChild.Value;
                                     break;
                                 case "Name":
-                                    Name = xTasksElem.Value;
+                                    Name = xProjectChild.Value;
                                     break;
                                 case "Title":
-                                    Title = xTasksElem.Value;
+                                    Title = xProjectChild.Value;
                                     break;
                                 case "CriticalSlackLimit":
-                                    CriticalSlackLimit = Convert.ToInt32(xTasksElem.Value);
+                                    CriticalSlackLimit = Convert.ToInt32(xProjectChild.Value);
                                     break;
                                 case "StartDate":
-                                    StartDate = Convert.ToDateTime(xTasksElem.Value);
+                                    StartDate = Convert.ToDateTime(xProjectChild.Value);
                                     break;
                                 case "FinishDate":
-                                    FinishDate = Convert.ToDateTime(xTasksElem.Value);
+                                    FinishDate = Convert.ToDateTime(xProjectChild.Value);
                                     break;
                                 case "StatusDate":
-                                    StatusDate = Convert.ToDateTime(xTasksElem.Value);
+                                    StatusDate = Convert.ToDateTime(xProjectChild.Value);
                                     break;
                                 case "CurrentDate":
-                                    CurrentDate = Convert.ToDateTime(xTasksElem.Value);
+                                    CurrentDate = Convert.ToDateTime(xProjectChild.Value);
                                     break;
                                 case "DurationFormat":
-                                    DurationFormat = Convert.ToInt32(xTasksElem.Value);
+                                    DurationFormat = Convert.ToInt32(xProjectChild.Value);
                                     break;
                                 case "ScheduleFromStart":
-                                    ScheduleFromStart = Convert.ToInt32(xTasksElem.Value);
+                                    ScheduleFromStart = Convert.ToInt32(xProjectChild.Value);
                                     break;
                                 case "OutlineCodes":
-                                    foreach (XElement xOutCodeElem in xTasksElem.Elements())
+                                    foreach (XElement xOutCodeElem in xProjectChild.Elements())
                                     {
                                         try
                                         {
@@ -2220,7 +2219,7 @@ namespace AldeVio.ViewModel
                                     }
                                     break;
                                 case "ExtendedAttributes":
-                                    foreach (XElement xExtAttribHolderElem in xTasksElem.Elements())
+                                    foreach (XElement xExtAttribHolderElem in xProjectChild.Elements())
                                     {
                                         try
                                         {
@@ -2265,11 +2264,11 @@ namespace AldeVio.ViewModel
                                         // later by AddTasksFromMSXml.
                                         if (InDocument)
                                         {
-                                            DocumentVm.XTasks = xTasksElem;
+                                            DocumentVm.XTasks = xProjectChild;
                                         }
                                         else
                                         {
-                                            AppVm.XTasks = xTasksElem;
+                                            AppVm.XTasks = xProjectChild;
                                         }
                                         break;
                                     }
@@ -2293,7 +2292,7 @@ namespace AldeVio.ViewModel
             return true;
         }
 
-        public bool AddTasksFromMSXml(XElement xProjectElem)
+        public bool AddTasksFromMSXml(XElement xTasks)
         {
             try
             {
@@ -2302,9 +2301,9 @@ namespace AldeVio.ViewModel
                 SummaryTasks.Clear();
                 Tasks.Clear();
                 PredecessorLinks.Clear();
-                if (xProjectElem != null)
+                if (xTasks != null)
                 {
-                    foreach (XElement xParent in xProjectElem.Elements())
+                    foreach (XElement xParent in xTasks.Elements())
                     {
                         if (xParent.Name.LocalName.Equals("Task"))
                         {
@@ -2640,7 +2639,7 @@ namespace AldeVio.ViewModel
                 {
                     task.Name = Name;
                 }
-                var orderedList3 = (from l in Tasks
+                var summaryRows = (from l in Tasks
                                     where l.Summary == true
                                     select new SummaryTaskVm(this)
                                     {
@@ -2669,28 +2668,28 @@ namespace AldeVio.ViewModel
                                    }).Where(w => w.ChildCount > 1).ToList();
                 // If no code is shared, the real summary rows are used as they are. Otherwise
                 // summary rows whose codes are missing from the groups are added, with dates taken
-                // from all tasks under that code.
+                // from summaryRow tasks under that code.
                 if (orderedList.Count == 0)
                 {
-                    orderedList = orderedList3;
+                    orderedList = summaryRows;
                 }
                 else
                 {
-                    foreach (string m in (from o in orderedList3
+                    foreach (string m in (from o in summaryRows
                                           select o.WBS).Except(
                                              from o in orderedList
                                              select o.WBS))
                     {
-                        SummaryTaskVm all = orderedList3.First(alls => alls.WBS.Equals(m));
-                        SummaryTaskVm tskv3 = new SummaryTaskVm
+                        SummaryTaskVm summaryRow = summaryRows.First(s => s.WBS.Equals(m));
+                        SummaryTaskVm missingSummary = new SummaryTaskVm
                         {
-                            WBS = all.WBS,
-                            ID = all.ID,
-                            UID = all.UID,
-                            GUID = all.GUID,
-                            Name = all.Name,
-                            OutlineLevel = all.OutlineLevel,
-                            OutlineNumber = all.OutlineNumber,
+                            WBS = summaryRow.WBS,
+                            ID = summaryRow.ID,
+                            UID = summaryRow.UID,
+                            GUID = summaryRow.GUID,
+                            Name = summaryRow.Name,
+                            OutlineLevel = summaryRow.OutlineLevel,
+                            OutlineNumber = summaryRow.OutlineNumber,
                             StartDate = (from o in Tasks
                                          where o.WBS.Equals(m)
                                          select o.Start).Min(),
@@ -2698,14 +2697,14 @@ namespace AldeVio.ViewModel
                                        where o.WBS.Equals(m)
                                        select o.Finish).Max()
                         };
-                        orderedList.Add(tskv3);
+                        orderedList.Add(missingSummary);
                     }
                 }
                 // When the counts match, the real summary rows are preferred over the grouped
                 // candidates.
-                if (orderedList.Count == orderedList3.Count)
+                if (orderedList.Count == summaryRows.Count)
                 {
-                    orderedList = orderedList3;
+                    orderedList = summaryRows;
                 }
 
                 List<SummaryTaskVm> removed = new List<SummaryTaskVm> { };
@@ -2864,27 +2863,27 @@ namespace AldeVio.ViewModel
 
                 if (SummaryTasks.Count() > 0)
                 {
-                    foreach (SummaryTaskVm ssummarytasks in (from o in SummaryTasks
+                    foreach (SummaryTaskVm summaryTask in (from o in SummaryTasks
                                                              where o.Tasks.Count > 0
                                                              select o).ToList())
                     {
                         // Summary dates are widened to cover their tasks. MinValue and MaxValue
                         // are ignored as unset, so a task with no dates does not drag a summary to
                         // the extremes.
-                        if (ssummarytasks.Tasks.Any(t => t.Start > DateTime.MinValue))
+                        if (summaryTask.Tasks.Any(t => t.Start > DateTime.MinValue))
                         {
-                            DateTime min = ssummarytasks.Tasks.Where(t => t.Start > DateTime.MinValue).Min(t => t.Start);
-                            if (min < ssummarytasks.StartDate || ssummarytasks.StartDate == DateTime.MinValue)
+                            DateTime min = summaryTask.Tasks.Where(t => t.Start > DateTime.MinValue).Min(t => t.Start);
+                            if (min < summaryTask.StartDate || summaryTask.StartDate == DateTime.MinValue)
                             {
-                                ssummarytasks.StartDate = min;
+                                summaryTask.StartDate = min;
                             }
                         }
-                        if (ssummarytasks.Tasks.Any(t => t.Finish < DateTime.MaxValue && t.Finish > DateTime.MinValue))
+                        if (summaryTask.Tasks.Any(t => t.Finish < DateTime.MaxValue && t.Finish > DateTime.MinValue))
                         {
-                            DateTime max = ssummarytasks.Tasks.Where(t => t.Finish < DateTime.MaxValue && t.Finish > DateTime.MinValue).Max(t => t.Finish);
-                            if (max > ssummarytasks.EndDate || ssummarytasks.EndDate == DateTime.MaxValue)
+                            DateTime max = summaryTask.Tasks.Where(t => t.Finish < DateTime.MaxValue && t.Finish > DateTime.MinValue).Max(t => t.Finish);
+                            if (max > summaryTask.EndDate || summaryTask.EndDate == DateTime.MaxValue)
                             {
-                                ssummarytasks.EndDate = max;
+                                summaryTask.EndDate = max;
                             }
                         }
                     }
@@ -3292,14 +3291,14 @@ namespace AldeVio.ViewModel
                     DateTime holdEnd = FinishDate;
                     if (Tasks.Count(t => !t.Summary) > 0)
                     {
-                        DateTime main = Tasks.Where(t => !t.Summary).Min(t => t.Start);
+                        DateTime earliestStart = Tasks.Where(t => !t.Summary).Min(t => t.Start);
                         if (StartDate.Equals(DateTime.MinValue))
                         {
-                            StartDate = main;
+                            StartDate = earliestStart;
                         }
-                        else if (StartDate > main && !main.Equals(DateTime.MinValue))
+                        else if (StartDate > earliestStart && !earliestStart.Equals(DateTime.MinValue))
                         {
-                            StartDate = main;
+                            StartDate = earliestStart;
                         }
                         DateTime end = Tasks.Where(t => !t.Summary).Max(t => t.Finish);
                         if (FinishDate < end)

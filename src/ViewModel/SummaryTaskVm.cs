@@ -814,18 +814,18 @@ namespace AldeVio.ViewModel
             get
             {
                 double childSummariesHeight = 0;
-                double totalMilestoneHeight = (MilestoneRows + ActivityRows) * 0.5;
+                double taskRowsHeight = (MilestoneRows + ActivityRows) * 0.5;
                 if(IsExpanded)
                 {
                     childSummariesHeight = SummaryTasksAvailable.GroupBy(st => st.Row, st => st.TotalHeight).Select(summaryTasksByRow => summaryTasksByRow.Max()).Sum();
 
                     #region end
 
-                    return totalMilestoneHeight + childSummariesHeight + 0.5;
+                    return taskRowsHeight + childSummariesHeight + 0.5;
                     #endregion
                 }
 
-                return totalMilestoneHeight + 0.5;
+                return taskRowsHeight + 0.5;
             }
         }
 
@@ -839,18 +839,18 @@ namespace AldeVio.ViewModel
             try
             {
                 double childSummariesHeight = 0;
-                double totalMilestoneHeight = (MilestoneRows + ActivityRows) * taskHeight;
+                double taskRowsHeight = (MilestoneRows + ActivityRows) * taskHeight;
                 if(IsExpanded)
                 {
 
                     childSummariesHeight = SummaryTasksAvailable.GroupBy(st => st.Row, st => st.TotalHeight).Select(summaryTasksByRow => summaryTasksByRow.Max()).Sum();
                     #region end
 
-                    return totalMilestoneHeight + childSummariesHeight + headerHeight;
+                    return taskRowsHeight + childSummariesHeight + headerHeight;
 
                     #endregion
                 }
-                return totalMilestoneHeight + headerHeight;
+                return taskRowsHeight + headerHeight;
             }
             catch(Exception ex)
             {
@@ -1271,10 +1271,10 @@ namespace AldeVio.ViewModel
 
                 // The project refresh runs on every change, even after an exception, with the
                 // project marked busy meanwhile.
-                var isBusy2 = Project.IsBusy;
+                var prevProjectIsBusy = Project.IsBusy;
                 Project.IsBusy = true;
                 Project.Refresh(true);
-                Project.IsBusy = isBusy2;
+                Project.IsBusy = prevProjectIsBusy;
             }
         }
 
@@ -1584,14 +1584,14 @@ namespace AldeVio.ViewModel
                 // Activities start on the row after the milestones, so the two never share a row.
                 ++row;
 
-                var neededTasks = new List<TaskVm>();
+                var linkedTasks = new List<TaskVm>();
                 // Collects tasks that have a type 1 link whose predecessor has the same WBS as
                 // this summary. Same-day tasks are left out because the first loop has already
                 // placed them.
-                foreach(var nt in Tasks.Where(t => t.PredecessorLinks.Any(p => p.Type == 1 && p.Predecessor.WBS == WBS && !t.Start.Date.Equals(t.Finish.Date))))
-                    neededTasks.Add(nt);
+                foreach(var linkedTask in Tasks.Where(t => t.PredecessorLinks.Any(p => p.Type == 1 && p.Predecessor.WBS == WBS && !t.Start.Date.Equals(t.Finish.Date))))
+                    linkedTasks.Add(linkedTask);
 
-                foreach(var task in neededTasks.Where(t => t.Row == 0 && t.Column == 0).OrderBy(t => t.Start.Date))
+                foreach(var task in linkedTasks.Where(t => t.Row == 0 && t.Column == 0).OrderBy(t => t.Start.Date))
                 {
                     if(task.Column == 0)
                     {
@@ -1612,11 +1612,11 @@ namespace AldeVio.ViewModel
                         // Places the successors of this task on the same row, in the columns that
                         // follow. When that happens, the column and last-finish cursor continue
                         // from the last successor placed.
-                        var neededTask = TraceFSLinks(neededTasks, task);
-                        if(neededTask != null)
+                        var lastSuccessor = TraceFSLinks(linkedTasks, task);
+                        if(lastSuccessor != null)
                         {
-                            lastFinishInCol = neededTask.Finish;
-                            col = neededTask.Column;
+                            lastFinishInCol = lastSuccessor.Finish;
+                            col = lastSuccessor.Column;
                         }
                     }
                 }
@@ -1741,13 +1741,13 @@ namespace AldeVio.ViewModel
 
                 if(tasks.Any(t => t.Column == 0 && t.PredecessorLinks.Any(pl => pl.Predecessor == task) && t.Start.Date > date))
                 {
-                    var prevTask = tasks.First(ih => ih.Column == 0 && ih.PredecessorLinks.Any(pl => pl.Predecessor == task) && ih.Start.Date > date);
+                    var successor = tasks.First(t => t.Column == 0 && t.PredecessorLinks.Any(pl => pl.Predecessor == task) && t.Start.Date > date);
                     col++;
-                    prevTask.Row = task.Row;
+                    successor.Row = task.Row;
                     // Giving the successor a non-zero Column takes it out of the Column == 0
                     // check, so later calls do not place it again.
-                    prevTask.Column = col;
-                    ret = TraceFSLinks(tasks, prevTask) ?? prevTask;
+                    successor.Column = col;
+                    ret = TraceFSLinks(tasks, successor) ?? successor;
                 }
             }
             catch(Exception ex)
