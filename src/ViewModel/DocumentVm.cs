@@ -30,7 +30,7 @@ namespace AldeVio.ViewModel
         private XElement _xTasks;
         private string _xmlFilePath = "";
         private FormExplorer _anchorExplorerWindow;
-        private AnchorBarsUsage abu = new AnchorBarsUsage();
+        private AnchorBarsUsage _anchorBarsUsage = new AnchorBarsUsage();
         #endregion fields
 
         #region constructors
@@ -53,9 +53,9 @@ namespace AldeVio.ViewModel
                 // is the only remaining source, but an existing file here currently triggers
                 // nothing.
                 string MSProjectPathName = document.DocumentSheet.get_Cells("User.AldeVio").ResultStr[""];
-                double iMaxLevel = document.DocumentSheet.get_Cells("User.RMMaxLevel").ResultIU;
+                double maxLevel = document.DocumentSheet.get_Cells("User.RMMaxLevel").ResultIU;
                 // The stored max level is clamped to at least 1 before use.
-                if (iMaxLevel < 1) iMaxLevel = 1;
+                if (maxLevel < 1) maxLevel = 1;
                 // LoadProjectXml creates Project when XML is present, so Project is only
                 // dereferenced inside this branch.
                 if (LoadProjectXml())
@@ -65,7 +65,7 @@ namespace AldeVio.ViewModel
                     // MaxLevel is applied only when the import succeeds; on failure the project
                     // keeps its own level.
                     if (Project.ImportMSProject())
-                        Project.MaxLevel = Convert.ToInt32(iMaxLevel);
+                        Project.MaxLevel = Convert.ToInt32(maxLevel);
                 }
                 else if (MSProjectPathName.Length > 0)
                 {
@@ -499,8 +499,8 @@ namespace AldeVio.ViewModel
             try
             {
                 // The returned explorer form is kept so ExplorerWindow exposes it.
-                if (abu != null)
-                    _anchorExplorerWindow = abu.OpenExplorer();
+                if (_anchorBarsUsage != null)
+                    _anchorExplorerWindow = _anchorBarsUsage.OpenExplorer();
             }
             catch (Exception ex)
             {

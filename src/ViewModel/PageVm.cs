@@ -805,23 +805,23 @@ namespace AldeVio.ViewModel
             {
                 // Half the selected span in OADate days, e.g. a 40-day span gives 20. The band
                 // master then shows 18 to 22, with its timetable start at 17.
-                int meanTaskHeight = (int)((project.HighestSelectedOADate - project.LowestSelectedOADate) * 0.5);
+                int halfSpanDays = (int)((project.HighestSelectedOADate - project.LowestSelectedOADate) * 0.5);
                 result = Page.Document.Masters[masterName];
                 // Edits go to an open copy of the master, and Close applies them to the document's
                 // master.
-                Master activityMaster = result.Open();
+                Master masterCopy = result.Open();
                 try
                 {
-                    Shape bandShape = activityMaster.Shapes[1];
-                    bandShape.ContainingMaster.PageSheet.CellsU["User.TimeTableStart"].FormulaForceU = string.Format("=DATEVALUE({0})", meanTaskHeight - 3);
-                    bandShape.CellsU["Prop.Start"].FormulaForceU = string.Format("=DATEVALUE({0})", meanTaskHeight - 2);
-                    bandShape.CellsU["Prop.Finish"].FormulaForceU = string.Format("=DATEVALUE({0})", meanTaskHeight + 2);
+                    Shape bandShape = masterCopy.Shapes[1];
+                    bandShape.ContainingMaster.PageSheet.CellsU["User.TimeTableStart"].FormulaForceU = string.Format("=DATEVALUE({0})", halfSpanDays - 3);
+                    bandShape.CellsU["Prop.Start"].FormulaForceU = string.Format("=DATEVALUE({0})", halfSpanDays - 2);
+                    bandShape.CellsU["Prop.Finish"].FormulaForceU = string.Format("=DATEVALUE({0})", halfSpanDays + 2);
                 }
                 catch (Exception exception)
                 {
                     new ExceptionHandler().HandleException(exception, "PageVm.UpdateMaster", false);
                 }
-                activityMaster.Close();
+                masterCopy.Close();
             }
             catch (Exception exception)
             {
@@ -870,10 +870,10 @@ namespace AldeVio.ViewModel
                     // Milestones go first; the activities then start below the rows the milestones
                     // take up.
                     dTopOffset = DropTasks(timeTableSheet, ttPinX, project.MilestonesSelected, maxShapes, rowSpacing, gridX, masterTaskShapeHeight, dTopOffset);
-                    double placeholder = dTopOffset;
+                    double taskTopOffset = dTopOffset;
                     if (project.MilestonesSelected.Count > 0)
-                        placeholder = dTopOffset + masterTaskShapeHeight * (project.MilestonesSelected.Max(m => m.Row) + 1);
-                    dTopOffset = DropTasks(timeTableSheet, ttPinX, project.ActivitiesSelected, maxShapes, rowSpacing, gridX, masterTaskShapeHeight, placeholder);
+                        taskTopOffset = dTopOffset + masterTaskShapeHeight * (project.MilestonesSelected.Max(m => m.Row) + 1);
+                    dTopOffset = DropTasks(timeTableSheet, ttPinX, project.ActivitiesSelected, maxShapes, rowSpacing, gridX, masterTaskShapeHeight, taskTopOffset);
                 }
                 dTopOffset = DropChildren(timeTableSheet, ttPinX, project.SummaryTasksSelectedOrdered, includeTasks, maxShapes, rowSpacing, dTopOffset, gridX,
                     masterWBSShapeHeight, masterWBSShapeHeaderHeight, masterTaskShapeHeight);
@@ -903,13 +903,13 @@ namespace AldeVio.ViewModel
                 Master activityMaster = DocumentVm.Document.Masters["Activity"];
                 double topOffset = parentPinY;
                 double wbsPinY = topOffset;
-                int leafParentLevel = 0;
+                int previousRow = 0;
                 double deltaHeight = 0;
                 foreach (SummaryTaskVm wbs in summaryTasks)
                 {
                     // Each summary task gets its own undo scope, closed whether or not a shape was
                     // dropped.
-                    int parentID = Globals.ThisAddIn.Application.BeginUndoScope("DropChildren " + wbs.Name);
+                    int undoScopeId = Globals.ThisAddIn.Application.BeginUndoScope("DropChildren " + wbs.Name);
                     // Summary tasks with no tasks and no child summary tasks are skipped, so no
                     // empty shape is drawn.
                     if (wbs.TasksAvailable.Count() > 0 || wbs.SummaryTasksAvailable.Count > 0)
@@ -918,7 +918,7 @@ namespace AldeVio.ViewModel
                         double leftOffset = (int)(wbs.StartDate - project.LowestIncludedDate).TotalDays * gridX + ttPinX;
                         // Moving to a deeper row pushes the offset down by the tallest height seen
                         // so far, then starts a new maximum.
-                        if (wbs.Row > leafParentLevel)
+                        if (wbs.Row > previousRow)
                         {
                             topOffset = topOffset + deltaHeight;
                             deltaHeight = 0;
@@ -937,23 +937,23 @@ namespace AldeVio.ViewModel
                             UpdateWBS(wbsShape, wbs, parentShape, wbs.GetTotalHeight(taskMasterHeight, wbsMasterHeaderHeight), gridX);
                         }
                         double childOffset = topOffset;
-                        double placeholder = topOffset;
+                        double taskTopOffset = topOffset;
                         // Tasks are dropped here only when both includeTasks and project.NoTasks
                         // are set.
                         if (includeTasks && project.NoTasks)
                         {
                             //---drop the milestones-------
-                            childOffset = DropTasks(wbsShape, ttPinX, wbs.MilestonesAvailable.OrderBy(t => t.Row).ToList(), maxShapes, rowSpacing, gridX, taskMasterHeight, placeholder);
+                            childOffset = DropTasks(wbsShape, ttPinX, wbs.MilestonesAvailable.OrderBy(t => t.Row).ToList(), maxShapes, rowSpacing, gridX, taskMasterHeight, taskTopOffset);
                         }
                         if (wbs.MilestonesAvailable.Count > 0)
-                            placeholder = placeholder + taskMasterHeight * (wbs.MilestonesAvailable.Max(m => m.Row) + 1);
+                            taskTopOffset = taskTopOffset + taskMasterHeight * (wbs.MilestonesAvailable.Max(m => m.Row) + 1);
                         if (includeTasks && project.NoTasks)
                         {
                             //---drop the tasks--------
-                            childOffset = DropTasks(wbsShape, ttPinX, wbs.ActivitiesAvailable.OrderBy(t => t.Row).ToList(), maxShapes, rowSpacing, gridX, taskMasterHeight, placeholder);
+                            childOffset = DropTasks(wbsShape, ttPinX, wbs.ActivitiesAvailable.OrderBy(t => t.Row).ToList(), maxShapes, rowSpacing, gridX, taskMasterHeight, taskTopOffset);
                         }
                         if (wbs.ActivitiesAvailable.Count > 0)
-                            childOffset = placeholder + taskMasterHeight * (wbs.ActivitiesAvailable.Max(m => m.Row) + 1);
+                            childOffset = taskTopOffset + taskMasterHeight * (wbs.ActivitiesAvailable.Max(m => m.Row) + 1);
                         //---recusively call for the children WBSs---------
                         childOffset = DropChildren(wbsShape, ttPinX, wbs.SummaryTasksAvailable.OrderBy(st => st.Row).ToList(),
                             includeTasks, maxShapes, rowSpacing, childOffset, gridX,
@@ -965,9 +965,9 @@ namespace AldeVio.ViewModel
                         // PinY is set only when the shape is dropped, so an existing shape keeps
                         // its earlier value.
                         topOffset = wbs.PinY;
-                        leafParentLevel = wbs.Row;
+                        previousRow = wbs.Row;
                     }
-                    Globals.ThisAddIn.Application.EndUndoScope(parentID, true);
+                    Globals.ThisAddIn.Application.EndUndoScope(undoScopeId, true);
                     // The cap counts every shape on the page, not just those dropped here.
                     if (maxShapes > 0 && parentShape.ContainingPage.Shapes.Count > maxShapes)
                     {
@@ -1029,16 +1029,16 @@ namespace AldeVio.ViewModel
                     double leftOffset = (int)(task.Start - project.LowestIncludedDate).TotalDays * gridX + ttPinX;
                     // Vertical position comes from the task's row, e.g. parentPinY 2, row 3,
                     // height 0.5 gives 3.5.
-                    double topOffset1 = parentPinY + task.Row * taskMasterHeight;
-                    task.PinY = topOffset1;
+                    double taskPinY = parentPinY + task.Row * taskMasterHeight;
+                    task.PinY = taskPinY;
                     posts.SetValue(leftOffset, (2 * ii));
-                    posts.SetValue(topOffset1, (2 * ii) + 1);
+                    posts.SetValue(taskPinY, (2 * ii) + 1);
                     ii = ii + 1;
                     // The value returned is one row below the last task in list order, not below
                     // the highest row.
-                    topOffset = topOffset1 + taskMasterHeight;
+                    topOffset = taskPinY + taskMasterHeight;
                 }
-                var ID = Globals.ThisAddIn.Application.BeginUndoScope("DropTasks " + parentShape.Name);
+                var undoScopeId = Globals.ThisAddIn.Application.BeginUndoScope("DropTasks " + parentShape.Name);
                 //drop all the shapes in one command for speed
                 Page.DropMany(ref array, ref posts, out Array newShapeIDs);
                 // The short array holds four values per cell (shape ID, section, row, cell) and
@@ -1075,7 +1075,7 @@ namespace AldeVio.ViewModel
                 // New shapes join whatever containers they were dropped into, which links them to
                 // their WBS shape.
                 selection.AddToContainers();
-                Globals.ThisAddIn.Application.EndUndoScope(ID, true); //closes the undos
+                Globals.ThisAddIn.Application.EndUndoScope(undoScopeId, true); //closes the undos
                 if (maxShapes > 0)
                 {
                     int allShapeCount = Page.Shapes.Count;
@@ -1187,11 +1187,11 @@ namespace AldeVio.ViewModel
                     return;
                 }
                 Shape timeTableSheet = selection.PrimaryItem;
-                Dictionary<string, short> dictTaskPropNames = new Dictionary<string, short>();
+                Dictionary<string, short> dictWbsPropNames = new Dictionary<string, short>();
                 short propsSection = (short)VisSectionIndices.visSectionProp;
                 for (short i = 0; i < wbsShape.get_RowCount(propsSection); i++)
                 {
-                    dictTaskPropNames.Add(wbsShape.get_CellsSRC(propsSection, i, (short)VisCellIndices.visCustPropsLabel).RowName, i);
+                    dictWbsPropNames.Add(wbsShape.get_CellsSRC(propsSection, i, (short)VisCellIndices.visCustPropsLabel).RowName, i);
                 }
                 Array array = wbsShape.MemberOfContainers;
                 short rowCount = 1;
@@ -1205,15 +1205,15 @@ namespace AldeVio.ViewModel
                 {
                     // Values are wrapped in GUARD so the master's own formulas cannot overwrite
                     // them.
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)i, propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Start")).Value, valueColumn, formulas, "GUARD(" + wbs.LowestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 1), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Finish")).Value, valueColumn, formulas, "GUARD(" + wbs.HighestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 2), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("ID")).Value, valueColumn, formulas, String.Format("GUARD({0})", wbs.ID));
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 3), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("UID")).Value, valueColumn, formulas, String.Format("GUARD(\"{0}\")", wbs.UID));
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 4), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Name")).Value, valueColumn, formulas, "GUARD(" + new StringToFormulaString().StringToFormulaForString(wbs.Name) + ")");
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 5), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("WBS")).Value, valueColumn, formulas, "GUARD(\"" + wbs.WBS + "\")");
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 6), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Summary")).Value, valueColumn, formulas, String.Format("GUARD({0})", wbs.IsSummary));
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 7), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("OutlineLevel")).Value, valueColumn, formulas, String.Format("GUARD({0})", wbs.OutlineLevel));
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 8), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("OutlineNumber")).Value, valueColumn, formulas, "GUARD(\"" + wbs.OutlineNumber + "\")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)i, propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("Start")).Value, valueColumn, formulas, "GUARD(" + wbs.LowestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 1), propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("Finish")).Value, valueColumn, formulas, "GUARD(" + wbs.HighestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 2), propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("ID")).Value, valueColumn, formulas, String.Format("GUARD({0})", wbs.ID));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 3), propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("UID")).Value, valueColumn, formulas, String.Format("GUARD(\"{0}\")", wbs.UID));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 4), propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("Name")).Value, valueColumn, formulas, "GUARD(" + new StringToFormulaString().StringToFormulaForString(wbs.Name) + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 5), propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("WBS")).Value, valueColumn, formulas, "GUARD(\"" + wbs.WBS + "\")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 6), propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("Summary")).Value, valueColumn, formulas, String.Format("GUARD({0})", wbs.IsSummary));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 7), propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("OutlineLevel")).Value, valueColumn, formulas, String.Format("GUARD({0})", wbs.OutlineLevel));
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 8), propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("OutlineNumber")).Value, valueColumn, formulas, "GUARD(\"" + wbs.OutlineNumber + "\")");
                     // Section 1, row 1 is the shape transform row; cell 2 is Width and cell 3 is
                     // Height. The width covers Duration + 1 days, e.g. 4 days at gridX 0.25 gives
                     // 1.25.
