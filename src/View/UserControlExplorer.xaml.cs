@@ -59,11 +59,11 @@ namespace AldeVio.View
 
                         // These slots must stay in the same order as the array passed to
                         // RunWorkerAsync: project, time table, page, selection.
-                        object[] genericlist = (object[])ea.Argument;
-                        ProjectVm project = (ProjectVm)genericlist[0];
-                        TimeTableVm timeTable = (TimeTableVm)genericlist[1];
-                        PageVm page = (PageVm)genericlist[2];
-                        Selection wbsList = (Selection)genericlist[3];
+                        object[] args = (object[])ea.Argument;
+                        ProjectVm project = (ProjectVm)args[0];
+                        TimeTableVm timeTable = (TimeTableVm)args[1];
+                        PageVm page = (PageVm)args[2];
+                        Selection wbsList = (Selection)args[3];
 
                         int progress = 0;
                         int i = 0;
@@ -162,17 +162,17 @@ namespace AldeVio.View
 
                 if (sender is DataGridControl)
                 {
-                    DataGridControl button = (DataGridControl)sender;
+                    DataGridControl dataGrid = (DataGridControl)sender;
 
                     SummaryTaskVm ST;
-                    if ((ST = button.SelectedItem as SummaryTaskVm) != null)
+                    if ((ST = dataGrid.SelectedItem as SummaryTaskVm) != null)
                         if (ST.ShapeExists)
                             VisiHelperFunctions.ZoomToShapeByName(ST.ShapeName ?? "");
 
                     TaskVm t;
                     // Tasks are zoomed without a ShapeExists check, since StartProcess sets that
                     // flag only on summary tasks.
-                    if ((t = button.SelectedItem as TaskVm) != null)
+                    if ((t = dataGrid.SelectedItem as TaskVm) != null)
                         VisiHelperFunctions.ZoomToShapeByName(t.ShapeName ?? "");
                 }
             }

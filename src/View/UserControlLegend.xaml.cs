@@ -54,9 +54,9 @@ namespace AldeVio.View
 
                 if (false == Globals.ThisAddIn.IsLicensed())
                 {
-                    if (((LegendVm)XCDGrid.DataContext).Items.Count > 2)
+                    if (((LegendVm)DataGridLegend.DataContext).Items.Count > 2)
                     {
-                        XCDGrid.IsEnabled = false;
+                        DataGridLegend.IsEnabled = false;
                     }
                 }
             }

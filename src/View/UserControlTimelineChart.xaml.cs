@@ -196,9 +196,9 @@ namespace AldeVio.View
 
             // The panel's data context is either the whole project or one summary task; any other
             // type fails the cast below.
-            if (timelinePanel.DataContext is ProjectVm tvm)
+            if (timelinePanel.DataContext is ProjectVm project)
             {
-                itemsSelected = tvm.ActivitiesSelected;
+                itemsSelected = project.ActivitiesSelected;
             }
             else
             {
@@ -233,9 +233,9 @@ namespace AldeVio.View
 
             List<TaskVm> itemsSelected; // Items to be displayed.
 
-            if (timelinePanel.DataContext is ProjectVm tvm)
+            if (timelinePanel.DataContext is ProjectVm project)
             {
-                itemsSelected = tvm.MilestonesSelected;
+                itemsSelected = project.MilestonesSelected;
             }
             else
             {
@@ -278,9 +278,9 @@ namespace AldeVio.View
 
             List<SummaryTaskVm> itemsSelected; // Items to be displayed.
 
-            if (timelinePanel.DataContext is ProjectVm tvm)
+            if (timelinePanel.DataContext is ProjectVm project)
             {
-                itemsSelected = tvm.SummaryTasksSelected;
+                itemsSelected = project.SummaryTasksSelected;
             }
             else
             {
@@ -323,7 +323,7 @@ namespace AldeVio.View
                 var itemControl = (FrameworkElement)sender;
                 if (itemControl.DataContext is ProjectVm)
                 {
-                    var tvm = (ProjectVm)itemControl.DataContext;
+                    var project = (ProjectVm)itemControl.DataContext;
                 }
                 else
                 {
@@ -355,11 +355,11 @@ namespace AldeVio.View
             {
                 if (o is ProjectVm)
                 {
-                    var tvm = (ProjectVm)o;
+                    var project = (ProjectVm)o;
 
                     // Each non-empty list selects its tab in turn, so the last non-empty one
                     // (milestones over activities over summary tasks) ends up selected.
-                    if (tvm.SummaryTasksIncluded.Count > 0)
+                    if (project.SummaryTasksIncluded.Count > 0)
                     {
                         this.TabSummaryTasks.IsSelected = true;
 
@@ -369,7 +369,7 @@ namespace AldeVio.View
                         }
                     }
 
-                    if (tvm.ActivitiesIncluded.Count > 0)
+                    if (project.ActivitiesIncluded.Count > 0)
                     {
                         this.TabActivities.IsSelected = true;
 
@@ -379,7 +379,7 @@ namespace AldeVio.View
                         }
                     }
 
-                    if (tvm.MilestonesIncluded.Count > 0)
+                    if (project.MilestonesIncluded.Count > 0)
                     {
                         this.TabMilestones.IsSelected = true;
 

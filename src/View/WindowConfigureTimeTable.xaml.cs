@@ -80,7 +80,7 @@ namespace AldeVio.View
         /// Runs off the UI thread. e.Argument is an object array whose first element selects the
         /// branch.
         /// </summary>
-        void _worker_DoWork(object sender, DoWorkEventArgs e)
+        void Worker_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
@@ -131,7 +131,7 @@ namespace AldeVio.View
             }
         }
 
-        void _worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        void Worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             try
             {
@@ -157,10 +157,10 @@ namespace AldeVio.View
                 }
                 if (userState.GetValue(0) is ProjectVm)
                 {
-                    var summaryTask = (ProjectVm) userState.GetValue(0);
+                    var project = (ProjectVm) userState.GetValue(0);
 
-                    summaryTask.CurrentProgress = e.ProgressPercentage;
-                    summaryTask.CurrentMessage = "Updating " + e.ProgressPercentage.ToString();
+                    project.CurrentProgress = e.ProgressPercentage;
+                    project.CurrentMessage = "Updating " + e.ProgressPercentage.ToString();
                 }
 
 
@@ -222,7 +222,7 @@ namespace AldeVio.View
             }
         }
 
-        void _worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             try
             {
@@ -384,14 +384,14 @@ namespace AldeVio.View
             try
             {
                 var timelinePanels = new List<TimelinePanel>();
-                foreach (var itemsControl in TimelineGrid.FindVisualChildren<TimelinePanel>())
+                foreach (var timelinePanel in TimelineGrid.FindVisualChildren<TimelinePanel>())
                 {
                     // InvalidateArrange followed by UpdateLayout forces a synchronous layout pass,
                     // so TranslatePoint in the position setters reads the arrangement for the
                     // current slider range rather than the previous one.
-                    itemsControl.InvalidateArrange();
-                    itemsControl.UpdateLayout();
-                    timelinePanels.Add(itemsControl);
+                    timelinePanel.InvalidateArrange();
+                    timelinePanel.UpdateLayout();
+                    timelinePanels.Add(timelinePanel);
                 }
 
                 // The panels come from ItemsPanelTemplates and exist only after the ItemsControls
@@ -541,7 +541,7 @@ namespace AldeVio.View
             {
                 if (_project == null) return;
 
-                // The busy overlay is cleared only in _worker_RunWorkerCompleted.
+                // The busy overlay is cleared only in Worker_RunWorkerCompleted.
                 BusyIndicator.IsBusy = true;
 
                 // Levels are refreshed on the UI thread before the worker enumerates the summary
@@ -554,9 +554,9 @@ namespace AldeVio.View
                     WorkerReportsProgress = true
                 };
                 
-                worker.DoWork += _worker_DoWork;
-                worker.ProgressChanged += _worker_ProgressChanged;
-                worker.RunWorkerCompleted += _worker_RunWorkerCompleted;
+                worker.DoWork += Worker_DoWork;
+                worker.ProgressChanged += Worker_ProgressChanged;
+                worker.RunWorkerCompleted += Worker_RunWorkerCompleted;
                 // The worker is started from the UI thread so that its progress and completion
                 // events return to that thread.
                 worker.RunWorkerAsync(new object[] { _project });

@@ -68,7 +68,7 @@ namespace AldeVio.View
 
             _worker.ProgressChanged += (o, ea) =>
             {
-                TextBoxMessage.Text = ea.UserState.ToString();
+                TextBlockMessage.Text = ea.UserState.ToString();
                 ProgressBarMain.Value = ea.ProgressPercentage;
             };
 
@@ -141,26 +141,26 @@ namespace AldeVio.View
             {
                 object[] args = (object[])ea.Argument;
 
-                ProjectVm _project = (ProjectVm)args[0];
-                TimeTableVm _timeTable = (TimeTableVm)args[1];
-                PageVm _page = (PageVm)args[2];
+                ProjectVm project = (ProjectVm)args[0];
+                TimeTableVm timeTable = (TimeTableVm)args[1];
+                PageVm page = (PageVm)args[2];
 
                 // Progress budget: 5 after the timetable shape, 5 after project-level tasks, up to
                 // 70 across summary tasks, then fixed at 90 and 100.
-                int _progressPercent = 0;
+                int progressPercent = 0;
 
-                _worker.ReportProgress(_progressPercent, string.Format("{0} - Getting TimeTable data", _project.Name));
+                _worker.ReportProgress(progressPercent, string.Format("{0} - Getting TimeTable data", project.Name));
 
                 Microsoft.Office.Interop.Visio.Shape shpTimeTable;
-                Microsoft.Office.Interop.Visio.Master childMaster, parentMaster;
+                Microsoft.Office.Interop.Visio.Master wbsMaster, taskMaster;
 
-                _page.StartDiagram(out shpTimeTable, out childMaster, out parentMaster);
+                page.StartDiagram(out shpTimeTable, out wbsMaster, out taskMaster);
 
-                _progressPercent += 5;
+                progressPercent += 5;
 
-                _worker.ReportProgress(_progressPercent, string.Format("{0} - Updated TimeTable shape", _project.Name));
+                _worker.ReportProgress(progressPercent, string.Format("{0} - Updated TimeTable shape", project.Name));
 
-                AldeVio.Util.VisiHelperFunctions.AddUserCell(_page.Page.PageSheet, "IsBusy", "IsBusy", @"""Added by code""", "1");
+                AldeVio.Util.VisiHelperFunctions.AddUserCell(page.Page.PageSheet, "IsBusy", "IsBusy", @"""Added by code""", "1");
 
                 
 
@@ -169,9 +169,9 @@ namespace AldeVio.View
                 int maxShapes = 10000;
  
                 
-                double childHeight = childMaster.Shapes.get_ItemU(1).get_CellsU("Height").ResultIU;
-                double parentHeight = parentMaster.Shapes.get_ItemU(1).get_CellsU("Height").ResultIU;
-                double _headerHeight = childMaster.Shapes.get_ItemU(1).get_CellsU("User.HeaderHeight").ResultIU;
+                double wbsHeight = wbsMaster.Shapes.get_ItemU(1).get_CellsU("Height").ResultIU;
+                double taskHeight = taskMaster.Shapes.get_ItemU(1).get_CellsU("Height").ResultIU;
+                double wbsHeaderHeight = wbsMaster.Shapes.get_ItemU(1).get_CellsU("User.HeaderHeight").ResultIU;
 
                 double timeTablePinX = shpTimeTable.get_CellsU("PinX").ResultIU;
                 double timeTablePinY = shpTimeTable.get_CellsU("PinY").ResultIU;
@@ -181,7 +181,7 @@ namespace AldeVio.View
 
                 // Each row is two grid spacings high whatever the master's height, e.g.
                 // YGridSpacing 0.25 gives 0.5.
-                parentHeight = 2 * yGridSpacing;
+                taskHeight = 2 * yGridSpacing;
 
                 double currShapePinY;
 
@@ -189,23 +189,23 @@ namespace AldeVio.View
 
                 currShapePinY = timeTablePinY;
 
-                if ((_timeTable.IncludeTasks) && _project.NoTasks)
+                if ((timeTable.IncludeTasks) && project.NoTasks)
                 {
-                    currShapePinY = _page.DropTasks(shpTimeTable, timeTablePinX, _project.MilestonesAvailable, maxShapes, 2, xGridSpacing, parentHeight, currShapePinY);
+                    currShapePinY = page.DropTasks(shpTimeTable, timeTablePinX, project.MilestonesAvailable, maxShapes, Globals.RowSpacing, xGridSpacing, taskHeight, currShapePinY);
 
                     double startChildPinY = currShapePinY;
 
-                    if (_project.MilestonesAvailable.Count > 0)
+                    if (project.MilestonesAvailable.Count > 0)
                     {
-                        int maxMilestoneRow = _project.MilestonesAvailable.Max(m => m.Row);
+                        int maxMilestoneRow = project.MilestonesAvailable.Max(m => m.Row);
                         // Activities start past the milestone rows: rows 0 to max need max + 1 row
                         // heights, e.g. max row 2 at 0.5 gives 1.5.
-                        startChildPinY = currShapePinY + (parentHeight * (maxMilestoneRow + 1));
+                        startChildPinY = currShapePinY + (taskHeight * (maxMilestoneRow + 1));
                     }
 
-                    currShapePinY = _page.DropTasks(shpTimeTable, timeTablePinX, _project.ActivitiesAvailable, maxShapes, 2, xGridSpacing, parentHeight, startChildPinY);
-                    _progressPercent += 5;
-                    _worker.ReportProgress(_progressPercent, string.Format("{0} - Added Project tasks", _project.Title));
+                    currShapePinY = page.DropTasks(shpTimeTable, timeTablePinX, project.ActivitiesAvailable, maxShapes, Globals.RowSpacing, xGridSpacing, taskHeight, startChildPinY);
+                    progressPercent += 5;
+                    _worker.ReportProgress(progressPercent, string.Format("{0} - Added Project tasks", project.Title));
                 }
 
                 shpTimeTable.Document.PurgeUndo();
@@ -221,10 +221,10 @@ namespace AldeVio.View
                 DateTime prevEndDate = DateTime.MinValue;
                 double prevheight = 0;
 
-                int countSummaryTasks = _project.SummaryTasksAvailable.Count();
+                int countSummaryTasks = project.SummaryTasksAvailable.Count();
                 int counter = 0;
 
-                foreach (SummaryTaskVm summaryTask in _project.SummaryTasksAvailable.OrderBy(st => st.Row))
+                foreach (SummaryTaskVm summaryTask in project.SummaryTasksAvailable.OrderBy(st => st.Row))
                 {
                     #region Loop summary tasks or WBS
 
@@ -238,11 +238,11 @@ namespace AldeVio.View
                         // leave the band unchanged, though they still count for progress.
                         if ( (summaryTask.TasksAvailable.Count() > 0) || (summaryTask.SummaryTasksAvailable.Count > 0) )
                         {
-                            _worker.ReportProgress(_progressPercent, string.Format("Getting SummaryTask data for {0} : {1}", summaryTask.WBS, summaryTask.Name));
+                            _worker.ReportProgress(progressPercent, string.Format("Getting SummaryTask data for {0} : {1}", summaryTask.WBS, summaryTask.Name));
 
                             // One grid spacing per whole day after the earliest included date,
                             // e.g. 10 days at 0.25 puts the pin 2.5 right of the timetable pin.
-                            double shapePinX = timeTablePinX + (((summaryTask.StartDate - _project.LowestIncludedDate).Days) * xGridSpacing);
+                            double shapePinX = timeTablePinX + (((summaryTask.StartDate - project.LowestIncludedDate).Days) * xGridSpacing);
 
                             // A higher row, or a start before the band's latest end date, opens a
                             // new band offset by the previous band's tallest height.
@@ -259,23 +259,23 @@ namespace AldeVio.View
                             // gets its PinY and WBS data set.
                             if (summaryTask.ShapeExists)
                             {
-                                parentShape = _page.Page.Shapes[summaryTask.ShapeName];
+                                parentShape = page.Page.Shapes[summaryTask.ShapeName];
                             }
                             else
                             {
-                                parentShape = _page.Page.Drop(childMaster, shapePinX, currShapePinY);
+                                parentShape = page.Page.Drop(wbsMaster, shapePinX, currShapePinY);
                                 summaryTask.PinY = currShapePinY;
-                                _page.UpdateWBS(parentShape, (SummaryTaskVm)summaryTask, shpTimeTable, summaryTask.GetTotalHeight(parentHeight, _headerHeight), xGridSpacing);
+                                page.UpdateWBS(parentShape, summaryTask, shpTimeTable, summaryTask.GetTotalHeight(taskHeight, wbsHeaderHeight), xGridSpacing);
                             }
 
-                            double parentShapeHeight = parentShape.get_CellsU("PinY").ResultIU;
+                            double parentShapePinY = parentShape.get_CellsU("PinY").ResultIU;
                             // The cast truncates the ratio, so with 4 summary tasks, counters 1 to
                             // 3 add 0 and counter 4 adds 70.
-                            _progressPercent += (70 * ((int)((double)counter / (double)countSummaryTasks)));
+                            progressPercent += (70 * ((int)((double)counter / (double)countSummaryTasks)));
 
-                            _page.Page.Application.ActiveWindow.Zoom = -1;
+                            page.Page.Application.ActiveWindow.Zoom = -1;
 
-                            _worker.ReportProgress(_progressPercent, string.Format("Added SummaryTask shape {0} : {1}", summaryTask.WBS, summaryTask.Name));
+                            _worker.ReportProgress(progressPercent, string.Format("Added SummaryTask shape {0} : {1}", summaryTask.WBS, summaryTask.Name));
 
 
                             if (_worker.CancellationPending == true)
@@ -284,12 +284,12 @@ namespace AldeVio.View
                             }
 
 
-                            double _currShapePinY = currShapePinY;
+                            double childPinY = currShapePinY;
 
 
-                            if (_timeTable.IncludeTasks && _project.NoTasks )
+                            if (timeTable.IncludeTasks && project.NoTasks )
                             {
-                                _currShapePinY = _page.DropTasks(parentShape, timeTablePinX, summaryTask.MilestonesAvailable.OrderBy(t => t.Row).ToList(), maxShapes, 2, xGridSpacing, parentHeight, _currShapePinY);
+                                childPinY = page.DropTasks(parentShape, timeTablePinX, summaryTask.MilestonesAvailable.OrderBy(t => t.Row).ToList(), maxShapes, Globals.RowSpacing, xGridSpacing, taskHeight, childPinY);
                             }
 
                             if (summaryTask.MilestonesAvailable.Count > 0)
@@ -297,21 +297,21 @@ namespace AldeVio.View
                                 int maxMilestoneRow = summaryTask.MilestonesAvailable.Max(m => m.Row);
                                 // Activities start max milestone row + 1 rows from the summary
                                 // task's own position, not from where DropTasks stopped.
-                                _currShapePinY = currShapePinY + (parentHeight * (maxMilestoneRow + 1));
+                                childPinY = currShapePinY + (taskHeight * (maxMilestoneRow + 1));
                             }
 
-                                if (_timeTable.IncludeTasks && _project.NoTasks)
+                                if (timeTable.IncludeTasks && project.NoTasks)
                                 {
-                                    _currShapePinY = _page.DropTasks(parentShape, timeTablePinX, summaryTask.ActivitiesAvailable.OrderBy(t => t.Row).ToList(), maxShapes, 2, xGridSpacing, parentHeight, _currShapePinY);
+                                    childPinY = page.DropTasks(parentShape, timeTablePinX, summaryTask.ActivitiesAvailable.OrderBy(t => t.Row).ToList(), maxShapes, Globals.RowSpacing, xGridSpacing, taskHeight, childPinY);
                                 }
 
                                 if (summaryTask.ActivitiesAvailable.Count > 0)
                                 {
                                     int maxActivityRow = summaryTask.ActivitiesAvailable.Max(m => m.Row);
-                                    _currShapePinY = _currShapePinY + (parentHeight * (maxActivityRow + 1));
+                                    childPinY = childPinY + (taskHeight * (maxActivityRow + 1));
                                 }
 
-                                _worker.ReportProgress(_progressPercent, string.Format("Checking for SummaryTasks of {0} : {1}", summaryTask.WBS, summaryTask.Name));
+                                _worker.ReportProgress(progressPercent, string.Format("Checking for SummaryTasks of {0} : {1}", summaryTask.WBS, summaryTask.Name));
 
 
                             if (_worker.CancellationPending == true)
@@ -319,7 +319,7 @@ namespace AldeVio.View
                                 return;
                             }
 
-                            _currShapePinY = _page.DropChildren(parentShape, timeTablePinX, summaryTask.SummaryTasksAvailable.OrderBy(st => st.Row).ToList(), _timeTable.IncludeTasks, maxShapes, 2, _currShapePinY, xGridSpacing, childHeight, _headerHeight, parentHeight);
+                            childPinY = page.DropChildren(parentShape, timeTablePinX, summaryTask.SummaryTasksAvailable.OrderBy(st => st.Row).ToList(), timeTable.IncludeTasks, maxShapes, Globals.RowSpacing, childPinY, xGridSpacing, wbsHeight, wbsHeaderHeight, taskHeight);
 
                             // The band keeps its tallest summary task and latest end date for the
                             // overlap test on the next one.
@@ -367,7 +367,7 @@ namespace AldeVio.View
                     #endregion
                 }
 
-                _worker.ReportProgress(90, string.Format("Connecting {0} links to tasks", _project.Tasks.Where(t => t.ShapeExists && (t.PredecessorLinks.Count > 0)).Sum(t => t.PredecessorLinks.Count())));
+                _worker.ReportProgress(90, string.Format("Connecting {0} links to tasks", project.Tasks.Where(t => t.ShapeExists && (t.PredecessorLinks.Count > 0)).Sum(t => t.PredecessorLinks.Count())));
 
                 if (_worker.CancellationPending == true)
                 {
@@ -375,14 +375,14 @@ namespace AldeVio.View
                 }
 
                 
-                if (_timeTable.IncludeLinks)
+                if (timeTable.IncludeLinks)
                 {
                     System.Console.WriteLine(string.Format("Started ConnectShapes : {0}", DateTime.Now.ToLongTimeString()));
-                    _page.ConnectShapes(0);
+                    page.ConnectShapes(0);
                     System.Console.WriteLine(string.Format("Finished ConnectShapes : {0}", DateTime.Now.ToLongTimeString()));
                 }
 
-                _worker.ReportProgress(100, string.Format("Finished creating diagram for {0}", _project.Title));
+                _worker.ReportProgress(100, string.Format("Finished creating diagram for {0}", project.Title));
 
                 if (_worker.CancellationPending == true)
                 {

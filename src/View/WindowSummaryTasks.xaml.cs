@@ -50,8 +50,8 @@ namespace AldeVio.View
         {
             try
             {
-                Button zItem = (Button)sender;
-                object summaryTaskId = zItem.DataContext;
+                Button button = (Button)sender;
+                object summaryTaskId = button.DataContext;
 
                 // The button's DataContext is formatted into the name, so its string form must
                 // equal what follows WBS_ in the shape name.
@@ -67,8 +67,8 @@ namespace AldeVio.View
         {
             try
             {
-                Button zItem = (Button)sender;
-                object summaryTaskId = zItem.DataContext;
+                Button button = (Button)sender;
+                object summaryTaskId = button.DataContext;
 
                 // This uses the same naming rule as zooming: WBS_ followed by the button's
                 // DataContext as text.

@@ -74,8 +74,8 @@ namespace AldeVio.View
         {
             try
             {
-                Button zItem = (Button)sender;
-                object taskId = zItem.DataContext;
+                Button button = (Button)sender;
+                object taskId = button.DataContext;
 
                 // Task shapes are named TASK_ followed by the task's UID (TaskVm.ShapeName), so the
                 // button's DataContext as text must be that UID.
@@ -91,8 +91,8 @@ namespace AldeVio.View
         {
             try
             {
-                Button zItem = (Button)sender;
-                object taskId = zItem.DataContext;
+                Button button = (Button)sender;
+                object taskId = button.DataContext;
 
                 VisiHelperFunctions.SelectShapeByName(string.Format("TASK_{0}", taskId) );
             }
