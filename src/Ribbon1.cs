@@ -1251,11 +1251,11 @@ namespace AldeVio
             {
                 if (document != null)
                 {
-                    foreach (Window app in document.Application.Windows)
+                    foreach (Window docWindow in document.Application.Windows)
                     {
-                        if (app.Document == document)
+                        if (docWindow.Document == document)
                         {
-                            foreach (Window window in app.Windows)
+                            foreach (Window window in docWindow.Windows)
                             {
                                 // The outline window is found by the caption "TT" among the
                                 // windows that belong to this document. The method returns false

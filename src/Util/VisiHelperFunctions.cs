@@ -42,14 +42,14 @@ namespace AldeVio.Util
 
 
                 // Doorzoekt de formules of een 'User' sectie bestaat
-                if (addedToShape.get_SectionExists((short) VisSectionIndices.visSectionUser, 0) == 0)
+                if (addedToShape.get_SectionExists((short) VisSectionIndices.visSectionUser, (short)VisExistsFlags.visExistsAnywhere) == 0)
                 {
                     // Wanneer hij niet bestaat wordt hij toegevoegd
                     addedToShape.AddSection((short) VisSectionIndices.visSectionUser);
                 }
 
                 //  Doorzoekt de sectie van de vorm als het item al bestaat
-                if (addedToShape.get_CellExistsU("User." + localRowName, 0) != 0)
+                if (addedToShape.get_CellExistsU("User." + localRowName, (short)VisExistsFlags.visExistsAnywhere) != 0)
                 {
                     //  Haalt dan het itemnummer op
                     rowNum = addedToShape.get_CellsU("User." + localRowName).Row;
@@ -132,14 +132,14 @@ namespace AldeVio.Util
                 
 
 
-                if (addedToDocument.DocumentSheet.get_SectionExists((short) VisSectionIndices.visSectionProp, 0) == 0)
+                if (addedToDocument.DocumentSheet.get_SectionExists((short) VisSectionIndices.visSectionProp, (short)VisExistsFlags.visExistsAnywhere) == 0)
                 {
                     addedToDocument.DocumentSheet.AddSection((short) VisSectionIndices.visSectionProp);
                 }
 
                 // An existing row with this name is reused, so a repeat call overwrites the row
                 // instead of adding a duplicate.
-                if (addedToDocument.DocumentSheet.get_CellExistsU("Prop." + localRowName, 0) != 0)
+                if (addedToDocument.DocumentSheet.get_CellExistsU("Prop." + localRowName, (short)VisExistsFlags.visExistsAnywhere) != 0)
                 {
                     rowNum = addedToDocument.DocumentSheet.get_CellsU("Prop." + localRowName).Row;
                 }
@@ -221,14 +221,14 @@ namespace AldeVio.Util
 
             try
             {
-                if (targetShape.get_SectionExists((short) VisSectionIndices.visSectionAction, 0) == 0)
+                if (targetShape.get_SectionExists((short) VisSectionIndices.visSectionAction, (short)VisExistsFlags.visExistsAnywhere) == 0)
                 {
                     targetShape.AddSection((short) VisSectionIndices.visSectionAction);
                 }
 
                 //If the row already exists, you will get the index of an existing action row.
                 short actionRow;
-                if (targetShape.get_CellExistsU("Actions." + rowName, 0) != 0)
+                if (targetShape.get_CellExistsU("Actions." + rowName, (short)VisExistsFlags.visExistsAnywhere) != 0)
                 {
                     actionRow = targetShape.get_CellsU("Actions." + rowName).Row;
                 }
@@ -286,40 +286,40 @@ namespace AldeVio.Util
 
             try
             {
-                if (targetShape.get_SectionExists((short) VisSectionIndices.visSectionSmartTag, 0) == 0)
+                if (targetShape.get_SectionExists((short) VisSectionIndices.visSectionSmartTag, (short)VisExistsFlags.visExistsAnywhere) == 0)
                 {
                     targetShape.AddSection((short) VisSectionIndices.visSectionSmartTag);
                 }
 
-                short actionRow;
+                short smartTagRow;
                 // Reusing an existing row means calling again with the same rowName overwrites
                 // that tag.
-                if (targetShape.get_CellExistsU("SmartTags." + rowName, 0) != 0)
+                if (targetShape.get_CellExistsU("SmartTags." + rowName, (short)VisExistsFlags.visExistsAnywhere) != 0)
                 {
-                    actionRow = targetShape.get_CellsU("SmartTags." + rowName).Row;
+                    smartTagRow = targetShape.get_CellsU("SmartTags." + rowName).Row;
                 }
                 else
                 {
-                    actionRow = targetShape.AddNamedRow((short) VisSectionIndices.visSectionSmartTag, rowName, 0);
+                    smartTagRow = targetShape.AddNamedRow((short) VisSectionIndices.visSectionSmartTag, rowName, 0);
                 }
 
-                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, actionRow, (int) VisCellIndices.visSmartTagName].FormulaU =
+                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, smartTagRow, (int) VisCellIndices.visSmartTagName].FormulaU =
                     stringToFormulaString.StringToFormulaForString(tagName);
-                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, actionRow, (int) VisCellIndices.visSmartTagDescription]
+                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, smartTagRow, (int) VisCellIndices.visSmartTagDescription]
                            .FormulaU = stringToFormulaString.StringToFormulaForString(description);
-                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, actionRow, (int) VisCellIndices.visSmartTagXTrigger].FormulaU
+                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, smartTagRow, (int) VisCellIndices.visSmartTagXTrigger].FormulaU
                     = xLocation;
-                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, actionRow, (int) VisCellIndices.visSmartTagYTrigger].FormulaU
+                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, smartTagRow, (int) VisCellIndices.visSmartTagYTrigger].FormulaU
                     = yLocation;
-                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, actionRow, (int) VisCellIndices.visSmartTagXJustify].FormulaU
+                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, smartTagRow, (int) VisCellIndices.visSmartTagXJustify].FormulaU
                     = xJustify;
-                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, actionRow, (int) VisCellIndices.visSmartTagYJustify].FormulaU
+                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, smartTagRow, (int) VisCellIndices.visSmartTagYJustify].FormulaU
                     = yJustify;
-                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, actionRow, (int) VisCellIndices.visSmartTagButtonFace]
+                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, smartTagRow, (int) VisCellIndices.visSmartTagButtonFace]
                            .FormulaU = faceID;
-                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, actionRow, (int) VisCellIndices.visSmartTagDisplayMode]
+                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, smartTagRow, (int) VisCellIndices.visSmartTagDisplayMode]
                            .FormulaU = "=" + displayMode;
-                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, actionRow, (int) VisCellIndices.visSmartTagDisabled].FormulaU
+                targetShape.CellsSRC[(int) VisSectionIndices.visSectionSmartTag, smartTagRow, (int) VisCellIndices.visSmartTagDisabled].FormulaU
                     = disabled;
             }
             catch (Exception)

@@ -964,7 +964,7 @@ namespace AldeVio.ViewModel
                 if (document == null) return false;
                 // A document counts as valid only if its document sheet holds the User.AldeVio
                 // cell.
-                if (document.DocumentSheet.get_CellExistsU("User.AldeVio", 0) == 0) return false;
+                if (document.DocumentSheet.get_CellExistsU("User.AldeVio", (short)VisExistsFlags.visExistsAnywhere) == 0) return false;
                 return true;
             }
             catch (Exception e)
@@ -1136,7 +1136,7 @@ namespace AldeVio.ViewModel
                 {
                     // Only shapes that have the legend's property row get the value, which is
                     // written as a quoted string formula. Other selected shapes are skipped.
-                    if (shp.get_CellExistsU("Prop." + ActiveDocumentVm.ActivePageVm.LegendVm.Property, 0) != 0)
+                    if (shp.get_CellExistsU("Prop." + ActiveDocumentVm.ActivePageVm.LegendVm.Property, (short)VisExistsFlags.visExistsAnywhere) != 0)
                         shp.get_CellsU("Prop." + ActiveDocumentVm.ActivePageVm.LegendVm.Property).FormulaForceU = "=\"" + legendItem + "\"";
                 }
             }
@@ -1951,10 +1951,10 @@ namespace AldeVio.ViewModel
             try
             {
                 if (document == null) return;
-                // Stencils and type-0 documents are not tracked, so closing them leaves
+                // Stencils and invalid-type documents are not tracked, so closing them leaves
                 // DocumentVms untouched.
                 if (document.Type == Microsoft.Office.Interop.Visio.VisDocumentTypes.visTypeStencil ||
-                    document.Type == 0) return;
+                    document.Type == Microsoft.Office.Interop.Visio.VisDocumentTypes.visDocTypeInval) return;
                 CloseDiagram(document);
                 ThisAddIn.e_ribbon.InvalidateControl("TabAldeVio");
             }

@@ -351,7 +351,7 @@ namespace AldeVio.ViewModel
                 Shape s = ActivePageVm.TimeTableVm.Shape;
                 // A time table shape without the Prop.HeaderUnits cell is not configurable, so the
                 // dialog is not shown.
-                if (s.get_CellExistsU("Prop.HeaderUnits", 0) == 0)
+                if (s.get_CellExistsU("Prop.HeaderUnits", (short)VisExistsFlags.visExistsAnywhere) == 0)
                     return;
                 WindowConfigureTimeTable wctt = new WindowConfigureTimeTable(ActivePageVm);
                 bool? res = wctt.ShowDialog();

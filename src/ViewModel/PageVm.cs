@@ -410,7 +410,7 @@ namespace AldeVio.ViewModel
         public void GetLegendColorsUse()
         {
             Shape pageSheet = Page.PageSheet;
-            if (pageSheet.CellExistsU["User.LegendNames", 0] == 0)
+            if (pageSheet.CellExistsU["User.LegendNames", (short)VisExistsFlags.visExistsAnywhere] == 0)
             {
                 return;
             }
@@ -426,7 +426,7 @@ namespace AldeVio.ViewModel
             try
             {
                 Shape pageSheet = Page.PageSheet;
-                if (pageSheet.CellExistsU["User.LegendNames", 0] == 0)
+                if (pageSheet.CellExistsU["User.LegendNames", (short)VisExistsFlags.visExistsAnywhere] == 0)
                 {
                     return;
                 }
@@ -463,7 +463,7 @@ namespace AldeVio.ViewModel
                 string[] legendItemCounts = Array.Empty<string>();
                 // The counts cell is optional, so it is only read if present. Without it each item
                 // defaults to 1 instance.
-                if (pageSheet.CellExistsU["User.LegendItemCounts", 0] != 0)
+                if (pageSheet.CellExistsU["User.LegendItemCounts", (short)VisExistsFlags.visExistsAnywhere] != 0)
                     legendItemCounts = pageSheet.CellsU["User.LegendItemCounts"].get_ResultStrU(0).Split('|');
                 LegendVm.Items.Clear();
                 for (int i = legendItemNames.GetLowerBound(0); i <= legendItemNames.GetUpperBound(0); i++)
@@ -511,7 +511,7 @@ namespace AldeVio.ViewModel
             {
 
                 Shape pageSheet = Page.PageSheet;
-                if (pageSheet.CellExistsU["User.LegendNames", 0] == 0)
+                if (pageSheet.CellExistsU["User.LegendNames", (short)VisExistsFlags.visExistsAnywhere] == 0)
                 {
                     return;
                 }
@@ -1543,7 +1543,7 @@ namespace AldeVio.ViewModel
                 }
                 Shape timeTableShape = timeTableSelection.PrimaryItem;
                 // Shapes without Prop.HeaderUnits are not treated as timetables.
-                if (timeTableShape.CellExistsU["Prop.HeaderUnits", 0] == 0)
+                if (timeTableShape.CellExistsU["Prop.HeaderUnits", (short)VisExistsFlags.visExistsAnywhere] == 0)
                 {
                     return;
                 }

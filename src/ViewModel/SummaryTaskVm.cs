@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Media;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
+using AldeVio.Model;
 using AldeVio.Util;
 using AldeVio.View;
 
@@ -814,18 +815,18 @@ namespace AldeVio.ViewModel
             get
             {
                 double childSummariesHeight = 0;
-                double taskRowsHeight = (MilestoneRows + ActivityRows) * 0.5;
+                double taskRowsHeight = (MilestoneRows + ActivityRows) * Globals.TaskHeight;
                 if(IsExpanded)
                 {
                     childSummariesHeight = SummaryTasksAvailable.GroupBy(st => st.Row, st => st.TotalHeight).Select(summaryTasksByRow => summaryTasksByRow.Max()).Sum();
 
                     #region end
 
-                    return taskRowsHeight + childSummariesHeight + 0.5;
+                    return taskRowsHeight + childSummariesHeight + Globals.HeaderHeight;
                     #endregion
                 }
 
-                return taskRowsHeight + 0.5;
+                return taskRowsHeight + Globals.HeaderHeight;
             }
         }
 
@@ -1588,7 +1589,7 @@ namespace AldeVio.ViewModel
                 // Collects tasks that have a type 1 link whose predecessor has the same WBS as
                 // this summary. Same-day tasks are left out because the first loop has already
                 // placed them.
-                foreach(var linkedTask in Tasks.Where(t => t.PredecessorLinks.Any(p => p.Type == 1 && p.Predecessor.WBS == WBS && !t.Start.Date.Equals(t.Finish.Date))))
+                foreach(var linkedTask in Tasks.Where(t => t.PredecessorLinks.Any(p => p.Type == (int)PredecessorLink.Part.RIGHT_TO_LEFT && p.Predecessor.WBS == WBS && !t.Start.Date.Equals(t.Finish.Date))))
                     linkedTasks.Add(linkedTask);
 
                 foreach(var task in linkedTasks.Where(t => t.Row == 0 && t.Column == 0).OrderBy(t => t.Start.Date))

@@ -328,9 +328,9 @@ namespace AldeVio.ViewModel
                 // Keeps the three location flags in step with the index, with exactly one of them
                 // true for 0, 1 or 2. Each flag setter sets the index back only when its flag
                 // becomes true, so the two setters stop once they agree.
-                switch (_TimeScaleLocation)
+                switch ((EnumTimeScaleVisibility)_TimeScaleLocation)
                 {
-                    case 0:
+                    case EnumTimeScaleVisibility.Top:
                         if (!TimeScaleLocationTop)
                             TimeScaleLocationTop = true;
                         if (TimeScaleLocationBottom)
@@ -339,7 +339,7 @@ namespace AldeVio.ViewModel
                             TimeScaleLocationBoth = false;
 
                         break;
-                    case 1:
+                    case EnumTimeScaleVisibility.Bottom:
                         if (TimeScaleLocationTop)
                             TimeScaleLocationTop = false;
                         if (!TimeScaleLocationBottom)
@@ -347,7 +347,7 @@ namespace AldeVio.ViewModel
                         if (TimeScaleLocationBoth)
                             TimeScaleLocationBoth = false;
                         break;
-                    case 2:
+                    case EnumTimeScaleVisibility.Both:
                         if (TimeScaleLocationTop)
                             TimeScaleLocationTop = false;
                         if (TimeScaleLocationBottom)
@@ -926,8 +926,8 @@ namespace AldeVio.ViewModel
             ShowDataDate = true;
             ShowProgress = true;
             ResetWeekNumbersAnnually = true;
-            TimeScaleLocation = 2;
-            TimeScale = 6;
+            TimeScaleLocation = (int)EnumTimeScaleVisibility.Both;
+            TimeScale = (int)EnumTimeScale.DayQtrInchPlusWe;
             SlackThreshold = 7;
         }
 
@@ -985,44 +985,44 @@ namespace AldeVio.ViewModel
                 // The case numbers follow EnumTimeScale. Even indices up to 6 use calendar days,
                 // odd ones up to 7 use Workdays, and 8 to 11 use Weeks, scaled by 1, 0.75, 0.5 or
                 // 0.25. An index outside 0 to 11 leaves the width at 0.
-                double wd = 0.0;
-                switch (TimeScale)
+                double width = 0.0;
+                switch ((EnumTimeScale)TimeScale)
                 {
-                    case 0:
-                        wd = Duration * PrintScale;
+                    case EnumTimeScale.DayInchPlusWe:
+                        width = Duration * PrintScale;
                         break;
-                    case 1:
-                        wd = Workdays * PrintScale;
+                    case EnumTimeScale.DayInch:
+                        width = Workdays * PrintScale;
                         break;
-                    case 2:
-                        wd = Duration * PrintScale * 0.75;
+                    case EnumTimeScale.DayThreeQtrInchPlusWe:
+                        width = Duration * PrintScale * 0.75;
                         break;
-                    case 3:
-                        wd = Workdays * PrintScale * 0.75;
+                    case EnumTimeScale.DayThreeQtrInch:
+                        width = Workdays * PrintScale * 0.75;
                         break;
-                    case 4:
-                        wd = Duration * PrintScale * 0.5;
+                    case EnumTimeScale.DayHalfInchPlusWe:
+                        width = Duration * PrintScale * 0.5;
                         break;
-                    case 5:
-                        wd = Workdays * PrintScale * 0.5;
+                    case EnumTimeScale.DayHalfInch:
+                        width = Workdays * PrintScale * 0.5;
                         break;
-                    case 6:
-                        wd = Duration * PrintScale * 0.25;
+                    case EnumTimeScale.DayQtrInchPlusWe:
+                        width = Duration * PrintScale * 0.25;
                         break;
-                    case 7:
-                        wd = Workdays * PrintScale * 0.25;
+                    case EnumTimeScale.DayQtrInch:
+                        width = Workdays * PrintScale * 0.25;
                         break;
-                    case 8:
-                        wd = Weeks * PrintScale * 1;
+                    case EnumTimeScale.WeekInch:
+                        width = Weeks * PrintScale * 1;
                         break;
-                    case 9:
-                        wd = Weeks * PrintScale * 0.75;
+                    case EnumTimeScale.WeekThreeQtrInch:
+                        width = Weeks * PrintScale * 0.75;
                         break;
-                    case 10:
-                        wd = Weeks * PrintScale * 0.5;
+                    case EnumTimeScale.WeekHalfInch:
+                        width = Weeks * PrintScale * 0.5;
                         break;
-                    case 11:
-                        wd = Weeks * PrintScale * 0.25;
+                    case EnumTimeScale.WeekQtrInch:
+                        width = Weeks * PrintScale * 0.25;
                         break;
                 }
 
@@ -1030,9 +1030,9 @@ namespace AldeVio.ViewModel
                 // PageWidth. For metric, the same range gives 70*10*0.25 = 175, and 175*24/1000 =
                 // 4.2.
                 if (IsMetric)
-                    PageWidth = wd * 24 / 1000;
+                    PageWidth = width * 24 / 1000;
                 else
-                    PageWidth = wd / 12;
+                    PageWidth = width / 12;
 
             }
             catch (Exception exception)
@@ -1146,7 +1146,7 @@ namespace AldeVio.ViewModel
             {
                 if (_Shape == null || _Shape.ContainingPageID == -1) return;
 
-                if (_Shape.ContainingPage.PageSheet.CellExistsU["User.IsBusy", 0] == 0)
+                if (_Shape.ContainingPage.PageSheet.CellExistsU["User.IsBusy", (short)Visio.VisExistsFlags.visExistsAnywhere] == 0)
                     _Shape.ContainingPage.PageSheet.AddNamedRow((short)Visio.VisSectionIndices.visSectionUser, "IsBusy", 0);
                 // User.IsBusy is raised to 1 while the cells are written and lowered again at the
                 // end of the method. The row is added to the page sheet first if it does not yet
@@ -1256,7 +1256,7 @@ namespace AldeVio.ViewModel
                 // Index values 0 to 7 are the day-based timescales and 8 to 11 the week-based
                 // ones, so the page grid is shown only for day scales. Changing the order of
                 // EnumTimeScale moves this cut-off.
-                if (TimeScale < 8)
+                if (TimeScale < (int)EnumTimeScale.WeekInch)
                     _Shape.Application.ActiveWindow.ShowGrid = 1;
                 else
                     _Shape.Application.ActiveWindow.ShowGrid = 0;
