@@ -632,8 +632,8 @@ namespace AldeVio
                             // shape properties. Cells 4 and 5 of the "Connector" layer are set
                             // together, while GetPressed reads back only cell 4, so the two must
                             // be kept in step.
-                            layer[4].FormulaForceU = string.Format("={0}", Math.Abs(Convert.ToInt32(pressed)));
-                            layer[5].FormulaForceU = string.Format("={0}", Math.Abs(Convert.ToInt32(pressed)));
+                            layer[4].FormulaForceU = string.Format("={0}", Convert.ToInt32(pressed));
+                            layer[5].FormulaForceU = string.Format("={0}", Convert.ToInt32(pressed));
                         }
                         break;
                     case "checkBoxTTProgress":
@@ -1399,8 +1399,7 @@ namespace AldeVio
             try
             {
                 int i = 0;
-                string controlId = "";
-                controlId = "legendItem_";
+                string controlId = "legendItem_";
                 StringBuilder DynamicGalleryAttributes = new StringBuilder("");
                 foreach (string item in items)
                 {

@@ -79,8 +79,6 @@ namespace AldeVio.Util
                 var fileInfo = new FileInfo(strPath);
                 if (fileInfo.DirectoryName != null)
                 {
-                    var dirInfo = new DirectoryInfo(fileInfo.DirectoryName);
-
                     if (Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
                                                       assemblyCompanyAttributes.Company,
                                                       assemblyProductAttributes.Product)))
@@ -135,7 +133,7 @@ namespace AldeVio.Util
                     WriteToLog("GetApplicationDataFolder defaulting to " + strDir + " for " + assemblyCompanyAttributes.Company +
                                " and " + assemblyProductAttributes.Product);
 
-                    return new FileInfo(uriForAssembly.LocalPath).Directory.FullName;
+                    return strDir;
                 }
 
                 

@@ -544,8 +544,7 @@ namespace AldeVio.Util
                 //Search the page for a shape that matches shapeName.
                 if (page.Shapes.Cast<Shape>().Any(s => s.Name.Equals(shapeName)))
                 {
-                    Shape shape = page.Shapes.ItemU[shapeName];
-                    return shape;
+                    return page.Shapes.ItemU[shapeName];
                 }
             }
             catch (Exception)

@@ -46,7 +46,7 @@ namespace AldeVio.View
         /// For unlicensed users, starting a new row while the list already holds more than two
         /// items disables the grid. For example, with three items, beginning a fourth disables it.
         /// </summary>
-        private void XCDGrid_AddingNewItem(object sender, AddingNewItemEventArgs e)
+        private void DataGridLegend_AddingNewItem(object sender, AddingNewItemEventArgs e)
         {
             if (e.NewItem is LegendItemVm)
             {

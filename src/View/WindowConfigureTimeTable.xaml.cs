@@ -304,7 +304,7 @@ namespace AldeVio.View
                         p += 1;
                         var task = (TaskVm) cp.DataContext;
                         // The coordinates are relative to the panel's origin, not to the window.
-                        var point = cp.TranslatePoint(new Point(0, 0), (UIElement) parent);
+                        var point = cp.TranslatePoint(new Point(0, 0), parent);
                         task.Y = point.Y;
                         task.X = point.X;
 
@@ -341,7 +341,7 @@ namespace AldeVio.View
                     if (cp != null)
                     {
                         var task = (SummaryTaskVm) cp.DataContext;
-                        var point = cp.TranslatePoint(new Point(0, 0), (UIElement) parent);
+                        var point = cp.TranslatePoint(new Point(0, 0), parent);
                         task.Y = point.Y;
                         task.X = point.X;
 

@@ -919,8 +919,7 @@ namespace AldeVio.ViewModel
         {
             try
             {
-                int i = lyrName.Length;
-                if (i.Equals(0)) return false;
+                if (lyrName.Length == 0) return false;
                 // Layer names are compared without case, and only by Name. An empty name never
                 // matches.
                 foreach (Microsoft.Office.Interop.Visio.Layer lyr in pag.Layers)
@@ -1443,11 +1442,11 @@ namespace AldeVio.ViewModel
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++, 
                     secProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("LinkType")).Value,
-                    valueColumn, formulas, $"GUARD(INDEX({((int)predecessorLink.Type)},Prop.LinkType.Format))");
+                    valueColumn, formulas, $"GUARD(INDEX({predecessorLink.Type},Prop.LinkType.Format))");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++, 
                     secProp, 
                     dictLinkPropNames.First(pn => pn.Key.Equals("LinkLag")).Value,
-                    valueColumn, formulas, $"GUARD({predecessorLink.LinkLag.ToString()})");
+                    valueColumn, formulas, $"GUARD({predecessorLink.LinkLag})");
                 FillSetFormulaArrays(SID_SRCStream, linkShapeId, offset ++,
                     secProp,
                     dictLinkPropNames.First(pn => pn.Key.Equals("SucessorUID")).Value,

@@ -153,9 +153,9 @@ namespace AldeVio.ViewModel
                             // splits into "10","20","30"; any other prefix or fewer than three
                             // parts throws and is routed to the handler.
                             string[] colorValues = _RGB.Replace("RGB(", "").Replace(")", "").Split(',');
-                            byte red = Convert.ToByte(colorValues.GetValue(0).ToString());
-                            byte green = Convert.ToByte(colorValues.GetValue(1).ToString());
-                            this.Blue = Convert.ToByte(colorValues.GetValue(2).ToString());
+                            byte red = Convert.ToByte(colorValues[0]);
+                            byte green = Convert.ToByte(colorValues[1]);
+                            this.Blue = Convert.ToByte(colorValues[2]);
                             this.Red = red;
                             this.Green = green;
                             // Parsed text always yields alpha 130, so a colour set from text is
@@ -212,15 +212,15 @@ namespace AldeVio.ViewModel
                         // Each part is compared first so unchanged parts raise no change event.
                         if (this.Red != _Color.R)
                         {
-                            this.Red = Convert.ToByte(_Color.R);
+                            this.Red = _Color.R;
                         }
                         if (this.Green != _Color.G)
                         {
-                            this.Green = Convert.ToByte(_Color.G);
+                            this.Green = _Color.G;
                         }
                         if (this.Blue != _Color.B)
                         {
-                            this.Blue = Convert.ToByte(_Color.B);
+                            this.Blue = _Color.B;
                         }
                         // Setting RGB re-enters its setter, which sets Color again with alpha 130;
                         // that nested Color set sees matching parts and text, so the recursion

@@ -367,7 +367,6 @@ namespace AldeVio.ViewModel
                 // The new height is written only if it stays positive.
                 if (pageSheet.CellsU["PageHeight"].ResultIU + offsetTop > 0)
                     pageSheet.CellsU["PageHeight"].FormulaForceU = "=" + (pageSheet.CellsU["PageHeight"].ResultIU + offsetTop).ToString(System.Globalization.CultureInfo.InvariantCulture);
-                double offsetRight = ((2 * gridX0) + (2 * gridX) + (right - left));
             }
             catch (Exception exception)
             {
@@ -898,7 +897,6 @@ namespace AldeVio.ViewModel
                     return parentPinY;
                 }
                 ProjectVm project = TimeTableVm.Project;
-                Shape timeTableSheet = TimeTableVm.Shape;
                 Master wbsMaster = DocumentVm.Document.Masters["WBS"];
                 Master activityMaster = DocumentVm.Document.Masters["Activity"];
                 double topOffset = parentPinY;
@@ -995,7 +993,6 @@ namespace AldeVio.ViewModel
             try
             {
                 ProjectVm project = TimeTableVm.Project;
-                Shape timeTableSheet = TimeTableVm.Shape;
                 Master taskMaster = DocumentVm.Document.Masters["Activity"];
                 double topOffset = parentPinY;
                 //---set the shape data
@@ -1205,7 +1202,7 @@ namespace AldeVio.ViewModel
                 {
                     // Values are wrapped in GUARD so the master's own formulas cannot overwrite
                     // them.
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)i, propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("Start")).Value, valueColumn, formulas, "GUARD(" + wbs.LowestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, i, propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("Start")).Value, valueColumn, formulas, "GUARD(" + wbs.LowestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 1), propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("Finish")).Value, valueColumn, formulas, "GUARD(" + wbs.HighestIncludedOADate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 2), propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("ID")).Value, valueColumn, formulas, String.Format("GUARD({0})", wbs.ID));
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, (short)wbsShape.ID, (short)(i + 3), propsSection, dictWbsPropNames.First(pn => pn.Key.Equals("UID")).Value, valueColumn, formulas, String.Format("GUARD(\"{0}\")", wbs.UID));
@@ -1278,7 +1275,7 @@ namespace AldeVio.ViewModel
                 short startIndex = (short)(shapeIndex * rowCount);
                 try
                 {
-                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Start")).Value, cellNum, formulas, "GUARD(" + task.Start.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
+                    DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, startIndex, propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Start")).Value, cellNum, formulas, "GUARD(" + task.Start.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 1), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("Finish")).Value, cellNum, formulas, "GUARD(" + task.Finish.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 2), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("ID")).Value, cellNum, formulas, String.Format("GUARD({0})", task.ID));
                     DocumentVm.AppVm.FillSetFormulaArrays(SID_SRCStream, shapeId, (short)(startIndex + 3), propsSection, dictTaskPropNames.First(pn => pn.Key.Equals("UID")).Value, cellNum, formulas, String.Format("GUARD(\"{0}\")", task.UID));

@@ -675,7 +675,7 @@ namespace AldeVio.ViewModel
                 // When collapsed, the project shows its own loose tasks plus the tasks of each
                 // selected summary and of their available child summaries, one level down. Union
                 // removes tasks reached by more than one path.
-                return TasksSelected.Union((SummaryTasksSelected.SelectMany(st => st.TasksAvailable) as IEnumerable<TaskVm>).Union(SummaryTasksSelected.SelectMany(st => st.SummaryTasksAvailable).SelectMany(st => st.TasksAvailable))).ToList();
+                return TasksSelected.Union(SummaryTasksSelected.SelectMany(st => st.TasksAvailable).Union(SummaryTasksSelected.SelectMany(st => st.SummaryTasksAvailable).SelectMany(st => st.TasksAvailable))).ToList();
             }
         }
 
@@ -1407,13 +1407,10 @@ namespace AldeVio.ViewModel
                 // The window overlap test here is inclusive, unlike the strict test in
                 // LowestIncludedDate. A summary must also have something selected inside it. The
                 // result is ordered by Y.
-                return (from o in
-                            (SummaryTasksIncluded.Where(o => o.StartDate <= HighestSelectedDate
+                return SummaryTasksIncluded.Where(o => o.StartDate <= HighestSelectedDate
                                 && o.EndDate >= LowestSelectedDate
                                 && (o.SummaryTasksSelected.Count > 0 || o.MilestonesSelected.Count > 0 || o.ActivitiesSelected.Count > 0)
-                            ).OrderBy(m => m.Y)
-                            ).AsQueryable()
-                        select o).ToList();
+                            ).OrderBy(m => m.Y).ToList();
             }
         }
 
@@ -1476,7 +1473,7 @@ namespace AldeVio.ViewModel
                         // against the current SummaryTasks and Include values.
                         var includedSummaryTasks = from s in SummaryTasks
                                                    where s.Parent == null &&
-                                                   s.Include != null && (bool)s.Include == true
+                                                   s.Include == true
                                                    select s;
 
                         if (includedSummaryTasks.Count() > 0)
@@ -1580,7 +1577,7 @@ namespace AldeVio.ViewModel
                         }
                         var includedSummaryTasks = from s in SummaryTasks
                                                    where s.Parent == null &&
-                                                   s.Include != null && (bool)s.Include == true
+                                                   s.Include == true
                                                    select s;
 
                         if (includedSummaryTasks.Count() > 0)
@@ -2997,11 +2994,10 @@ namespace AldeVio.ViewModel
                 // Every activity is re-attached to the summary of its own WBS code, or else to the
                 // one-level-up prefix summary, using the same rule as AddTask. This runs after
                 // CompressLevels has moved or removed summaries.
-                foreach (var t in from t in Tasks
+                foreach (var task in from t in Tasks
                                   where t.Summary == false
                                   select t)
                 {
-                    TaskVm task = t;
                     try
                     {
                         if (SummaryTasks.Any(s => s.WBS.Equals(task.WBS)))
@@ -3337,12 +3333,12 @@ namespace AldeVio.ViewModel
             {
                 if (SummaryTasks.Count() == 0)
                     return "";
-                else if (SummaryTasks.Count(s => s.Include != null && (bool)s.Include == true) == 0)
+                else if (SummaryTasks.Count(s => s.Include == true) == 0)
                     return "";
                 // The result is a ";"-separated list of included summary UIDs, e.g. "12;15;40". It
                 // is empty when nothing is included.
                 return String.Join(";", (from s in (from o in SummaryTasks
-                                                    where o.Include != null && (bool)o.Include == true
+                                                    where o.Include == true
                                                     select o)
                                          select s.UID.ToString()).ToArray());
             }

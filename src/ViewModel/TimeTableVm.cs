@@ -853,7 +853,7 @@ namespace AldeVio.ViewModel
 
         public double Duration { get { return (Finish - Start).TotalDays; } }
         public double Weeks { get { return Math.Ceiling(Duration         / 7); } }
-        public double Workdays { get { return Convert.ToDouble(Weekdays(Start, Finish)); } }
+        public double Workdays { get { return Weekdays(Start, Finish); } }
 
         #endregion
 
@@ -1114,7 +1114,7 @@ namespace AldeVio.ViewModel
                 // double and then rounded to int, so "12;7.0" gives 12 and 7. An empty string or
                 // an empty entry makes the parse throw, and the exception handler takes it, which
                 // leaves every Include flag unchanged.
-                string[] ids = IncludedSummaryTasks.Split(Convert.ToChar(";"));
+                string[] ids = IncludedSummaryTasks.Split(';');
 
 
                 // When the project has no summary tasks, the flags are left untouched.
