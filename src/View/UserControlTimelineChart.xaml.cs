@@ -302,7 +302,6 @@ namespace AldeVio.View
 
         private void MainTab_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-
             // The new data context is used because this handler runs before the change is visible
             // elsewhere.
             this.RefreshTabs(e.NewValue);
