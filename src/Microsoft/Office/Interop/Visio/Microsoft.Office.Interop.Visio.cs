@@ -1,7 +1,7 @@
 namespace Microsoft.Office.Interop.Visio
 {
     /// <summary>
-    /// Provides typed values for the Type property of Plat.Document.
+    /// Provides typed values for the Type property of Document.
     /// </summary>
     [global::System.Runtime.InteropServices.GuidAttribute("000D0C40-0000-0000-C000-000000000046")]
     [global::System.Runtime.InteropServices.TypeIdentifierAttribute("00021a98-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Visio.VisDocumentTypes")]
@@ -29,7 +29,7 @@ namespace Microsoft.Office.Interop.Visio
     }
 
     /// <summary>
-    /// Provides typed values for the Options argument of Plat.Shape.AddMember.
+    /// Provides typed values for the AddOptions argument of ContainerProperties.AddMember.
     /// </summary>
     [global::System.Runtime.InteropServices.TypeIdentifierAttribute("00021a98-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Visio.VisMemberAddOptions")]
     public enum VisMemberAddOptions
@@ -51,7 +51,7 @@ namespace Microsoft.Office.Interop.Visio
     }
 
     /// <summary>
-    /// Provides typed values for the SelMode argument of App.SelectionSetAdd.
+    /// Provides typed values for the IterationMode argument of Page.CreateSelection.
     /// </summary>
     [global::System.Runtime.InteropServices.GuidAttribute("000D0C2F-0000-0000-C000-000000000046")]
     [global::System.Runtime.InteropServices.TypeIdentifierAttribute("00021a98-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Visio.VisSelectMode")]
@@ -79,7 +79,7 @@ namespace Microsoft.Office.Interop.Visio
     }
 
     /// <summary>
-    /// Provides typed values for the Type property of the Plat.Selection.
+    /// Provides typed values for the SelType argument of Page.CreateSelection.
     /// </summary>
     [global::System.Runtime.InteropServices.GuidAttribute("000D0C41-0000-0000-C000-000000000046")]
     [global::System.Runtime.InteropServices.TypeIdentifierAttribute("00021a98-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Visio.VisSelectionTypes")]
