@@ -22,11 +22,6 @@ using System.Windows.Input;
 using AldeVio.Model;
 using AldeVio.Util;
 using AldeVio.View;
-using XD = System.Xml.Linq.XDocument;
-using XE = System.Xml.Linq.XElement;
-using XA = System.Xml.Linq.XAttribute;
-using NS = System.Xml.Linq.XNamespace;
-using XN = System.Xml.Linq.XName;
 
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
@@ -689,7 +684,7 @@ namespace AldeVio.ViewModel
                     if (_xmlFilePath.Length > 0 && File.Exists(_xmlFilePath))
                     {
                         // Open the file to translate into a XML Document
-                        XDoc = XD.Load(_xmlFilePath);
+                        XDoc = XDocument.Load(_xmlFilePath);
                         // check if the file read is valid
                         if (XDoc.Root.Name.LocalName.Equals("Project") &&
                         XDoc.Root.GetDefaultNamespace().NamespaceName.StartsWith("http://schemas.microsoft.com/project"))

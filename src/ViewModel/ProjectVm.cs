@@ -3507,7 +3507,7 @@ namespace AldeVio.ViewModel
 
 
         #endregion
-        #region CanExecuteCommandSummarizeXml
+        #region CanExecuteCommandSummarizeTasksXml
 
         public bool CanExecuteCommandSummarizeTasksXml
         {
@@ -3528,7 +3528,7 @@ namespace AldeVio.ViewModel
             }
         }
         #endregion
-        #region CommandSummarizeXml
+        #region CommandSummarizeTasksXml
 
         public RelayCommand CommandSummarizeTasksXml
         {
