@@ -63,9 +63,9 @@ namespace AldeVio.Util
 
                 var strPath = assembly.GetModules()[0].FullyQualifiedName;
 
-                var assemblyProductAttributes = (AssemblyProductAttribute)assembly.GetCustomAttributes(typeof(AssemblyProductAttribute), false)[0];
+                var productAttribute = (AssemblyProductAttribute)assembly.GetCustomAttributes(typeof(AssemblyProductAttribute), false)[0];
 
-                var assemblyCompanyAttributes = (AssemblyCompanyAttribute)assembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false)[0];
+                var companyAttribute = (AssemblyCompanyAttribute)assembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false)[0];
 
 
                 if (!File.Exists(strPath))
@@ -80,58 +80,58 @@ namespace AldeVio.Util
                 if (fileInfo.DirectoryName != null)
                 {
                     if (Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
-                                                      assemblyCompanyAttributes.Company,
-                                                      assemblyProductAttributes.Product)))
+                                                      companyAttribute.Company,
+                                                      productAttribute.Product)))
                     {
                         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
-                                            assemblyCompanyAttributes.Company,
-                                            assemblyProductAttributes.Product);
+                                            companyAttribute.Company,
+                                            productAttribute.Product);
                     }
 
                     if (Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                                      assemblyCompanyAttributes.Company,
-                                                      assemblyProductAttributes.Product)))
+                                                      companyAttribute.Company,
+                                                      productAttribute.Product)))
                     {
                         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                            assemblyCompanyAttributes.Company,
-                                            assemblyProductAttributes.Product);
+                                            companyAttribute.Company,
+                                            productAttribute.Product);
                     }
 
                     if (Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                                                      assemblyCompanyAttributes.Company,
-                                                      assemblyProductAttributes.Product)))
+                                                      companyAttribute.Company,
+                                                      productAttribute.Product)))
                     {
                         return
                             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                                         assemblyCompanyAttributes.Company,
-                                         assemblyProductAttributes.Product);
+                                         companyAttribute.Company,
+                                         productAttribute.Product);
                     }
 
                     if (Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments),
-                                                      assemblyCompanyAttributes.Company,
-                                                      assemblyProductAttributes.Product)))
+                                                      companyAttribute.Company,
+                                                      productAttribute.Product)))
                     {
                         return
                             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments),
-                                         assemblyCompanyAttributes.Company,
-                                         assemblyProductAttributes.Product);
+                                         companyAttribute.Company,
+                                         productAttribute.Product);
                     }
 
                     if (Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                                      assemblyCompanyAttributes.Company,
-                                                      assemblyProductAttributes.Product)))
+                                                      companyAttribute.Company,
+                                                      productAttribute.Product)))
                     {
                         return
                             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                         assemblyCompanyAttributes.Company,
-                                         assemblyProductAttributes.Product);
+                                         companyAttribute.Company,
+                                         productAttribute.Product);
                     }
 
                     // CodeBase is a file URI, and LocalPath turns it back into a file system path.
                     var uriForAssembly = new Uri(assembly.CodeBase);
                     var strDir = new FileInfo(uriForAssembly.LocalPath).Directory.FullName;
-                    WriteToLog("GetApplicationDataFolder defaulting to " + strDir + " for " + assemblyCompanyAttributes.Company +
-                               " and " + assemblyProductAttributes.Product);
+                    WriteToLog("GetApplicationDataFolder defaulting to " + strDir + " for " + companyAttribute.Company +
+                               " and " + productAttribute.Product);
 
                     return strDir;
                 }
